@@ -1,0 +1,19 @@
+using iText.Commons.Datastructures;
+using iText.Kernel.Pdf;
+
+namespace Codec;
+
+/// <summary>
+/// Indirect reference that also records the document revision it came from.
+/// </summary>
+internal class Revision(
+    PdfDocument document, int clNr, int objectNr, int revNr, long offset)
+    : iText.Kernel.Pdf.PdfIndirectReference(document, clNr, objectNr, offset)
+{
+    public void SetObjectStreamNumber(int nr)
+    {
+        this.objectStreamNumber = nr;
+    }
+
+    public int RevNr { get; private set; } = revNr;
+}
