@@ -1,4 +1,4 @@
-using iText.Commons.Datastructures;
+
 using iText.Kernel.Pdf;
 
 namespace Codec;

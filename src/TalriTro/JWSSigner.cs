@@ -59,7 +59,7 @@ namespace TalriTro
             Certificate = null;
             Payload = null;
             Signature = null;
-            Authorization.EnsureAuthorized();
+            Authorization.ValidateLicense();
         }
         /// <summary>
         /// Constructo with values to signature
@@ -70,7 +70,7 @@ namespace TalriTro
         {
             Certificate = cert;
             Payload = content;
-            Authorization.EnsureAuthorized();
+            Authorization.ValidateLicense();
         }
         /// <summary>
         /// Create a JWS Compact Serialization JSON document
@@ -368,7 +368,7 @@ namespace TalriTro
             }
             JwtSettings jwtSettings = JWT.DefaultSettings;
 
-            Dictionary<string, object> header = new Dictionary<string, object>() { { "alg", jwtSettings.JwsHeaderValue(SigAlg) } };
+            Dictionary<string, object> header = new Dictionary<string, object>() { { "alg", JWSAlg } };
             Dictionaries.Append(header, extraHeaders);
 
             byte[] header_bytes = System.Text.Encoding.UTF8.GetBytes(jwtSettings.JsonMapper.Serialize(header));

@@ -68,7 +68,7 @@ namespace TalriTro
             outputPdf = ouputPdf;
             certificate = cert;
             // Runs after the fields are set; any exception it throws aborts construction.
-            Authorization.EnsureAuthorized();
+            Authorization.ValidateLicense();
         }
 
         public string HashAlgorithm { get => hashAlgorithm; set => hashAlgorithm = value; }
@@ -714,7 +714,7 @@ namespace TalriTro
                         if (embeddedTsp) digestLength += 4096;
                         // Filter is Adobe.PPKLite; the SubFilter follows Standard and stays in the
                         // file for the final step.
-                        PlaceholderSignatureContainer ec = new PlaceholderSignatureContainer(PdfName.Adobe_PPKLite, Standard == iText.Signatures.PdfSigner.CryptoStandard.CMS ? PdfName.ETSI_CAdES_DETACHED : PdfName.Adbe_pkcs7_detached, HashAlgorithm);
+                        PlaceholderSignatureContainer ec = new PlaceholderSignatureContainer(PdfName.Adobe_PPKLite, Standard == iText.Signatures.PdfSigner.CryptoStandard.CMS ? PdfName.Adbe_pkcs7_detached : PdfName.ETSI_CAdES_DETACHED, HashAlgorithm);
                         signer.SignExternalContainer(ec, digestLength);
                         docBytesHash = ec.GetSignature();
                     }

@@ -102,7 +102,7 @@ namespace TalriTro
 
                     Add(Suspects, PDFSuspectType.HideAndReplace, () =>
                     {
-                        foreach (var item in Revisions.GetDuplicates())
+                        foreach (var item in Revisions.FindObjectEntries())
                         {
 
                             int pagenro = item.Key;
@@ -152,7 +152,7 @@ namespace TalriTro
 
                     Add(Suspects, PDFSuspectType.Hide, () =>
                     {
-                        foreach (var item in XObjects.GetTextOnTopImage())
+                        foreach (var item in XObjects.GetHiddenTexts())
                         {
                             var olist = item.Value;
                             // Only XObjects with an indirect reference and non-blank text are

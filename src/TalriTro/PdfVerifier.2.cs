@@ -103,7 +103,7 @@ namespace TalriTro
                 }
                 // Unsuccessful OCSP responses are skipped silently. Parse failures abort the whole
                 // list with GeneralSecurityException.
-                if (ocspResponse.Status == OcspRespGenerator.Successful)
+                if (ocspResponse.Status == OCSPRespGenerator.Successful)
                 {
                     try
                     {

@@ -92,7 +92,7 @@ namespace TalriTro
             mXmlString = null;
             mExternalUri = null;
             mSignaturePackaging = ENVELOPED; // default signature packaging
-            Authorization.EnsureAuthorized();
+            Authorization.ValidateLicense();
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace TalriTro
             mXmlString = null;
             mExternalUri = null;
             mSignaturePackaging = ENVELOPED; // default
-            Authorization.EnsureAuthorized();
+            Authorization.ValidateLicense();
         }
 
 
@@ -141,7 +141,7 @@ namespace TalriTro
             mXmlString = null;
             mExternalUri = externalContentUri;
             mSignaturePackaging = EXTERNALLY_DETACHED; // default signature packaging
-            Authorization.EnsureAuthorized();
+            Authorization.ValidateLicense();
         }
 
         /// <summary>
@@ -154,7 +154,7 @@ namespace TalriTro
             // that Validate loads from mXmlString or mDoc.
             mXmlString = filename;
             mDoc = null;
-            Authorization.EnsureAuthorized();
+            Authorization.ValidateLicense();
         }
         /// <summary>
         /// Create a DocumentSigner to sign a XML document with a X509 Certificate
@@ -164,7 +164,7 @@ namespace TalriTro
         {
             mDoc = document;
             mXmlString = null;
-            Authorization.EnsureAuthorized();
+            Authorization.ValidateLicense();
         }
 
         public X509Certificate2 Certificate

@@ -92,7 +92,7 @@ namespace iText.Signatures
             }
 
             // Only a Successful status carries a basic response object.
-            if (VELTARAOcspResponse.Status != OcspRespGenerator.Successful)
+            if (VELTARAOcspResponse.Status != OCSPRespGenerator.Successful)
             {
                 throw new Exception(string.Format("VGCAOCSP_Client_GetBasicOCSPResp_Error_{0}", VELTARAOcspResponse.Status));
             }
