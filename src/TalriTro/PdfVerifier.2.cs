@@ -346,10 +346,8 @@ namespace TalriTro
                             cc.OCSPCheckingAllowed = OCSPCheckingAllowed;
                             if (cc.Verify() != 0)
                             {
-                                // TSA certificate problems are recorded under the same
-                                // SignerValidity key as the signer's. Whether a second Add
-                                // succeeds depends on AddSignatureValidity.
-                                info.AddSignatureValidity(PdfSignatureValidity.SignerValidity, cc.GetLastError());
+                                // TSA certificate problems have their own key, apart from the signer's.
+                                info.AddSignatureValidity(PdfSignatureValidity.TSAValidity, cc.GetLastError());
                             }
                         }
                     }

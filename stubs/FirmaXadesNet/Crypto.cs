@@ -119,7 +119,6 @@ namespace FirmaXadesNet.Crypto
             this.hash = hash;
             this.kind = kind;
             KeyAlgorithm = keyType.AssemblyQualifiedName;
-            DigestAlgorithm = hash.Name;
         }
 
         internal static void Register()

@@ -32,7 +32,8 @@ namespace FirmaXadesNet.Signature.Parameters
 
     public class SignatureParameters
     {
-        public SignatureMethod SignatureMethod { get; set; } = SignatureMethod.SHA256withRSA;
+        // Left null, the method follows the key: SHA-256 with RSA or with ECDSA.
+        public SignatureMethod SignatureMethod { get; set; }
         public DigestMethod DigestMethod { get; set; } = DigestMethod.SHA256;
         public DateTime? SigningDate { get; set; }
         public SignaturePolicyInfo SignaturePolicyInfo { get; set; }

@@ -109,30 +109,19 @@ namespace FirmaXadesNet.Upgraders
                 throw new ArgumentException("There is no XAdES signature to upgrade.");
             if (parameters.TimeStampClient == null)
                 throw new ArgumentException("A time-stamp client is required.");
-            XmlElement qp = signature.QualifyingPropertiesElement;
-            XmlNamespaceManager ns = XadesSignedXml.Namespaces(qp.OwnerDocument);
-            XmlElement unsigned = (XmlElement)qp.SelectSingleNode("xades:UnsignedProperties", ns) ?? XadesService.Add(qp, "UnsignedProperties");
-            XmlElement properties = (XmlElement)unsigned.SelectSingleNode("xades:UnsignedSignatureProperties", ns) ?? XadesService.Add(unsigned, "UnsignedSignatureProperties");
-            foreach (XmlNode old in properties.SelectNodes("xades:SignatureTimeStamp|xades:CertificateValues|xades:RevocationValues", ns))
-                properties.RemoveChild(old);
-
             var c14n = new XmlDsigC14NTransform();
             byte[] value = XMLUtil.ComputeValueOfElementList(signature, new ArrayList { ".//*[local-name()='SignatureValue']" }, c14n);
             byte[] token = parameters.TimeStampClient.GetTimeStamp(DigestUtil.ComputeHashValue(value, DigestMethod.SHA256), DigestMethod.SHA256);
-            XmlElement timeStamp = XadesService.Add(properties, "SignatureTimeStamp");
-            timeStamp.SetAttribute("Id", "SignatureTimeStamp-" + Guid.NewGuid().ToString("N"));
-            XadesService.Add(timeStamp, "CanonicalizationMethod", SignedXml.XmlDsigNamespaceUrl).SetAttribute("Algorithm", c14n.Algorithm);
-            XadesService.Add(timeStamp, "EncapsulatedTimeStamp").InnerText = Convert.ToBase64String(token);
-
+            var certificates = new List<BcCertificate>();
+            var responses = new List<byte[]>();
             if (toFormat == SignatureFormat.XAdES_XL)
             {
                 var parser = new X509CertificateParser();
                 BcCertificate signer = parser.ReadCertificate(signature.GetSigningCertificate().RawData);
-                var certificates = new List<BcCertificate> { signer };
+                certificates.Add(signer);
                 foreach (KeyInfoX509Data data in signature.KeyInfo.OfType<KeyInfoX509Data>())
                     certificates.AddRange(data.Certificates.Cast<X509Certificate2>().Select(c => parser.ReadCertificate(c.RawData)));
                 certificates.AddRange(new TimeStampToken(new Org.BouncyCastle.Cms.CmsSignedData(token)).GetCertificates("Collection").GetMatches(null).Cast<BcCertificate>());
-                var responses = new List<byte[]>();
                 // OCSP for the signer and for each issuer met on its way up, until a self-signed certificate.
                 for (BcCertificate cert = signer; cert != null && !cert.SubjectDN.Equivalent(cert.IssuerDN);)
                 {
@@ -142,6 +131,20 @@ namespace FirmaXadesNet.Upgraders
                     certificates.AddRange(((BasicOcspResp)response.GetResponseObject()).GetCerts());
                     cert = issuer ?? certificates.FirstOrDefault(c => c.SubjectDN.Equivalent(cert.IssuerDN));
                 }
+            }
+
+            XmlElement qp = signature.QualifyingPropertiesElement;
+            XmlNamespaceManager ns = XadesSignedXml.Namespaces(qp.OwnerDocument);
+            XmlElement unsigned = (XmlElement)qp.SelectSingleNode("xades:UnsignedProperties", ns) ?? XadesService.Add(qp, "UnsignedProperties");
+            XmlElement properties = (XmlElement)unsigned.SelectSingleNode("xades:UnsignedSignatureProperties", ns) ?? XadesService.Add(unsigned, "UnsignedSignatureProperties");
+            foreach (XmlNode old in properties.SelectNodes("xades:SignatureTimeStamp|xades:CertificateValues|xades:RevocationValues", ns).Cast<XmlNode>().ToList())
+                properties.RemoveChild(old);
+            XmlElement timeStamp = XadesService.Add(properties, "SignatureTimeStamp");
+            timeStamp.SetAttribute("Id", "SignatureTimeStamp-" + Guid.NewGuid().ToString("N"));
+            XadesService.Add(timeStamp, "CanonicalizationMethod", SignedXml.XmlDsigNamespaceUrl).SetAttribute("Algorithm", c14n.Algorithm);
+            XadesService.Add(timeStamp, "EncapsulatedTimeStamp").InnerText = Convert.ToBase64String(token);
+            if (toFormat == SignatureFormat.XAdES_XL)
+            {
                 XmlElement values = XadesService.Add(properties, "CertificateValues");
                 foreach (BcCertificate cert in certificates.GroupBy(c => Convert.ToBase64String(c.GetEncoded())).Select(g => g.First()))
                     XadesService.Add(values, "EncapsulatedX509Certificate").InnerText = Convert.ToBase64String(cert.GetEncoded());

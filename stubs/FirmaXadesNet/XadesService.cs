@@ -22,7 +22,8 @@ namespace FirmaXadesNet
         public SignatureDocument Sign(Stream input, SignatureParameters parameters)
         {
             Signer signer = parameters.Signer ?? throw new ArgumentException("SignatureParameters.Signer is required.");
-            SignatureMethod method = parameters.SignatureMethod;
+            SignatureMethod method = parameters.SignatureMethod
+                ?? (signer.SigningKey is ECDsa ? SignatureMethod.SHA256withECDSA : SignatureMethod.SHA256withRSA);
             if (method.KeyType != null && !method.KeyType.IsInstanceOfType(signer.SigningKey))
                 throw new ArgumentException("The signature method " + method.URI + " needs a key of type " + method.KeyType.Name + ".");
             string id = Guid.NewGuid().ToString("N");

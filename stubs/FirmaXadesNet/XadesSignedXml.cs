@@ -162,8 +162,9 @@ namespace Microsoft.Xades
                             DigestValue = reference.DigestValue, TransformChain = reference.TransformChain
                         };
                     }
-                    catch (Exception e) when (e is IOException || e is UriFormatException || e is System.Net.WebException || e is UnauthorizedAccessException)
+                    catch (Exception)
                     {
+                        // Left unresolved: CheckSignature then reports that the URI cannot be resolved.
                     }
                 }
                 SignedInfo.AddReference(added);
@@ -180,33 +181,21 @@ namespace Microsoft.Xades
             return null;
         }
 
-        // Checks every reference digest and the SignatureValue with the KeyInfo certificate's key; throws on failure.
+        // Checks every reference digest and the SignatureValue with the KeyInfo key; throws on failure.
         public bool CheckXmldsigSignature()
         {
-            AsymmetricAlgorithm key = SigningPublicKey();
-            if (key == null)
+            if (GetSigningCertificate() == null)
                 throw new CryptographicException("The signature has no signing certificate in its KeyInfo.");
-            if (!CheckSignature(key))
+            if (!CheckSignature())
                 throw new CryptographicException("The signed data or the SignatureValue does not match the signature.");
             return true;
         }
 
-        // SignedXml.CheckSignature() asks for keys until it gets null: give the certificate's key, then null.
-        private bool keyGiven;
-
+        // A "none-sha256" signature is checked through its own description, which takes the key wrapped.
         protected override AsymmetricAlgorithm GetPublicKey()
         {
-            keyGiven = !keyGiven;
-            return keyGiven ? SigningPublicKey() : null;
-        }
-
-        private AsymmetricAlgorithm SigningPublicKey()
-        {
-            X509Certificate2 certificate = GetSigningCertificate();
-            if (certificate == null)
-                return null;
-            AsymmetricAlgorithm key = (AsymmetricAlgorithm)certificate.GetRSAPublicKey() ?? certificate.GetECDsaPublicKey();
-            return SignedInfo.SignatureMethod == FirmaXadesNet.Crypto.SignatureMethod.SHA256withNONE.URI ? new NoneVerifyKey(key) : key;
+            AsymmetricAlgorithm key = base.GetPublicKey();
+            return key != null && SignedInfo.SignatureMethod == FirmaXadesNet.Crypto.SignatureMethod.SHA256withNONE.URI ? new NoneVerifyKey(key) : key;
         }
 
         // The XAdES rules: the properties target this signature, SignedInfo references the SignedProperties,

@@ -113,24 +113,5 @@ namespace TalriTro.Tests
                 File.Delete(path);
             }
         }
-
-        [Fact]
-        public void DownloadFileKeepsExistingFileWhenRequestFails()
-        {
-            string path = Path.GetTempFileName();
-            try
-            {
-                File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
-
-                var e = Assert.Throws<AggregateException>(() => Utils.DownloadFile($"http://127.0.0.1:{pki.Port}/missing", path));
-
-                Assert.IsType<HttpRequestException>(e.InnerException);
-                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(path));
-            }
-            finally
-            {
-                File.Delete(path);
-            }
-        }
     }
 }

@@ -36,18 +36,12 @@ namespace TalriTro.Tests
             Directory.Delete(dir, true);
         }
 
-        private static X509Certificate2 Certificate()
-        {
-            using (RSA key = RSA.Create(2048))
-            {
-                CertificateRequest request = new CertificateRequest("CN=Test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                return request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-            }
-        }
+        private static readonly X509Certificate2 Certificate = new CertificateRequest("CN=Test", ECDsa.Create(), HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
 
         private PdfSigner Signer(string input)
         {
-            return Licensed.Create<PdfSigner>(input, Path.Combine(dir, "signed.pdf"), Certificate());
+            return Licensed.Create<PdfSigner>(input, Path.Combine(dir, "signed.pdf"), Certificate);
         }
 
         /// <summary>A PDF written by the stand-in with A4 pages turned by the given angles.</summary>

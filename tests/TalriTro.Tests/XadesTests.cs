@@ -128,6 +128,7 @@ namespace TalriTro.Tests
                 Assert.Equal("#" + elementId, references[0]);
             Assert.NotNull(doc.SelectSingleNode("//xades:SignedSignatureProperties/xades:SigningCertificate/xades:Cert/xades:CertDigest", ns));
             Assert.Equal(policy, doc.SelectSingleNode("//xades:SigPolicyId/xades:Identifier[.='urn:oid:2.16.724.1.3.1.1.2.1.9']", ns) != null);
+            Assert.Equal(packaging != XadesSigner.HASH_INTERNALLY_DETACHED, doc.SelectSingleNode("//*[@Id='item1']") != null);
             if (packaging == XadesSigner.HASH_INTERNALLY_DETACHED)
                 Assert.Equal(32, Convert.FromBase64String(doc.SelectSingleNode("//CONTENT").InnerText).Length);
 
@@ -145,7 +146,8 @@ namespace TalriTro.Tests
             var signer = Licensed.Create<XadesSigner>(pki.Rsa, new Uri(content).AbsoluteUri);
             signer.ComputeSignature();
             string path = Save(signer);
-            Assert.Equal(new Uri(content).AbsoluteUri, Read(path).SelectSingleNode("//ds:Reference/@URI", Ns(Read(path))).Value);
+            XmlDocument signed = Read(path);
+            Assert.Equal(new Uri(content).AbsoluteUri, signed.SelectSingleNode("//ds:Reference/@URI", Ns(signed)).Value);
             AssertValid(ValidateOne(path));
 
             File.WriteAllText(content, "dữ liệu khác");
@@ -189,6 +191,7 @@ namespace TalriTro.Tests
             var second = Licensed.Create<XadesSigner>(cert, doc);
             second.UpdateSignature(id, signature);
             Assert.Equal(signature, second.GetSignatureValue());
+            Assert.True(second.GetSignedXml().CheckSignature());
             string final = Save(second);
 
             AssertValid(ValidateOne(final));

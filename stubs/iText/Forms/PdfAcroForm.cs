@@ -29,10 +29,7 @@ namespace iText.Forms
             return form == null ? null : new PdfAcroForm(form);
         }
 
-        public PdfDictionary GetPdfObject()
-        {
-            return pdfObject;
-        }
+        public PdfDictionary GetPdfObject() => pdfObject;
 
         /// <summary>Every terminal field by its fully qualified name (PdfTextFormField for /Tx fields).</summary>
         public IDictionary<string, PdfFormField> GetFormFields()
@@ -71,9 +68,6 @@ namespace iText.Forms
         }
 
         /// <summary>The field with this fully qualified name, or null.</summary>
-        public PdfFormField GetField(string fieldName)
-        {
-            return GetFormFields().TryGetValue(fieldName, out PdfFormField field) ? field : null;
-        }
+        public PdfFormField GetField(string fieldName) => GetFormFields().TryGetValue(fieldName, out PdfFormField field) ? field : null;
     }
 }

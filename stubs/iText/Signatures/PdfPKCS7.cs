@@ -7,7 +7,8 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.Ess;
 using Org.BouncyCastle.Asn1.Nist;
-using Org.BouncyCastle.Asn1.Pkcs;
+using PkcsObjectIdentifiers = Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers;
+using RsassaPssParameters = Org.BouncyCastle.Asn1.Pkcs.RsassaPssParameters;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto;
@@ -19,8 +20,8 @@ namespace iText.Signatures
 {
     public partial class PdfPKCS7
     {
-        private X509Certificate[] buildChain;
-        private string buildDigestOid;
+        private readonly X509Certificate[] buildChain;
+        private readonly string buildDigestOid;
         private byte[] buildSignatureValue;
         private string buildEncryptionAlgorithm;
 

@@ -14,10 +14,7 @@ namespace iText.Forms.Fields
             this.pdfObject = pdfObject;
         }
 
-        public PdfDictionary GetPdfObject()
-        {
-            return pdfObject;
-        }
+        public PdfDictionary GetPdfObject() => pdfObject;
 
         /// <summary>The value of an inheritable field entry (/FT, /V, /Ff, /DA) from the field or its ancestors.</summary>
         internal static PdfObject GetInherited(PdfDictionary field, PdfName key)

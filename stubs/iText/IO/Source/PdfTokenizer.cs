@@ -37,71 +37,35 @@ namespace iText.IO.Source
             this.file = file;
         }
 
-        public RandomAccessFileOrArray GetSafeFile()
-        {
-            return file;
-        }
+        public RandomAccessFileOrArray GetSafeFile() => file;
 
         public void Seek(long pos)
         {
             file.Seek(pos);
         }
 
-        public long GetPosition()
-        {
-            return file.GetPosition();
-        }
+        public long GetPosition() => file.GetPosition();
 
-        public long Length()
-        {
-            return file.Length();
-        }
+        public long Length() => file.Length();
 
-        public int Read()
-        {
-            return file.Read();
-        }
+        public int Read() => file.Read();
 
-        public TokenType GetTokenType()
-        {
-            return type;
-        }
+        public TokenType GetTokenType() => type;
 
         /// <summary>The token's bytes: a string's decoded content, a name without its slash, or the keyword or number text.</summary>
-        public byte[] GetByteContent()
-        {
-            return value.ToArray();
-        }
+        public byte[] GetByteContent() => value.ToArray();
 
-        public string GetStringValue()
-        {
-            return Encoding.Latin1.GetString(value.GetBuffer(), 0, (int)value.Length);
-        }
+        public string GetStringValue() => Encoding.Latin1.GetString(value.GetBuffer(), 0, (int)value.Length);
 
-        public bool IsHexString()
-        {
-            return hexString;
-        }
+        public bool IsHexString() => hexString;
 
-        public int GetIntValue()
-        {
-            return (int)double.Parse(GetStringValue(), NumberStyles.Float, CultureInfo.InvariantCulture);
-        }
+        public int GetIntValue() => (int)double.Parse(GetStringValue(), NumberStyles.Float, CultureInfo.InvariantCulture);
 
-        public int GetObjNr()
-        {
-            return objNr;
-        }
+        public int GetObjNr() => objNr;
 
-        public int GetGenNr()
-        {
-            return genNr;
-        }
+        public int GetGenNr() => genNr;
 
-        public bool TokenValueEqualsTo(string text)
-        {
-            return GetStringValue() == text;
-        }
+        public bool TokenValueEqualsTo(string text) => GetStringValue() == text;
 
         public static bool IsWhitespace(int c, bool isNullWhitespace)
         {
@@ -128,16 +92,23 @@ namespace iText.IO.Source
             long afterFirst = file.GetPosition();
             byte[] first = value.ToArray();
             int number = GetIntValue();
-            if (ReadRawToken() && type == TokenType.Number && GetStringValue().AsSpan().IndexOfAny('.', '-', '+') < 0)
+            try
             {
-                int generation = GetIntValue();
-                if (ReadRawToken() && type == TokenType.Other && (TokenValueEqualsTo("R") || TokenValueEqualsTo("obj")))
+                if (ReadRawToken() && type == TokenType.Number && GetStringValue().AsSpan().IndexOfAny('.', '-', '+') < 0)
                 {
-                    type = TokenValueEqualsTo("R") ? TokenType.Ref : TokenType.Obj;
-                    objNr = number;
-                    genNr = generation;
-                    return true;
+                    int generation = GetIntValue();
+                    if (ReadRawToken() && type == TokenType.Other && (TokenValueEqualsTo("R") || TokenValueEqualsTo("obj")))
+                    {
+                        type = TokenValueEqualsTo("R") ? TokenType.Ref : TokenType.Obj;
+                        objNr = number;
+                        genNr = generation;
+                        return true;
+                    }
                 }
+            }
+            catch (IOException)
+            {
+                // Whatever follows is read again as its own token.
             }
             file.Seek(afterFirst);
             value.SetLength(0);

@@ -24,15 +24,9 @@ namespace iText.IO.Source
             this.array = array;
         }
 
-        public int Get(long position)
-        {
-            return position >= 0 && position < array.Length ? array[position] : -1;
-        }
+        public int Get(long position) => position >= 0 && position < array.Length ? array[position] : -1;
 
-        public long Length()
-        {
-            return array.Length;
-        }
+        public long Length() => array.Length;
 
         public void Close()
         {
@@ -41,10 +35,7 @@ namespace iText.IO.Source
 
     public sealed class RandomAccessSourceFactory
     {
-        public IRandomAccessSource CreateSource(byte[] data)
-        {
-            return new ArrayRandomAccessSource(data);
-        }
+        public IRandomAccessSource CreateSource(byte[] data) => new ArrayRandomAccessSource(data);
 
         public IRandomAccessSource CreateBestSource(string filename)
         {
@@ -88,15 +79,9 @@ namespace iText.IO.Source
             position = pos;
         }
 
-        public long GetPosition()
-        {
-            return position;
-        }
+        public long GetPosition() => position;
 
-        public long Length()
-        {
-            return source.Length();
-        }
+        public long Length() => source.Length();
 
         /// <summary>Copies length bytes from pos (fewer at the end of the source).</summary>
         internal byte[] ReadBytes(long pos, int length)
@@ -143,15 +128,9 @@ namespace iText.IO.Source
             return buffer[index];
         }
 
-        public int Size()
-        {
-            return count;
-        }
+        public int Size() => count;
 
-        public int Capacity()
-        {
-            return buffer.Length;
-        }
+        public int Capacity() => buffer.Length;
 
         public ByteBuffer Reset()
         {

@@ -20,21 +20,17 @@ namespace iText.Kernel.Geom
         {
         }
 
-        public float GetX() { return x; }
+        public float GetWidth() => width;
 
-        public float GetY() { return y; }
+        public float GetHeight() => height;
 
-        public float GetWidth() { return width; }
+        public float GetLeft() => x;
 
-        public float GetHeight() { return height; }
+        public float GetBottom() => y;
 
-        public float GetLeft() { return x; }
+        public float GetRight() => x + width;
 
-        public float GetBottom() { return y; }
-
-        public float GetRight() { return x + width; }
-
-        public float GetTop() { return y + height; }
+        public float GetTop() => y + height;
     }
 
     /// <summary>A 3x3 affine matrix stored row-major: a b 0 / c d 0 / e f 1.</summary>
@@ -42,13 +38,10 @@ namespace iText.Kernel.Geom
     {
         public const int I11 = 0;
         public const int I12 = 1;
-        public const int I13 = 2;
         public const int I21 = 3;
         public const int I22 = 4;
-        public const int I23 = 5;
         public const int I31 = 6;
         public const int I32 = 7;
-        public const int I33 = 8;
 
         private readonly float[] vals;
 
@@ -65,10 +58,7 @@ namespace iText.Kernel.Geom
             vals = new float[] { a, b, 0, c, d, 0, e, f, 1 };
         }
 
-        public float Get(int index)
-        {
-            return vals[index];
-        }
+        public float Get(int index) => vals[index];
 
         /// <summary>this x by (this applied first, then by).</summary>
         public Matrix Multiply(Matrix by)
@@ -90,10 +80,7 @@ namespace iText.Kernel.Geom
             vals = new float[] { x, y, z };
         }
 
-        public float Get(int index)
-        {
-            return vals[index];
-        }
+        public float Get(int index) => vals[index];
 
         /// <summary>Row vector times matrix: transforms a point (z = 1) or a direction (z = 0).</summary>
         public Vector Cross(Matrix by)
@@ -115,9 +102,9 @@ namespace iText.Kernel.Geom
             this.y = y;
         }
 
-        public double GetX() { return x; }
+        public double GetX() => x;
 
-        public double GetY() { return y; }
+        public double GetY() => y;
     }
 
     public class NoninvertibleTransformException : Exception

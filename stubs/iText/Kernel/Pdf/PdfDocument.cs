@@ -32,10 +32,7 @@ namespace iText.Kernel.Pdf
             this.pdfObject = pdfObject;
         }
 
-        public T GetPdfObject()
-        {
-            return pdfObject;
-        }
+        public T GetPdfObject() => pdfObject;
     }
 
     public class PdfCatalog : PdfObjectWrapper<PdfDictionary>
@@ -48,10 +45,7 @@ namespace iText.Kernel.Pdf
     public class PdfEncryption
     {
         /// <summary>16 fresh random bytes.</summary>
-        public static byte[] GenerateNewDocumentId()
-        {
-            return RandomNumberGenerator.GetBytes(16);
-        }
+        public static byte[] GenerateNewDocumentId() => RandomNumberGenerator.GetBytes(16);
     }
 
     /// <summary>
@@ -148,35 +142,17 @@ namespace iText.Kernel.Pdf
             }
         }
 
-        public PdfCatalog GetCatalog()
-        {
-            return catalog;
-        }
+        public PdfCatalog GetCatalog() => catalog;
 
-        public PdfDictionary GetTrailer()
-        {
-            return trailer;
-        }
+        public PdfDictionary GetTrailer() => trailer;
 
-        public PdfReader GetReader()
-        {
-            return reader;
-        }
+        public PdfReader GetReader() => reader;
 
-        public PdfWriter GetWriter()
-        {
-            return writer;
-        }
+        public PdfWriter GetWriter() => writer;
 
-        internal bool IsAppendMode()
-        {
-            return appendMode;
-        }
+        internal bool IsAppendMode() => appendMode;
 
-        public int GetNumberOfPages()
-        {
-            return pages.Count;
-        }
+        public int GetNumberOfPages() => pages.Count;
 
         /// <summary>The page by its 1-based number.</summary>
         public PdfPage GetPage(int pageNum)
@@ -239,15 +215,7 @@ namespace iText.Kernel.Pdf
             return reference;
         }
 
-        internal int GetMaxObjectNumber()
-        {
-            return maxObjectNumber;
-        }
-
-        public bool IsClosed()
-        {
-            return closed;
-        }
+        internal int GetMaxObjectNumber() => maxObjectNumber;
 
         public void SetCloseReader(bool closeReader)
         {

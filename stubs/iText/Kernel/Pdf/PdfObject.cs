@@ -13,10 +13,7 @@ namespace iText.Kernel.Pdf
     {
         internal PdfIndirectReference indirectReference;
 
-        public PdfIndirectReference GetIndirectReference()
-        {
-            return indirectReference;
-        }
+        public PdfIndirectReference GetIndirectReference() => indirectReference;
 
         /// <summary>Registers this object as a new indirect object of the document (no-op when already indirect).</summary>
         public PdfObject MakeIndirect(PdfDocument document)
@@ -35,13 +32,10 @@ namespace iText.Kernel.Pdf
             return this;
         }
 
-        public override string ToString()
-        {
-            return Encoding.Latin1.GetString(PdfOutput.Serialize(this, true));
-        }
+        public override string ToString() => Encoding.Latin1.GetString(PdfOutput.Serialize(this, true));
     }
 
-    public class PdfName : PdfObject, IComparable<PdfName>
+    public class PdfName : PdfObject
     {
         public static readonly PdfName AcroForm = new PdfName("AcroForm");
         public static readonly PdfName Adbe_pkcs7_detached = new PdfName("adbe.pkcs7.detached");
@@ -49,19 +43,10 @@ namespace iText.Kernel.Pdf
         public static readonly PdfName Annot = new PdfName("Annot");
         public static readonly PdfName Annots = new PdfName("Annots");
         public static readonly PdfName AP = new PdfName("AP");
-        public static readonly PdfName Ascent = new PdfName("Ascent");
-        public static readonly PdfName BaseEncoding = new PdfName("BaseEncoding");
-        public static readonly PdfName BaseFont = new PdfName("BaseFont");
         public static readonly PdfName BBox = new PdfName("BBox");
         public static readonly PdfName BitsPerComponent = new PdfName("BitsPerComponent");
         public static readonly PdfName ByteRange = new PdfName("ByteRange");
-        public static readonly PdfName CapHeight = new PdfName("CapHeight");
         public static readonly PdfName Catalog = new PdfName("Catalog");
-        public static readonly PdfName Cert = new PdfName("Cert");
-        public static readonly PdfName Changes = new PdfName("Changes");
-        public static readonly PdfName CIDFontType2 = new PdfName("CIDFontType2");
-        public static readonly PdfName CIDSystemInfo = new PdfName("CIDSystemInfo");
-        public static readonly PdfName CIDToGIDMap = new PdfName("CIDToGIDMap");
         public static readonly PdfName Colors = new PdfName("Colors");
         public static readonly PdfName ColorSpace = new PdfName("ColorSpace");
         public static readonly PdfName Columns = new PdfName("Columns");
@@ -69,65 +54,33 @@ namespace iText.Kernel.Pdf
         public static readonly PdfName Contents = new PdfName("Contents");
         public static readonly PdfName Count = new PdfName("Count");
         public static readonly PdfName CRLs = new PdfName("CRLs");
-        public static readonly PdfName DA = new PdfName("DA");
-        public static readonly PdfName Data = new PdfName("Data");
-        public static readonly PdfName DCTDecode = new PdfName("DCTDecode");
-        public static readonly PdfName Decode = new PdfName("Decode");
         public static readonly PdfName DecodeParms = new PdfName("DecodeParms");
-        public static readonly PdfName DescendantFonts = new PdfName("DescendantFonts");
-        public static readonly PdfName Descent = new PdfName("Descent");
-        public static readonly PdfName DeviceCMYK = new PdfName("DeviceCMYK");
-        public static readonly PdfName DeviceGray = new PdfName("DeviceGray");
-        public static readonly PdfName DeviceRGB = new PdfName("DeviceRGB");
-        public static readonly PdfName Differences = new PdfName("Differences");
         public static readonly PdfName DocMDP = new PdfName("DocMDP");
-        public static readonly PdfName DR = new PdfName("DR");
         public static readonly PdfName DSS = new PdfName("DSS");
-        public static readonly PdfName DW = new PdfName("DW");
-        public static readonly PdfName Encoding = new PdfName("Encoding");
         public static readonly PdfName Encrypt = new PdfName("Encrypt");
         public static readonly PdfName ETSI_CAdES_DETACHED = new PdfName("ETSI.CAdES.detached");
         public static readonly PdfName ETSI_RFC3161 = new PdfName("ETSI.RFC3161");
-        public static readonly PdfName ExtGState = new PdfName("ExtGState");
         public static readonly PdfName F = new PdfName("F");
-        public static readonly PdfName Ff = new PdfName("Ff");
         public static readonly PdfName Fields = new PdfName("Fields");
         public static readonly PdfName Filter = new PdfName("Filter");
         public static readonly PdfName First = new PdfName("First");
-        public static readonly PdfName FirstChar = new PdfName("FirstChar");
-        public static readonly PdfName Flags = new PdfName("Flags");
         public static readonly PdfName FlateDecode = new PdfName("FlateDecode");
         public static readonly PdfName Font = new PdfName("Font");
-        public static readonly PdfName FontBBox = new PdfName("FontBBox");
-        public static readonly PdfName FontDescriptor = new PdfName("FontDescriptor");
-        public static readonly PdfName FontFile2 = new PdfName("FontFile2");
-        public static readonly PdfName FontMatrix = new PdfName("FontMatrix");
-        public static readonly PdfName FontName = new PdfName("FontName");
         public static readonly PdfName Form = new PdfName("Form");
         public static readonly PdfName FT = new PdfName("FT");
         public static readonly PdfName Height = new PdfName("Height");
         public static readonly PdfName ID = new PdfName("ID");
-        public static readonly PdfName Identity = new PdfName("Identity");
-        public static readonly PdfName Identity_H = new PdfName("Identity-H");
         public static readonly PdfName Image = new PdfName("Image");
-        public static readonly PdfName ImageMask = new PdfName("ImageMask");
         public static readonly PdfName Index = new PdfName("Index");
-        public static readonly PdfName Indexed = new PdfName("Indexed");
         public static readonly PdfName Info = new PdfName("Info");
-        public static readonly PdfName ItalicAngle = new PdfName("ItalicAngle");
         public static readonly PdfName Kids = new PdfName("Kids");
-        public static readonly PdfName LastChar = new PdfName("LastChar");
         public static readonly PdfName Length = new PdfName("Length");
         public static readonly PdfName Location = new PdfName("Location");
         public static readonly PdfName M = new PdfName("M");
-        public static readonly PdfName MacRomanEncoding = new PdfName("MacRomanEncoding");
         public static readonly PdfName Matrix = new PdfName("Matrix");
         public static readonly PdfName MediaBox = new PdfName("MediaBox");
         public static readonly PdfName N = new PdfName("N");
-        public static readonly PdfName Name = new PdfName("Name");
-        public static readonly PdfName ObjStm = new PdfName("ObjStm");
         public static readonly PdfName OCSPs = new PdfName("OCSPs");
-        public static readonly PdfName Ordering = new PdfName("Ordering");
         public static readonly PdfName P = new PdfName("P");
         public static readonly PdfName Page = new PdfName("Page");
         public static readonly PdfName Pages = new PdfName("Pages");
@@ -138,7 +91,6 @@ namespace iText.Kernel.Pdf
         public static readonly PdfName Reason = new PdfName("Reason");
         public static readonly PdfName Rect = new PdfName("Rect");
         public static readonly PdfName Reference = new PdfName("Reference");
-        public static readonly PdfName Registry = new PdfName("Registry");
         public static readonly PdfName Resources = new PdfName("Resources");
         public static readonly PdfName Root = new PdfName("Root");
         public static readonly PdfName Rotate = new PdfName("Rotate");
@@ -146,29 +98,18 @@ namespace iText.Kernel.Pdf
         public static readonly PdfName SigFlags = new PdfName("SigFlags");
         public static readonly PdfName Size = new PdfName("Size");
         public static readonly PdfName SMask = new PdfName("SMask");
-        public static readonly PdfName StemV = new PdfName("StemV");
         public static readonly PdfName SubFilter = new PdfName("SubFilter");
         public static readonly PdfName Subtype = new PdfName("Subtype");
-        public static readonly PdfName Supplement = new PdfName("Supplement");
         public static readonly PdfName T = new PdfName("T");
-        public static readonly PdfName ToUnicode = new PdfName("ToUnicode");
         public static readonly PdfName TransformMethod = new PdfName("TransformMethod");
         public static readonly PdfName TransformParams = new PdfName("TransformParams");
-        public static readonly PdfName TrueType = new PdfName("TrueType");
         public static readonly PdfName Tx = new PdfName("Tx");
         public static readonly PdfName Type = new PdfName("Type");
-        public static readonly PdfName Type0 = new PdfName("Type0");
-        public static readonly PdfName Type1 = new PdfName("Type1");
-        public static readonly PdfName Type3 = new PdfName("Type3");
         public static readonly PdfName V = new PdfName("V");
-        public static readonly PdfName Version = new PdfName("Version");
         public static readonly PdfName W = new PdfName("W");
         public static readonly PdfName Widget = new PdfName("Widget");
         public static readonly PdfName Width = new PdfName("Width");
-        public static readonly PdfName Widths = new PdfName("Widths");
-        public static readonly PdfName WinAnsiEncoding = new PdfName("WinAnsiEncoding");
         public static readonly PdfName XObject = new PdfName("XObject");
-        public static readonly PdfName XRef = new PdfName("XRef");
         public static readonly PdfName XRefStm = new PdfName("XRefStm");
 
         private readonly string value;
@@ -179,25 +120,11 @@ namespace iText.Kernel.Pdf
             this.value = value;
         }
 
-        public string GetValue()
-        {
-            return value;
-        }
+        public string GetValue() => value;
 
-        public override bool Equals(object obj)
-        {
-            return obj is PdfName other && other.value == value;
-        }
+        public override bool Equals(object obj) => obj is PdfName other && other.value == value;
 
-        public override int GetHashCode()
-        {
-            return value.GetHashCode();
-        }
-
-        public int CompareTo(PdfName other)
-        {
-            return string.CompareOrdinal(value, other.value);
-        }
+        public override int GetHashCode() => value.GetHashCode();
     }
 
     public class PdfNumber : PdfObject
@@ -222,35 +149,15 @@ namespace iText.Kernel.Pdf
             this.value = value;
         }
 
-        public bool IsInteger()
-        {
-            return isInteger;
-        }
+        public bool IsInteger() => isInteger;
 
-        public double GetValue()
-        {
-            return value;
-        }
+        public double GetValue() => value;
 
-        public double DoubleValue()
-        {
-            return value;
-        }
+        public float FloatValue() => (float)value;
 
-        public float FloatValue()
-        {
-            return (float)value;
-        }
+        public int IntValue() => (int)value;
 
-        public int IntValue()
-        {
-            return (int)value;
-        }
-
-        public long LongValue()
-        {
-            return (long)value;
-        }
+        public long LongValue() => (long)value;
     }
 
     public class PdfString : PdfObject
@@ -303,21 +210,12 @@ namespace iText.Kernel.Pdf
             return this;
         }
 
-        public bool IsHexWriting()
-        {
-            return hexWriting;
-        }
+        public bool IsHexWriting() => hexWriting;
 
         /// <summary>The raw bytes of the string.</summary>
-        public byte[] GetValueBytes()
-        {
-            return value;
-        }
+        public byte[] GetValueBytes() => value;
 
-        public string GetValue()
-        {
-            return ToUnicodeString();
-        }
+        public string GetValue() => ToUnicodeString();
 
         /// <summary>Decodes a text string: UTF-16BE or UTF-8 with a BOM, else PDFDocEncoding.</summary>
         public string ToUnicodeString()
@@ -351,10 +249,7 @@ namespace iText.Kernel.Pdf
             this.value = value;
         }
 
-        public bool GetValue()
-        {
-            return value;
-        }
+        public bool GetValue() => value;
     }
 
     public class PdfNull : PdfObject
@@ -372,10 +267,7 @@ namespace iText.Kernel.Pdf
             this.value = Encoding.Latin1.GetBytes(value);
         }
 
-        public byte[] GetInternalContent()
-        {
-            return value;
-        }
+        public byte[] GetInternalContent() => value;
     }
 
     public class PdfArray : PdfObject, IEnumerable<PdfObject>
@@ -404,15 +296,7 @@ namespace iText.Kernel.Pdf
         {
         }
 
-        public int Size()
-        {
-            return list.Count;
-        }
-
-        public bool IsEmpty()
-        {
-            return list.Count == 0;
-        }
+        public int Size() => list.Count;
 
         public void Add(PdfObject pdfObject)
         {
@@ -432,10 +316,7 @@ namespace iText.Kernel.Pdf
         }
 
         /// <summary>The element, with an indirect reference resolved.</summary>
-        public PdfObject Get(int index)
-        {
-            return Get(index, true);
-        }
+        public PdfObject Get(int index) => Get(index, true);
 
         public PdfObject Get(int index, bool asDirect)
         {
@@ -443,35 +324,17 @@ namespace iText.Kernel.Pdf
             return asDirect && value is PdfIndirectReference reference ? reference.GetRefersTo() : value;
         }
 
-        public PdfArray GetAsArray(int index)
-        {
-            return Get(index) as PdfArray;
-        }
+        public PdfArray GetAsArray(int index) => Get(index) as PdfArray;
 
-        public PdfDictionary GetAsDictionary(int index)
-        {
-            return Get(index) as PdfDictionary;
-        }
+        public PdfDictionary GetAsDictionary(int index) => Get(index) as PdfDictionary;
 
-        public PdfStream GetAsStream(int index)
-        {
-            return Get(index) as PdfStream;
-        }
+        public PdfStream GetAsStream(int index) => Get(index) as PdfStream;
 
-        public PdfNumber GetAsNumber(int index)
-        {
-            return Get(index) as PdfNumber;
-        }
+        public PdfNumber GetAsNumber(int index) => Get(index) as PdfNumber;
 
-        public PdfName GetAsName(int index)
-        {
-            return Get(index) as PdfName;
-        }
+        public PdfName GetAsName(int index) => Get(index) as PdfName;
 
-        public PdfString GetAsString(int index)
-        {
-            return Get(index) as PdfString;
-        }
+        public PdfString GetAsString(int index) => Get(index) as PdfString;
 
         /// <summary>[llx lly urx ury] in either corner order, as a normalised rectangle.</summary>
         public Rectangle ToRectangle()
@@ -501,26 +364,14 @@ namespace iText.Kernel.Pdf
     {
         private readonly OrderedDictionary<PdfName, PdfObject> map = new OrderedDictionary<PdfName, PdfObject>();
 
-        public int Size()
-        {
-            return map.Count;
-        }
+        public int Size() => map.Count;
 
-        public bool ContainsKey(PdfName key)
-        {
-            return map.ContainsKey(key);
-        }
+        public bool ContainsKey(PdfName key) => map.ContainsKey(key);
 
-        public ICollection<PdfName> KeySet()
-        {
-            return map.Keys;
-        }
+        public ICollection<PdfName> KeySet() => map.Keys;
 
         /// <summary>The value, with an indirect reference resolved; null when missing.</summary>
-        public PdfObject Get(PdfName key)
-        {
-            return Get(key, true);
-        }
+        public PdfObject Get(PdfName key) => Get(key, true);
 
         public PdfObject Get(PdfName key, bool asDirect)
         {
@@ -531,40 +382,17 @@ namespace iText.Kernel.Pdf
             return asDirect && value is PdfIndirectReference reference ? reference.GetRefersTo() : value;
         }
 
-        public PdfArray GetAsArray(PdfName key)
-        {
-            return Get(key) as PdfArray;
-        }
+        public PdfArray GetAsArray(PdfName key) => Get(key) as PdfArray;
 
-        public PdfDictionary GetAsDictionary(PdfName key)
-        {
-            return Get(key) as PdfDictionary;
-        }
+        public PdfDictionary GetAsDictionary(PdfName key) => Get(key) as PdfDictionary;
 
-        public PdfStream GetAsStream(PdfName key)
-        {
-            return Get(key) as PdfStream;
-        }
+        public PdfStream GetAsStream(PdfName key) => Get(key) as PdfStream;
 
-        public PdfNumber GetAsNumber(PdfName key)
-        {
-            return Get(key) as PdfNumber;
-        }
+        public PdfNumber GetAsNumber(PdfName key) => Get(key) as PdfNumber;
 
-        public PdfName GetAsName(PdfName key)
-        {
-            return Get(key) as PdfName;
-        }
+        public PdfName GetAsName(PdfName key) => Get(key) as PdfName;
 
-        public PdfString GetAsString(PdfName key)
-        {
-            return Get(key) as PdfString;
-        }
-
-        public PdfBoolean GetAsBoolean(PdfName key)
-        {
-            return Get(key) as PdfBoolean;
-        }
+        public PdfString GetAsString(PdfName key) => Get(key) as PdfString;
 
         /// <summary>Sets the value; an indirect object is stored as a reference to it. Returns the previous value.</summary>
         public PdfObject Put(PdfName key, PdfObject value)
@@ -599,16 +427,10 @@ namespace iText.Kernel.Pdf
         }
 
         /// <summary>The decoded bytes (filters applied).</summary>
-        public byte[] GetBytes()
-        {
-            return GetBytes(true);
-        }
+        public byte[] GetBytes() => GetBytes(true);
 
         /// <summary>Decoded bytes, or the bytes as stored when decoded is false.</summary>
-        public byte[] GetBytes(bool decoded)
-        {
-            return decoded && encoded ? PdfReader.DecodeBytes(data, this) : data;
-        }
+        public byte[] GetBytes(bool decoded) => decoded && encoded ? PdfReader.DecodeBytes(data, this) : data;
 
         /// <summary>Replaces the content with plain bytes (any /Filter is dropped; the writer compresses).</summary>
         public void SetData(byte[] bytes)
@@ -663,31 +485,16 @@ namespace iText.Kernel.Pdf
             this.reader = reader;
         }
 
-        public int GetObjNumber()
-        {
-            return objNr;
-        }
+        public int GetObjNumber() => objNr;
 
-        public int GetGenNumber()
-        {
-            return genNr;
-        }
+        public int GetGenNumber() => genNr;
 
         /// <summary>File offset of "n g obj", or the index inside the object stream GetObjStreamNumber().</summary>
-        public long GetOffset()
-        {
-            return offset;
-        }
+        public long GetOffset() => offset;
 
-        public int GetObjStreamNumber()
-        {
-            return objectStreamNumber;
-        }
+        public int GetObjStreamNumber() => objectStreamNumber;
 
-        public PdfDocument GetDocument()
-        {
-            return document;
-        }
+        public PdfDocument GetDocument() => document;
 
         /// <summary>The object this refers to, read on first use; null for a free or missing object.</summary>
         public PdfObject GetRefersTo()

@@ -42,10 +42,7 @@ namespace iText.Kernel.Pdf
             return this;
         }
 
-        internal PdfOutput WriteString(string text)
-        {
-            return WriteBytes(Encoding.Latin1.GetBytes(text));
-        }
+        internal PdfOutput WriteString(string text) => WriteBytes(Encoding.Latin1.GetBytes(text));
 
         internal int NumberOf(PdfIndirectReference reference)
         {

@@ -97,24 +97,7 @@ namespace iText.Kernel.Pdf
             return stream;
         }
 
-        public PdfDocument GetDocument()
-        {
-            return pdfObject.indirectReference?.GetDocument();
-        }
-
-        public IList<PdfAnnotation> GetAnnotations()
-        {
-            List<PdfAnnotation> annotations = new List<PdfAnnotation>();
-            PdfArray annots = pdfObject.GetAsArray(PdfName.Annots);
-            for (int i = 0; annots != null && i < annots.Size(); i++)
-            {
-                if (annots.GetAsDictionary(i) is PdfDictionary annotation)
-                {
-                    annotations.Add(PdfAnnotation.MakeAnnotation(annotation));
-                }
-            }
-            return annotations;
-        }
+        public PdfDocument GetDocument() => pdfObject.indirectReference?.GetDocument();
 
         /// <summary>Adds the annotation (made indirect) to /Annots and sets its /P to this page.</summary>
         public PdfPage AddAnnotation(PdfAnnotation annotation)
@@ -143,15 +126,7 @@ namespace iText.Kernel.Pdf
         }
 
         /// <summary>The sub-dictionary of a resource type (e.g. PdfName.Font), or null.</summary>
-        public PdfDictionary GetResource(PdfName resType)
-        {
-            return pdfObject.GetAsDictionary(resType);
-        }
-
-        public PdfObject GetResourceObject(PdfName resType, PdfName resName)
-        {
-            return GetResource(resType)?.Get(resName);
-        }
+        public PdfDictionary GetResource(PdfName resType) => pdfObject.GetAsDictionary(resType);
 
         /// <summary>Adds a resource under a fresh name (prefix + number), or returns the name it already has.</summary>
         public PdfName AddResource(PdfObject resource, PdfName resType, string prefix)
@@ -179,14 +154,6 @@ namespace iText.Kernel.Pdf
             return name;
         }
 
-        public PdfName AddForm(PdfFormXObject form)
-        {
-            return AddResource(form.GetPdfObject(), PdfName.XObject, "Fm");
-        }
-
-        public PdfName AddImage(PdfImageXObject image)
-        {
-            return AddResource(image.GetPdfObject(), PdfName.XObject, "Im");
-        }
+        public PdfName AddImage(PdfImageXObject image) => AddResource(image.GetPdfObject(), PdfName.XObject, "Im");
     }
 }

@@ -25,7 +25,6 @@ namespace iText.Kernel.Pdf
 
         private readonly IRandomAccessSource source;
         private readonly Dictionary<int, ObjectStream> objectStreams = new Dictionary<int, ObjectStream>();
-        private bool unethicalReading;
         private bool xrefRead;
         private bool closed;
 
@@ -54,12 +53,11 @@ namespace iText.Kernel.Pdf
         {
         }
 
-        /// <summary>Lets files restricted by an owner password open (encrypted files cannot be decrypted here).</summary>
-        public PdfReader SetUnethicalReading(bool unethicalReading)
-        {
-            this.unethicalReading = unethicalReading;
-            return this;
-        }
+        /// <summary>
+        /// Returns this. iText lets files restricted only by an owner password open with it; this reader cannot
+        /// decrypt, so every encrypted file is refused with BadPasswordException either way.
+        /// </summary>
+        public PdfReader SetUnethicalReading(bool unethicalReading) => this;
 
         public void Close()
         {
@@ -81,10 +79,7 @@ namespace iText.Kernel.Pdf
             return source is ArrayRandomAccessSource array ? array.array : tokens.GetSafeFile().ReadBytes(0, (int)source.Length());
         }
 
-        public byte[] ReadStreamBytes(PdfStream stream, bool decode)
-        {
-            return stream.GetBytes(decode);
-        }
+        public byte[] ReadStreamBytes(PdfStream stream, bool decode) => stream.GetBytes(decode);
 
         /// <summary>Parses "n g obj ... endobj" at the reference's offset (or inside its object stream).</summary>
         protected internal PdfObject ReadObject(PdfIndirectReference reference)
@@ -350,7 +345,13 @@ namespace iText.Kernel.Pdf
         }
 
         /// <summary>Builds the object that starts with the tokenizer's current token.</summary>
-        internal PdfObject ParseCurrent(PdfTokenizer t)
+        internal PdfObject ParseCurrent(PdfTokenizer t) => ParseObject(t, this);
+
+        /// <summary>
+        /// Builds the object that starts with the tokenizer's current token; references resolve through reader
+        /// (a null reader, e.g. for content-stream operands, reads them as null).
+        /// </summary>
+        internal static PdfObject ParseObject(PdfTokenizer t, PdfReader reader)
         {
             switch (t.GetTokenType())
             {
@@ -367,7 +368,7 @@ namespace iText.Kernel.Pdf
                         {
                             break;
                         }
-                        PdfObject value = ParseCurrent(t);
+                        PdfObject value = ParseObject(t, reader);
                         if (!(value is PdfNull))
                         {
                             dictionary.Put(key, value);
@@ -378,7 +379,7 @@ namespace iText.Kernel.Pdf
                     PdfArray array = new PdfArray();
                     while (t.NextToken() && t.GetTokenType() != PdfTokenizer.TokenType.EndArray)
                     {
-                        array.Add(ParseCurrent(t));
+                        array.Add(ParseObject(t, reader));
                     }
                     return array;
                 case PdfTokenizer.TokenType.Number:
@@ -393,7 +394,7 @@ namespace iText.Kernel.Pdf
                 case PdfTokenizer.TokenType.Name:
                     return new PdfName(t.GetStringValue());
                 case PdfTokenizer.TokenType.Ref:
-                    return GetOrCreateReference(t.GetObjNr(), t.GetGenNr());
+                    return reader == null ? PdfNull.PDF_NULL : reader.GetOrCreateReference(t.GetObjNr(), t.GetGenNr());
                 case PdfTokenizer.TokenType.Other:
                     switch (t.GetStringValue())
                     {
@@ -437,7 +438,7 @@ namespace iText.Kernel.Pdf
             return ParseCurrent(objects.tokens);
         }
 
-        /// <summary>Applies the stream's filters (Flate with PNG predictors, ASCIIHex); other filters stop decoding.</summary>
+        /// <summary>Applies the stream's Flate filters (with PNG predictors); other filters (DCTDecode...) stop decoding.</summary>
         internal static byte[] DecodeBytes(byte[] data, PdfDictionary dictionary)
         {
             PdfObject filter = dictionary.Get(PdfName.Filter);
@@ -450,10 +451,6 @@ namespace iText.Kernel.Pdf
                 if (name == "FlateDecode" || name == "Fl")
                 {
                     data = Predict(Inflate(data), parameters);
-                }
-                else if (name == "ASCIIHexDecode" || name == "AHx")
-                {
-                    data = HexDecode(data);
                 }
                 else
                 {
@@ -480,14 +477,6 @@ namespace iText.Kernel.Pdf
             return output.ToArray();
         }
 
-        private static byte[] HexDecode(byte[] data)
-        {
-            PdfTokenizer t = new PdfTokenizer(new RandomAccessFileOrArray(new RandomAccessSourceFactory().CreateSource(
-                Encoding.Latin1.GetBytes("<" + Encoding.Latin1.GetString(data).Split('>')[0] + ">"))));
-            t.NextToken();
-            return t.GetByteContent();
-        }
-
         /// <summary>Undoes the PNG predictors (Predictor 10-15).</summary>
         private static byte[] Predict(byte[] data, PdfDictionary parameters)
         {
@@ -503,7 +492,7 @@ namespace iText.Kernel.Pdf
             int rowLength = (colors * bits * columns + 7) / 8;
             MemoryStream output = new MemoryStream();
             byte[] previous = new byte[rowLength];
-            for (int pos = 0; pos + rowLength < data.Length + 1 && pos < data.Length; pos += rowLength + 1)
+            for (int pos = 0; pos < data.Length; pos += rowLength + 1)
             {
                 int type = data[pos];
                 byte[] row = new byte[rowLength];
@@ -546,15 +535,9 @@ namespace iText.Kernel.Pdf
                 this.buffer = buffer;
             }
 
-            public int Get(long position)
-            {
-                return position >= 0 && position < buffer.Size() ? buffer.Get((int)position) : -1;
-            }
+            public int Get(long position) => position >= 0 && position < buffer.Size() ? buffer.Get((int)position) : -1;
 
-            public long Length()
-            {
-                return buffer.Size();
-            }
+            public long Length() => buffer.Size();
 
             public void Close()
             {

@@ -16,7 +16,6 @@ namespace iText.Kernel.Pdf
     public class PdfWriter : IDisposable
     {
         private readonly Stream output;
-        private bool closeStream = true;
         private readonly Dictionary<PdfObject, long[]> tracked = new Dictionary<PdfObject, long[]>(ReferenceEqualityComparer.Instance);
         private readonly Dictionary<PdfIndirectReference, long> offsets = new Dictionary<PdfIndirectReference, long>();
 
@@ -29,13 +28,6 @@ namespace iText.Kernel.Pdf
         {
         }
 
-        /// <summary>Whether Close also closes the output stream (default true).</summary>
-        public PdfWriter SetCloseStream(bool closeStream)
-        {
-            this.closeStream = closeStream;
-            return this;
-        }
-
         /// <summary>Asks the writer to record where obj (a direct value, e.g. a placeholder) is written.</summary>
         internal void TrackPosition(PdfObject obj)
         {
@@ -43,24 +35,12 @@ namespace iText.Kernel.Pdf
         }
 
         /// <summary>The absolute [start, end) output offsets of a tracked object after the write, or null.</summary>
-        internal long[] GetPosition(PdfObject obj)
-        {
-            return tracked.TryGetValue(obj, out long[] position) ? position : null;
-        }
-
-        /// <summary>The output offset of "n g obj" of an object written, or -1.</summary>
-        internal long GetObjectOffset(PdfIndirectReference reference)
-        {
-            return offsets.TryGetValue(reference, out long offset) ? offset : -1;
-        }
+        internal long[] GetPosition(PdfObject obj) => tracked.TryGetValue(obj, out long[] position) ? position : null;
 
         public void Close()
         {
             output.Flush();
-            if (closeStream)
-            {
-                output.Dispose();
-            }
+            output.Dispose();
         }
 
         public void Dispose()
@@ -109,7 +89,7 @@ namespace iText.Kernel.Pdf
             foreach (PdfIndirectReference reference in objects)
             {
                 PdfObject obj = reference.GetRefersTo();
-                if (obj is PdfStream stream && !stream.IsEncoded)
+                if (obj is PdfStream stream && !stream.IsEncoded && stream.GetBytes(false).Length > 0)
                 {
                     MemoryStream compressed = new MemoryStream();
                     using (ZLibStream zlib = new ZLibStream(compressed, CompressionLevel.Optimal, true))

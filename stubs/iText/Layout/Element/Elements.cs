@@ -1,5 +1,7 @@
 // Part of our stand-in for iText 7.2 (iText.Layout.Element), which is not available here: our own code, written from its callers.
-using System;
+// The elements only hold their properties; the renderers in iText.Layout.Renderer lay them out and draw them.
+using System.Collections.Generic;
+using System.Text;
 using iText.IO.Image;
 using iText.Kernel.Colors;
 using iText.Kernel.Font;
@@ -14,115 +16,156 @@ namespace iText.Layout.Element
 
     public class Paragraph : IBlockElement
     {
+        internal readonly string text;
+        internal PdfFont font;
+        internal float fontSize = 12;
+        internal float margin;
+        internal float leading = 1.35f;
+        internal Color fontColor = ColorConstants.BLACK;
+        internal TextAlignment alignment = TextAlignment.LEFT;
+        internal bool italic;
+
+        /// <summary>The text, with precomposed characters (so that each accented letter is one glyph) and \n line breaks.</summary>
         public Paragraph(string text)
         {
-            throw new NotImplementedException("issue 6");
+            this.text = text.Normalize(NormalizationForm.FormC).Replace("\r\n", "\n").Replace('\r', '\n');
         }
 
         public Paragraph SetFont(PdfFont font)
         {
-            throw new NotImplementedException("issue 6");
+            this.font = font;
+            return this;
         }
 
         public Paragraph SetMargin(float commonMargin)
         {
-            throw new NotImplementedException("issue 6");
+            margin = commonMargin;
+            return this;
         }
 
+        /// <summary>The distance between baselines, as a multiple of the font size.</summary>
         public Paragraph SetMultipliedLeading(float leading)
         {
-            throw new NotImplementedException("issue 6");
+            this.leading = leading;
+            return this;
         }
 
         public Paragraph SetFontColor(Color fontColor)
         {
-            throw new NotImplementedException("issue 6");
+            this.fontColor = fontColor;
+            return this;
         }
 
+        /// <summary>Lines are laid out flush left; LEFT is the only alignment the callers use.</summary>
         public Paragraph SetTextAlignment(TextAlignment? alignment)
         {
-            throw new NotImplementedException("issue 6");
+            this.alignment = alignment ?? TextAlignment.LEFT;
+            return this;
         }
 
+        /// <summary>A simulated italic: the glyphs are slanted by the text matrix.</summary>
         public Paragraph SetItalic()
         {
-            throw new NotImplementedException("issue 6");
+            italic = true;
+            return this;
         }
 
         public Paragraph SetFontSize(float fontSize)
         {
-            throw new NotImplementedException("issue 6");
+            this.fontSize = fontSize;
+            return this;
         }
 
         public IRenderer CreateRendererSubTree()
         {
-            throw new NotImplementedException("issue 6");
+            return new ParagraphRenderer(this);
         }
     }
 
     public class Div : IBlockElement
     {
+        internal readonly List<object> children = new List<object>();
+        internal float? width, height;
+        internal VerticalAlignment verticalAlignment = VerticalAlignment.TOP;
+        internal HorizontalAlignment horizontalAlignment = HorizontalAlignment.LEFT;
+
         public Div()
         {
-            throw new NotImplementedException("issue 6");
         }
 
         public Div Add(IBlockElement element)
         {
-            throw new NotImplementedException("issue 6");
+            children.Add(element);
+            return this;
         }
 
         public Div Add(Image element)
         {
-            throw new NotImplementedException("issue 6");
+            children.Add(element);
+            return this;
         }
 
         public Div SetWidth(float width)
         {
-            throw new NotImplementedException("issue 6");
+            this.width = width;
+            return this;
         }
 
         public Div SetHeight(float height)
         {
-            throw new NotImplementedException("issue 6");
+            this.height = height;
+            return this;
         }
 
         public Div SetVerticalAlignment(VerticalAlignment? verticalAlignment)
         {
-            throw new NotImplementedException("issue 6");
+            this.verticalAlignment = verticalAlignment ?? VerticalAlignment.TOP;
+            return this;
         }
 
+        /// <summary>Where the Div sits across its area when it is narrower.</summary>
         public Div SetHorizontalAlignment(HorizontalAlignment? horizontalAlignment)
         {
-            throw new NotImplementedException("issue 6");
+            this.horizontalAlignment = horizontalAlignment ?? HorizontalAlignment.LEFT;
+            return this;
         }
     }
 
     public class Image
     {
+        internal readonly ImageData data;
+        internal bool autoScale;
+        internal float maxWidth = float.MaxValue, maxHeight = float.MaxValue;
+        internal HorizontalAlignment horizontalAlignment = HorizontalAlignment.LEFT;
+
         public Image(ImageData img)
         {
-            throw new NotImplementedException("issue 6");
+            data = img;
         }
 
+        /// <summary>Scales the image, up or down, to fit its area, keeping its aspect ratio.</summary>
         public Image SetAutoScale(bool autoScale)
         {
-            throw new NotImplementedException("issue 6");
+            this.autoScale = autoScale;
+            return this;
         }
 
         public Image SetMaxHeight(float maxHeight)
         {
-            throw new NotImplementedException("issue 6");
+            this.maxHeight = maxHeight;
+            return this;
         }
 
         public Image SetMaxWidth(float maxWidth)
         {
-            throw new NotImplementedException("issue 6");
+            this.maxWidth = maxWidth;
+            return this;
         }
 
         public Image SetHorizontalAlignment(HorizontalAlignment? horizontalAlignment)
         {
-            throw new NotImplementedException("issue 6");
+            this.horizontalAlignment = horizontalAlignment ?? HorizontalAlignment.LEFT;
+            return this;
         }
     }
 }

@@ -9,17 +9,8 @@ namespace iText.Kernel.Pdf.Annot
         {
         }
 
-        /// <summary>A widget for /Subtype /Widget, else a plain annotation.</summary>
-        public static PdfAnnotation MakeAnnotation(PdfDictionary pdfObject)
-        {
-            return PdfName.Widget.Equals(pdfObject.GetAsName(PdfName.Subtype)) ? new PdfWidgetAnnotation(pdfObject) : new OtherAnnotation(pdfObject);
-        }
-
         /// <summary>/Rect.</summary>
-        public PdfArray GetRectangle()
-        {
-            return pdfObject.GetAsArray(PdfName.Rect);
-        }
+        public PdfArray GetRectangle() => pdfObject.GetAsArray(PdfName.Rect);
 
         /// <summary>The /P page, or the page whose /Annots holds this annotation; null when neither is found.</summary>
         public PdfPage GetPage()
@@ -45,10 +36,7 @@ namespace iText.Kernel.Pdf.Annot
         }
 
         /// <summary>/AP /N: a stream, or a dictionary of state appearances; null when missing.</summary>
-        public PdfDictionary GetNormalAppearanceObject()
-        {
-            return pdfObject.GetAsDictionary(PdfName.AP)?.GetAsDictionary(PdfName.N);
-        }
+        public PdfDictionary GetNormalAppearanceObject() => pdfObject.GetAsDictionary(PdfName.AP)?.GetAsDictionary(PdfName.N);
 
         public PdfAnnotation SetNormalAppearance(PdfDictionary appearance)
         {
@@ -60,13 +48,6 @@ namespace iText.Kernel.Pdf.Annot
             }
             ap.Put(PdfName.N, appearance);
             return this;
-        }
-
-        private sealed class OtherAnnotation : PdfAnnotation
-        {
-            internal OtherAnnotation(PdfDictionary pdfObject) : base(pdfObject)
-            {
-            }
         }
     }
 

@@ -35,11 +35,6 @@ namespace iText.Kernel.Pdf.Xobject
             }
             return new PdfResources(resources);
         }
-
-        public PdfArray GetBBox()
-        {
-            return pdfObject.GetAsArray(PdfName.BBox);
-        }
     }
 
     public class PdfImageXObject : PdfXObject
