@@ -14,26 +14,11 @@ using NetCertificate = System.Security.Cryptography.X509Certificates.X509Certifi
 namespace TalriTro.Tests
 {
     /// <summary>OCSP checks and CRL downloads against the local responder and CRL server.</summary>
-    public class OcspTests : IClassFixture<OcspTests.Pki>
+    public class OcspTests : IClassFixture<PkiFixture>
     {
-        public sealed class Pki : IDisposable
-        {
-            public readonly PkiServer Server = new PkiServer();
-
-            public Pki()
-            {
-                Server.Start();
-            }
-
-            public void Dispose()
-            {
-                Server.Dispose();
-            }
-        }
-
         private readonly PkiServer pki;
 
-        public OcspTests(Pki fixture)
+        public OcspTests(PkiFixture fixture)
         {
             pki = fixture.Server;
         }

@@ -21,31 +21,12 @@ using Standard = iText.Signatures.PdfSigner.CryptoStandard;
 namespace TalriTro.Tests
 {
     /// <summary>PDF signing (visible, invisible, two-step) and the external signers; each signature is read back and verified.</summary>
-    public class PdfSigningTests : IClassFixture<PdfSigningTests.Pki>, IDisposable
+    public class PdfSigningTests : IClassFixture<PkiFixture>, IDisposable
     {
-        public sealed class Pki : IDisposable
-        {
-            public readonly PkiServer Server = new PkiServer();
-            public readonly X509Certificate2 Rsa;
-            public readonly X509Certificate2 Ec;
-
-            public Pki()
-            {
-                Server.Start();
-                Rsa = Server.IssueRsa("CN=Nguyễn Văn A, O=Công ty A, L=Hà Nội, C=VN");
-                Ec = Server.IssueEc("CN=Trần Thị B, O=Công ty B, C=VN");
-            }
-
-            public void Dispose()
-            {
-                Server.Dispose();
-            }
-        }
-
-        private readonly Pki pki;
+        private readonly PkiFixture pki;
         private readonly string dir = Directory.CreateTempSubdirectory("pdfsign").FullName;
 
-        public PdfSigningTests(Pki pki)
+        public PdfSigningTests(PkiFixture pki)
         {
             this.pki = pki;
         }

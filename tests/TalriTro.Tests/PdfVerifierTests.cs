@@ -12,29 +12,12 @@ using Xunit;
 namespace TalriTro.Tests
 {
     /// <summary>PdfVerifier.VerifySignature on PDFs signed by PdfSigner, with certificates, TSA, OCSP and CRL from TestPki.</summary>
-    public class PdfVerifierTests : IClassFixture<PdfVerifierTests.Pki>, IDisposable
+    public class PdfVerifierTests : IClassFixture<PkiFixture>, IDisposable
     {
-        public sealed class Pki : IDisposable
-        {
-            public readonly PkiServer Server = new PkiServer();
-            public readonly X509Certificate2 Rsa;
-
-            public Pki()
-            {
-                Server.Start();
-                Rsa = Server.IssueRsa("CN=Nguyễn Văn A, O=Công ty A, L=Hà Nội, C=VN");
-            }
-
-            public void Dispose()
-            {
-                Server.Dispose();
-            }
-        }
-
-        private readonly Pki pki;
+        private readonly PkiFixture pki;
         private readonly string dir = Directory.CreateTempSubdirectory("pdfverify").FullName;
 
-        public PdfVerifierTests(Pki pki)
+        public PdfVerifierTests(PkiFixture pki)
         {
             this.pki = pki;
         }

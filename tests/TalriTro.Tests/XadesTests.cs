@@ -13,33 +13,14 @@ using Xunit;
 namespace TalriTro.Tests
 {
     /// <summary>XAdES signing, two-step signing, T and XL upgrades and validation through XadesSigner.</summary>
-    public class XadesTests : IClassFixture<XadesTests.Pki>, IDisposable
+    public class XadesTests : IClassFixture<PkiFixture>, IDisposable
     {
-        public sealed class Pki : IDisposable
-        {
-            public readonly PkiServer Server = new PkiServer();
-            public readonly X509Certificate2 Rsa;
-            public readonly X509Certificate2 Ec;
-
-            public Pki()
-            {
-                Server.Start();
-                Rsa = Server.IssueRsa("CN=Nguyễn Văn A, O=Công ty A, C=VN");
-                Ec = Server.IssueEc("CN=Trần Thị B, O=Công ty B, C=VN");
-            }
-
-            public void Dispose()
-            {
-                Server.Dispose();
-            }
-        }
-
         private const string Ds = "http://www.w3.org/2000/09/xmldsig#";
         private const string Xades = "http://uri.etsi.org/01903/v1.3.2#";
-        private readonly Pki pki;
+        private readonly PkiFixture pki;
         private readonly string dir = Directory.CreateTempSubdirectory("xades-tests").FullName;
 
-        public XadesTests(Pki fixture)
+        public XadesTests(PkiFixture fixture)
         {
             pki = fixture;
         }
