@@ -61,7 +61,7 @@ namespace TalriTro.Tests
         }
 
         [Fact]
-        public void SuspectCheck_ReportsTextFieldWhoseAppearanceShowsAnotherValue()
+        public void SuspectCheckReportsTextFieldWhoseAppearanceShowsAnotherValue()
         {
             string pdf = FormPdf(("buyer", "Nguyen Van A", "Nguyen Van A"), ("amount", "100", "900"));
 
@@ -71,7 +71,7 @@ namespace TalriTro.Tests
         }
 
         [Fact]
-        public void SuspectCheck_AgreeingFields_OnlyTheHiddenStringChecksReportTheirError()
+        public void AgreeingFieldsLeaveOnlyTheHiddenStringChecksReporting()
         {
             string pdf = FormPdf(("buyer", "Nguyen Van A", "Nguyen Van A"), ("amount", "100", " 100 "));
 
@@ -84,7 +84,7 @@ namespace TalriTro.Tests
         }
 
         [Fact]
-        public void SuspectCheck_NotAPdf_Throws()
+        public void SuspectCheckOfNotAPdfThrows()
         {
             string path = Path.Combine(dir, "note.txt");
             File.WriteAllText(path, "not a pdf");
@@ -95,7 +95,7 @@ namespace TalriTro.Tests
         }
 
         [Fact]
-        public void GetTextFromPage_SimpleStrategy_DecodesSimpleAndType0FontText()
+        public void GetTextFromPageDecodesSimpleAndType0FontText()
         {
             string path = Path.Combine(dir, "text.pdf");
             PdfDocument doc = new PdfDocument(new PdfWriter(path));

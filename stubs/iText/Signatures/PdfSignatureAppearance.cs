@@ -15,7 +15,6 @@ namespace iText.Signatures
         public enum RenderingMode
         {
             DESCRIPTION,
-            NAME_AND_DESCRIPTION,
             GRAPHIC_AND_DESCRIPTION,
             GRAPHIC,
         }
@@ -25,8 +24,6 @@ namespace iText.Signatures
         internal string reason;
         internal string location;
         internal string contact;
-        internal RenderingMode renderingMode = RenderingMode.DESCRIPTION;
-        internal PdfFont layer2Font;
         private PdfFormXObject layer2;
 
         public PdfSignatureAppearance SetPageNumber(int pageNumber)
@@ -54,7 +51,6 @@ namespace iText.Signatures
         /// <summary>Informational: the program draws layer 2 itself.</summary>
         public PdfSignatureAppearance SetRenderingMode(RenderingMode renderingMode)
         {
-            this.renderingMode = renderingMode;
             return this;
         }
 
@@ -79,7 +75,6 @@ namespace iText.Signatures
         /// <summary>Informational: the program draws layer 2 itself.</summary>
         public PdfSignatureAppearance SetLayer2Font(PdfFont layer2Font)
         {
-            this.layer2Font = layer2Font;
             return this;
         }
 

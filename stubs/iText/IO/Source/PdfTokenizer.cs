@@ -14,7 +14,6 @@ namespace iText.IO.Source
             Number,
             String,
             Name,
-            Comment,
             StartArray,
             EndArray,
             StartDic,

@@ -59,11 +59,6 @@ namespace iText.IO.Source
             source = byteSource;
         }
 
-        internal IRandomAccessSource Source
-        {
-            get { return source; }
-        }
-
         public int Read()
         {
             int b = source.Get(position);
@@ -100,11 +95,6 @@ namespace iText.IO.Source
                 }
             }
             return bytes;
-        }
-
-        public void Close()
-        {
-            source.Close();
         }
     }
 

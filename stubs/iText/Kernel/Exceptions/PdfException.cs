@@ -12,10 +12,6 @@ namespace iText.Kernel.Exceptions
         {
         }
 
-        public PdfException(string message, Exception cause) : base(message, cause)
-        {
-        }
-
         public override string Message
         {
             get { return messageParams == null ? base.Message : string.Format(CultureInfo.InvariantCulture, base.Message, messageParams); }

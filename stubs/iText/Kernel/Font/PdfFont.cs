@@ -41,9 +41,7 @@ namespace iText.Kernel.Font
         public enum EmbeddingStrategy
         {
             FORCE_EMBEDDED,
-            FORCE_NOT_EMBEDDED,
             PREFER_EMBEDDED,
-            PREFER_NOT_EMBEDDED,
         }
 
         /// <summary>A TrueType program with the Identity-H encoding (the only one the callers use); it is always embedded.</summary>

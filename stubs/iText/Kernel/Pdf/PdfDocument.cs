@@ -79,10 +79,6 @@ namespace iText.Kernel.Pdf
         {
         }
 
-        public PdfDocument(PdfReader reader, PdfWriter writer) : this(reader, writer, null)
-        {
-        }
-
         public PdfDocument(PdfReader reader, PdfWriter writer, StampingProperties properties) : this(reader, writer, (DocumentProperties)properties)
         {
         }

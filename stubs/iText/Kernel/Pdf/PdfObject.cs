@@ -215,8 +215,6 @@ namespace iText.Kernel.Pdf
         /// <summary>The raw bytes of the string.</summary>
         public byte[] GetValueBytes() => value;
 
-        public string GetValue() => ToUnicodeString();
-
         /// <summary>Decodes a text string: UTF-16BE or UTF-8 with a BOM, else PDFDocEncoding.</summary>
         public string ToUnicodeString()
         {
@@ -303,18 +301,6 @@ namespace iText.Kernel.Pdf
             list.Add(pdfObject);
         }
 
-        public PdfObject Set(int index, PdfObject pdfObject)
-        {
-            PdfObject previous = list[index];
-            list[index] = pdfObject;
-            return previous;
-        }
-
-        public void Remove(int index)
-        {
-            list.RemoveAt(index);
-        }
-
         /// <summary>The element, with an indirect reference resolved.</summary>
         public PdfObject Get(int index) => Get(index, true);
 
@@ -323,8 +309,6 @@ namespace iText.Kernel.Pdf
             PdfObject value = list[index];
             return asDirect && value is PdfIndirectReference reference ? reference.GetRefersTo() : value;
         }
-
-        public PdfArray GetAsArray(int index) => Get(index) as PdfArray;
 
         public PdfDictionary GetAsDictionary(int index) => Get(index) as PdfDictionary;
 
@@ -363,8 +347,6 @@ namespace iText.Kernel.Pdf
     public class PdfDictionary : PdfObject
     {
         private readonly OrderedDictionary<PdfName, PdfObject> map = new OrderedDictionary<PdfName, PdfObject>();
-
-        public int Size() => map.Count;
 
         public bool ContainsKey(PdfName key) => map.ContainsKey(key);
 

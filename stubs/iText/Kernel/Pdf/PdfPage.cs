@@ -1,5 +1,4 @@
 // Part of our stand-in for iText 7.2 (iText.Kernel.Pdf), which is not available here: our own code, written from its callers.
-using System.Collections.Generic;
 using System.IO;
 using iText.Kernel.Geom;
 using iText.Kernel.Pdf.Annot;

@@ -5,12 +5,10 @@ namespace iText.Layout.Layout
 {
     public class LayoutArea
     {
-        private readonly int pageNumber;
         private readonly Rectangle bBox;
 
         public LayoutArea(int pageNumber, Rectangle bBox)
         {
-            this.pageNumber = pageNumber;
             this.bBox = bBox;
         }
 

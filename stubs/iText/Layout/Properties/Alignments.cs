@@ -20,6 +20,5 @@ namespace iText.Layout.Properties
         LEFT,
         CENTER,
         RIGHT,
-        JUSTIFIED,
     }
 }

@@ -48,8 +48,6 @@ namespace iText.Layout.Renderer
     {
         internal const float Tolerance = 0.001f;
 
-        protected IRenderer parent;
-
         internal static BlockRenderer For(object element)
         {
             return element switch
@@ -76,7 +74,6 @@ namespace iText.Layout.Renderer
 
         public IRenderer SetParent(IRenderer parent)
         {
-            this.parent = parent;
             return this;
         }
     }

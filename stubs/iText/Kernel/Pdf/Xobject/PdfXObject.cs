@@ -13,10 +13,6 @@ namespace iText.Kernel.Pdf.Xobject
     /// <summary>A form XObject: /BBox, /Resources and a content stream.</summary>
     public class PdfFormXObject : PdfXObject
     {
-        public PdfFormXObject(PdfStream stream) : base(stream)
-        {
-        }
-
         public PdfFormXObject(Rectangle bBox) : base(new PdfStream())
         {
             pdfObject.Put(PdfName.Type, PdfName.XObject);
