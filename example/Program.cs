@@ -17,9 +17,16 @@ namespace Example
             Authorization.SetKey(Environment.GetEnvironmentVariable("TALRITRO_LICENSE_KEY"));
             if (args.Length == 2 && args[0] == "check")
             {
-                foreach (var finding in PdfSuspectFinder.SuspectCheck(args[1]))
+                try
                 {
-                    Console.WriteLine(finding.Key + ": " + finding.Value);
+                    foreach (var finding in PdfSuspectFinder.SuspectCheck(args[1]))
+                    {
+                        Console.WriteLine(finding.Key + ": " + finding.Value);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.Message);
                 }
                 return 0;
             }

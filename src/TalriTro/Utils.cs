@@ -20,11 +20,12 @@ namespace TalriTro
 				// the HTTP error.
 				using (var task = client.GetStreamAsync(url))
 				{
+					var stream = task.Result;
 					// FileMode.Create truncates an existing file, and the file is created only
 					// after the request succeeded.
 					using (var fileStream = new FileStream(localPath, FileMode.Create))
 					{
-						task.Result.CopyTo(fileStream);
+						stream.CopyTo(fileStream);
 					}
 				}
 

@@ -464,6 +464,10 @@ namespace TalriTro
         }
         public string GetOuterXml()
         {
+            if (mSignedDocument != null && mSignedDocument.Document != null)
+            {
+                return mSignedDocument.Document.OuterXml;
+            }
             return null;
         }
         public byte[] GetSignatureValue()

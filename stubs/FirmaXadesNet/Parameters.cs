@@ -59,7 +59,7 @@ namespace FirmaXadesNet.Signature
             XadesSignature = signature;
         }
 
-        internal XmlDocument Document { get; }
+        public XmlDocument Document { get; }
         public XadesSignedXml XadesSignature { get; internal set; }
 
         public void Save(string fileName)

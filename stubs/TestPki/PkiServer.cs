@@ -247,6 +247,7 @@ namespace TestPki
         {
             var request = new TimeStampRequest(body);
             var tokens = new TimeStampTokenGenerator(tsaKey.Private, tsaCert, TspAlgorithms.Sha256, "1.2.3.4.1");
+            tokens.SetTsa(new GeneralName(tsaCert.SubjectDN));
             if (request.CertReq)
             {
                 tokens.SetCertificates(X509StoreFactory.Create("Certificate/Collection",

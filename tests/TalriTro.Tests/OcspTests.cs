@@ -92,6 +92,10 @@ namespace TalriTro.Tests
                 crl.Verify(Bc(pki.CaCertificate).GetPublicKey());
                 Assert.True(crl.IsRevoked(Bc(cert)));
                 Assert.Equal(crl.GetEncoded(), bytes);
+
+                // A 404 throws before the file is opened, so the earlier bytes stay.
+                Assert.Throws<AggregateException>(() => Utils.DownloadFile(pki.CrlUrl + "/missing", path, contentType));
+                Assert.Equal(bytes, File.ReadAllBytes(path));
             }
             finally
             {

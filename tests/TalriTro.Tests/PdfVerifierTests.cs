@@ -101,6 +101,7 @@ namespace TalriTro.Tests
             Assert.Equal("Hà Nội", info.Location);
             Assert.InRange(DateTime.Now - info.TimestampDate, TimeSpan.Zero, TimeSpan.FromMinutes(1));
             Assert.Equal(info.TimestampDate, info.SignDate);
+            Assert.Contains(DotNetUtilities.FromX509Certificate(pki.Server.TsaCertificate).SubjectDN.ToString(), info.TimestampService);
             Assert.True(info.CoverWholeDocument);
             Assert.True(info.IsCertification);
             Assert.True(info.IsFillInAllowed);

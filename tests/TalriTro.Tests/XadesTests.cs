@@ -103,6 +103,9 @@ namespace TalriTro.Tests
             XmlDocument doc = Read(path);
             var ns = Ns(doc);
             Assert.Equal(root, doc.DocumentElement.LocalName);
+            var outer = new XmlDocument { PreserveWhitespace = true };
+            outer.LoadXml(signer.GetOuterXml());
+            Assert.Equal(doc.DocumentElement.OuterXml, outer.DocumentElement.OuterXml);
             var references = doc.SelectNodes("//ds:SignedInfo/ds:Reference/@URI", ns).Cast<XmlNode>().Select(n => n.Value).ToList();
             Assert.Equal(2, references.Count);
             if (elementId != null)
