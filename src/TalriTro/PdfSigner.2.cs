@@ -318,10 +318,10 @@ namespace TalriTro
                     image.SetHorizontalAlignment(HorizontalAlignment.CENTER);
 
                     Div block = new Div();
-                    // Max sizes come from the whole box, while the image canvas is rectImg.
-                    // Auto-scaling keeps the image proportional within its container.
-                    image.SetMaxHeight(rect.GetHeight()).SetMaxWidth(rect.GetWidth());
-                    block.SetHeight(rect.GetHeight()).SetWidth(rect.GetWidth()).SetVerticalAlignment(VerticalAlignment.MIDDLE).SetHorizontalAlignment(HorizontalAlignment.CENTER);
+                    // Max sizes come from the image canvas rectImg. Auto-scaling keeps the image
+                    // proportional within its container.
+                    image.SetMaxHeight(rectImg.GetHeight()).SetMaxWidth(rectImg.GetWidth());
+                    block.SetHeight(rectImg.GetHeight()).SetWidth(rectImg.GetWidth()).SetVerticalAlignment(VerticalAlignment.MIDDLE).SetHorizontalAlignment(HorizontalAlignment.CENTER);
 
                     block.Add(image);
                     canvasImage.Add(block);
@@ -442,6 +442,7 @@ namespace TalriTro
                 throw new Exception("Input pdf is not found");
 
             FileStream outputStream = null;
+            PdfReader signerReader = null;
             try
             {
                 // Serializes signing on this instance, because both signing methods share the
@@ -482,7 +483,7 @@ namespace TalriTro
 
                     // Append mode keeps earlier revisions intact, so existing signatures stay
                     // valid after this signature is added.
-                    iText.Signatures.PdfSigner signer = new iText.Signatures.PdfSigner(new PdfReader(InputPdf), outputStream, new StampingProperties().UseAppendMode());
+                    iText.Signatures.PdfSigner signer = new iText.Signatures.PdfSigner(signerReader = new PdfReader(InputPdf), outputStream, new StampingProperties().UseAppendMode());
 
                     // The certification level is set only when the input has no signatures, so
                     // only the first signature certifies the document.
@@ -540,9 +541,9 @@ namespace TalriTro
                         // embedded.
                         Org.BouncyCastle.X509.X509Certificate[] chain = { parser.ReadCertificate(Certificate.RawData) };
 
-                        // The ocsp argument is not passed here; CRL and OCSP are null and the
-                        // estimated size is 0, so iText chooses the reserved size.
-                        signer.SignDetached(pks, chain, null, null, tsc, 0, Standard);
+                        // CRL is null and the estimated size is 0, so iText chooses the reserved
+                        // size.
+                        signer.SignDetached(pks, chain, null, ocsp, tsc, 0, Standard);
                         Utils.SIGN_GMON_v1(Certificate.SerialNumber);
                     }
                     catch (Exception cex)
@@ -579,6 +580,8 @@ namespace TalriTro
                 // exception still propagates.
                 if (outputStream != null)
                     outputStream.Close();
+                if (signerReader != null)
+                    signerReader.Close();
                 if (File.Exists(OutputPdf))
                 {
                     try
@@ -620,6 +623,7 @@ namespace TalriTro
                 throw new Exception("Input pdf is not found");
 
             FileStream outputStream = null;
+            PdfReader signerReader = null;
             try
             {
                 lock (lockObj)
@@ -654,7 +658,7 @@ namespace TalriTro
                         inputDoc.Close();
                     }
 
-                    iText.Signatures.PdfSigner signer = new iText.Signatures.PdfSigner(new PdfReader(InputPdf), outputStream, new StampingProperties().UseAppendMode());
+                    iText.Signatures.PdfSigner signer = new iText.Signatures.PdfSigner(signerReader = new PdfReader(InputPdf), outputStream, new StampingProperties().UseAppendMode());
 
                     if (names.Count <= 0)
                         signer.SetCertificationLevel(2);
@@ -726,6 +730,8 @@ namespace TalriTro
                 Utils.WriteLog(new Exception("Error in Sign PDF", ex), true);
                 if (outputStream != null)
                     outputStream.Close();
+                if (signerReader != null)
+                    signerReader.Close();
                 if (File.Exists(OutputPdf))
                 {
                     try

@@ -179,9 +179,9 @@ namespace TalriTro
 
                     Canvas graphicCanvas2 = new Canvas(canvas, graphicRect);
                     Image img2 = new Image(signatureImage).SetAutoScale(true).SetHorizontalAlignment(HorizontalAlignment.CENTER);
-                    Div graphicDiv2 = new Div().SetWidth(rect.GetWidth()).SetHeight(rect.GetHeight()).SetVerticalAlignment(VerticalAlignment.MIDDLE).SetHorizontalAlignment(HorizontalAlignment.CENTER);
-                    img2.SetMaxHeight(rect.GetHeight());
-                    img2.SetMaxWidth(rect.GetWidth());
+                    Div graphicDiv2 = new Div().SetWidth(graphicRect.GetWidth()).SetHeight(graphicRect.GetHeight()).SetVerticalAlignment(VerticalAlignment.MIDDLE).SetHorizontalAlignment(HorizontalAlignment.CENTER);
+                    img2.SetMaxHeight(graphicRect.GetHeight());
+                    img2.SetMaxWidth(graphicRect.GetWidth());
                     graphicDiv2.Add(img2);
                     graphicCanvas2.Add(graphicDiv2);
 
@@ -385,6 +385,7 @@ namespace TalriTro
             }
             if (!File.Exists(InputPdf)) { throw new Exception("InputPdf file doesn't exists"); }
             FileStream outputDocStream = null;
+            PdfReader signerReader = null;
             try
             {
                 lock (locker)
@@ -435,7 +436,7 @@ namespace TalriTro
                         pageSize = document.GetPage(pageNumber).GetPageSize();
                         document.Close();
                     }
-                    iText.Signatures.PdfSigner pdfSigner = new iText.Signatures.PdfSigner(new PdfReader(inputPdf), outputDocStream, new StampingProperties()
+                    iText.Signatures.PdfSigner pdfSigner = new iText.Signatures.PdfSigner(signerReader = new PdfReader(inputPdf), outputDocStream, new StampingProperties()
                             .UseAppendMode()
                             );
                     // A certification (DocMDP) signature may only be the first signature in a
@@ -558,7 +559,7 @@ namespace TalriTro
                         // The chain holds only the signer certificate; no intermediates are
                         // embedded.
                         X509Certificate[] chain = new X509Certificate[] { cp.ReadCertificate(Certificate.RawData) };
-                        pdfSigner.SignDetached(pks, chain, null, null, tsc, 0, Standard);
+                        pdfSigner.SignDetached(pks, chain, null, ocsp, tsc, 0, Standard);
                         Utils.SIGN_GMON_v1(Certificate.SerialNumber);
                     }
                     catch (Exception ex)
@@ -593,6 +594,7 @@ namespace TalriTro
                 // exception is the one that reaches the caller.
                 Utils.WriteLog(new Exception("TalriTro.Sign", ex), true);
                 if (outputDocStream != null) outputDocStream.Close();
+                if (signerReader != null) signerReader.Close();
                 if (File.Exists(OutputPdf))
                 {
                     try
@@ -626,6 +628,7 @@ namespace TalriTro
             }
             if (!File.Exists(InputPdf)) { throw new Exception("InputPdf file doesn't exists"); }
             FileStream outputDocStream = null;
+            PdfReader signerReader = null;
             try
             {
                 lock (locker)
@@ -664,7 +667,7 @@ namespace TalriTro
                         doc.Close();
                     }
 
-                    iText.Signatures.PdfSigner signer = new iText.Signatures.PdfSigner(new PdfReader(InputPdf), outputDocStream, new StampingProperties()
+                    iText.Signatures.PdfSigner signer = new iText.Signatures.PdfSigner(signerReader = new PdfReader(InputPdf), outputDocStream, new StampingProperties()
                     .UseAppendMode());
                     if (signatures.Count <= 0)
                     {
@@ -728,6 +731,7 @@ namespace TalriTro
             {
                 Utils.WriteLog(new Exception("TalriTro.SignDefferredStep1", ex), true);
                 if (outputDocStream != null) outputDocStream.Close();
+                if (signerReader != null) signerReader.Close();
                 if (File.Exists(OutputPdf))
                 {
                     try
@@ -957,6 +961,7 @@ namespace TalriTro
             }
             if (!File.Exists(InputPdf)) { throw new Exception("InputPdf file doesn't exists"); }
             FileStream outputDocStream = null;
+            PdfReader signerReader = null;
             try
             {
                 lock (locker)
@@ -986,7 +991,7 @@ namespace TalriTro
                     StampingProperties sp = new StampingProperties()
                             .UseAppendMode();
 
-                    iText.Signatures.PdfSigner pdfSigner = new iText.Signatures.PdfSigner(new PdfReader(inputPdf), outputDocStream, sp);
+                    iText.Signatures.PdfSigner pdfSigner = new iText.Signatures.PdfSigner(signerReader = new PdfReader(inputPdf), outputDocStream, sp);
                     if (signatures.Count <= 0)
                     {
                         pdfSigner.SetCertificationLevel(iText.Signatures.PdfSigner.CERTIFIED_FORM_FILLING);
@@ -1036,7 +1041,7 @@ namespace TalriTro
                         }
                         X509CertificateParser cp = new X509CertificateParser();
                         X509Certificate[] chain = new X509Certificate[] { cp.ReadCertificate(Certificate.RawData) };
-                        pdfSigner.SignDetached(pks, chain, null, null, tsc, 0, Standard);
+                        pdfSigner.SignDetached(pks, chain, null, ocsp, tsc, 0, Standard);
                         Utils.SIGN_GMON_v1(Certificate.SerialNumber);
                     }
                     catch (Exception ex)
@@ -1065,6 +1070,7 @@ namespace TalriTro
             {
                 Utils.WriteLog(new Exception("TalriTro.Sign", ex), true);
                 if (outputDocStream != null) outputDocStream.Close();
+                if (signerReader != null) signerReader.Close();
                 if (File.Exists(OutputPdf))
                 {
                     try

@@ -186,7 +186,7 @@ namespace TalriTro
                             }
                             sb.Append('\n');
                         }
-                        Suspects.Add(PDFSuspectType.HideAndReplace, sb.ToString());
+                        Suspects[PDFSuspectType.HideAndReplace] = sb.ToString();
                     }
 
                     if (ChangedFields.Count > 0)
@@ -209,7 +209,7 @@ namespace TalriTro
                             }
                             sb.Append('\n');
                         }
-                        Suspects.Add(PDFSuspectType.Replace, sb.ToString());
+                        Suspects[PDFSuspectType.Replace] = sb.ToString();
                     }
 
                     if (TextImages.Count > 0)
@@ -226,7 +226,7 @@ namespace TalriTro
                             .Append(t.Xobject.GetPdfObject().GetIndirectReference().GetGenNumber())
                             .Append(" text: '").Append(TransformTo_(t.Text)).Append("'\n");
                         }
-                        Suspects.Add(PDFSuspectType.Hide, sb.ToString());
+                        Suspects[PDFSuspectType.Hide] = sb.ToString();
                     }
                 }
 

@@ -189,7 +189,7 @@ namespace TalriTro
                                     }
                                     sb.Append(")");
                                 }
-                                memo.Add(PDFSuspectType.TooManySignatures, sb.ToString());
+                                memo[PDFSuspectType.TooManySignatures] = sb.ToString();
                             }
                             if (resourcesMappedByPageNumber.Count > 0)
                             {
@@ -213,7 +213,7 @@ namespace TalriTro
                                     }
                                     sb.Append(")");
                                 }
-                                memo.Add(PDFSuspectType.ReferencesMananyDifferentDocs, sb.ToString());
+                                memo[PDFSuspectType.ReferencesMananyDifferentDocs] = sb.ToString();
                             }
 
                             if(suspects2.Count > 0)
@@ -230,7 +230,7 @@ namespace TalriTro
                                     sb.Append(" Podpis byl umístěn na stránce: ").Append(a.Page).Append(" a odkaz byl: ").Append(p.GetObjNumber()).Append(" ").Append(p.GetGenNumber()).Append(" R - text podpisu byl: ").Append(sanitizeClean(a.Text)).Append("");
                                 }
 
-                                memo.Add(PDFSuspectType.ReferenceToPage0, sb.ToString());
+                                memo[PDFSuspectType.ReferenceToPage0] = sb.ToString();
                             }
                         }
                         finally {

@@ -144,6 +144,9 @@ namespace TalriTro
             // counts.
             info.CoverWholeDocument = signatureUtil.SignatureCoversWholeDocument(name);
             StringBuilder error = new StringBuilder();
+            // The DSS dictionary is taken from the full document, whose newest revision is where
+            // validation data appended after signing lives. It serves every signature.
+            dssDictionary = document.GetCatalog().GetPdfObject().GetAsDictionary(PdfName.DSS);
 
             if (readFromLastSignature)
             {
@@ -157,29 +160,21 @@ namespace TalriTro
             }
             else
             {
-                // The DSS dictionary is taken from the catalog before the document field is
-                // replaced by the older revision. The newest revision is where validation data
-                // appended after signing lives.
-                dssDictionary = document.GetCatalog().GetPdfObject().GetAsDictionary(PdfName.DSS);
-
                 // verify the signature against the revision it belongs to
-                using (PdfReader r = new PdfReader(signatureUtil.ExtractRevision(name)))
+                PdfReader r = new PdfReader(signatureUtil.ExtractRevision(name));
+                // This points the document, form and SignatureUtil fields at the revision, which
+                // stays open (with its reader) while the widgets, pages and the signature
+                // dictionary are looked up below. VerifySignature() closes it and points the
+                // fields back at the full document before the next signature.
+                document = new PdfDocument(r, new DocumentProperties());
+                // Passing true creates an AcroForm if the extracted revision has none. This
+                // keeps the GetField call below from running on a null form.
+                acroForm = PdfAcroForm.GetAcroForm(document, true);
+                signatureUtil = new SignatureUtil(document);
+                signature = signatureUtil.ReadSignatureData(name);
+                if (!signatureUtil.SignatureCoversWholeDocument(name))
                 {
-                    // This overwrites the document, form and SignatureUtil fields for every later
-                    // signature in the loop. So each older signature's revision is extracted from
-                    // the one opened for the signature just before it. Once this reader is
-                    // disposed, the reopened document is still used below to look up widgets,
-                    // pages and the signature dictionary.
-                    document = new PdfDocument(r, new DocumentProperties());
-                    // Passing true creates an AcroForm if the extracted revision has none. This
-                    // keeps the GetField call below from running on a null form.
-                    acroForm = PdfAcroForm.GetAcroForm(document, true);
-                    signatureUtil = new SignatureUtil(document);
-                    signature = signatureUtil.ReadSignatureData(name);
-                    if (!signatureUtil.SignatureCoversWholeDocument(name))
-                    {
-                        error.Append("El documento contiene parches a la firma original.");
-                    }
+                    error.Append("El documento contiene parches a la firma original.");
                 }
             }
             try
@@ -317,13 +312,9 @@ namespace TalriTro
                         IList<X509Crl> crlList = GetCrlList();
                         IList<BasicOcspResp> ocspRespList = GetOCSPResponseList();
                         CertChecker cc = new CertChecker(cp.ReadCertificate(info.SignerCertificate), validationDate, true, true);
-                        // Embedded CRLs and OCSP responses are passed only for older revisions.
-                        // For the newest signature the checker works without them.
-                        if (!readFromLastSignature)
-                        {
-                            cc.SetCRLs(crlList);
-                            cc.SetOCSPs(ocspRespList);
-                        }
+                        // The CRLs and OCSP responses embedded in the DSS are passed for every signature.
+                        cc.SetCRLs(crlList);
+                        cc.SetOCSPs(ocspRespList);
                         if (ExtraStore != null)
                             cc.SetExtraStore(ExtraStore);
                         cc.OnlineCheckingAllowed = OnlineCheckingAllowed;
@@ -335,11 +326,8 @@ namespace TalriTro
                         if (info.TSACertificate != null)
                         {
                             cc = new CertChecker(cp.ReadCertificate(info.TSACertificate), validationDate, true, true);
-                            if (!readFromLastSignature)
-                            {
-                                cc.SetCRLs(crlList);
-                                cc.SetOCSPs(ocspRespList);
-                            }
+                            cc.SetCRLs(crlList);
+                            cc.SetOCSPs(ocspRespList);
                             if (ExtraStore != null)
                                 cc.SetExtraStore(ExtraStore);
                             cc.OnlineCheckingAllowed = OnlineCheckingAllowed;
@@ -357,6 +345,15 @@ namespace TalriTro
                         Utils.WriteLog(e, true);
                     }
                     infoList.Add(info);
+                    if (this.document != document)
+                    {
+                        // An older signature's revision is closed here; the next one is extracted
+                        // from the full document again.
+                        this.document.Close();
+                        this.document = document;
+                        acroForm = PdfAcroForm.GetAcroForm(document, false);
+                        signatureUtil = new SignatureUtil(document);
+                    }
                 }
                 return infoList;
             }

@@ -282,18 +282,16 @@ namespace TalriTro
             else
             {
                 // We extract the revision covered by the signature
-                using (PdfReader reader = new PdfReader(signUtils.ExtractRevision(sigName)))
-                {
-                    // pdfDoc, acroForm and signUtils now refer to the extracted revision and keep
-                    // doing so for later calls.
-                    pdfDoc = new PdfDocument(reader);
-                    acroForm = PdfAcroForm.GetAcroForm(pdfDoc, IntegerLookup.GetValue(2032) != 0);
-                    signUtils = new SignatureUtil(pdfDoc);
-                    _pkcs7 = signUtils.ReadSignatureData(sigName);
+                PdfReader reader = new PdfReader(signUtils.ExtractRevision(sigName));
+                // pdfDoc, acroForm and signUtils now refer to the extracted revision, which stays
+                // open until VerifySignature() closes it and points them back at the full document.
+                pdfDoc = new PdfDocument(reader);
+                acroForm = PdfAcroForm.GetAcroForm(pdfDoc, IntegerLookup.GetValue(2032) != 0);
+                signUtils = new SignatureUtil(pdfDoc);
+                _pkcs7 = signUtils.ReadSignatureData(sigName);
 
-                    if (signUtils.SignatureCoversWholeDocument(sigName) == false)
-                        verifyLog.Append("Doc was changed after signed.");
-                }
+                if (signUtils.SignatureCoversWholeDocument(sigName) == false)
+                    verifyLog.Append("Doc was changed after signed.");
             }
 
             // Check data signature
@@ -429,7 +427,8 @@ namespace TalriTro
         /// </summary>
         public List<PdfSignatureInfo> VerifySignature()
         {
-            // pDoc and pdfDoc are the same instance, and it is disposed when the method returns.
+            // pDoc is the full document, disposed when the method returns. pdfDoc is the same
+            // instance, except while an older signature's revision is read.
             using (PdfDocument pDoc = pdfDoc = new PdfDocument(new PdfReader(sPdf)))
             {
                 pdfDoc.SetCloseReader(IntegerLookup.GetValue(2080) != 0);
@@ -549,6 +548,14 @@ namespace TalriTro
                         Utils.WriteLog(e, IntegerLookup.GetValue(2124) != 0);
                     }
                     infos.Add(pdfInfo);
+                    if (pdfDoc != pDoc)
+                    {
+                        // The extracted revision is closed; the next one comes from the full document.
+                        pdfDoc.Close();
+                        pdfDoc = pDoc;
+                        acroForm = PdfAcroForm.GetAcroForm(pdfDoc, IntegerLookup.GetValue(2084) != 0);
+                        signUtils = new SignatureUtil(pdfDoc);
+                    }
                 }
 
                 return infos;

@@ -194,11 +194,13 @@ namespace TalriTro
 		private void DoVerify()
 		{
 			this.signatureInfo = new PdfSignatureInfo();
+			this.validityState = SignatureValidity.None;
 			SignatureValidity signatureValidity = SignatureValidity.None;
 			string text = null;
+			iText.Kernel.Pdf.PdfReader reader = null;
 			try
 			{
-				iText.Kernel.Pdf.PdfReader reader = new iText.Kernel.Pdf.PdfReader(this.fileName);
+				reader = new iText.Kernel.Pdf.PdfReader(this.fileName);
 
 				using (iText.Kernel.Pdf.PdfDocument document = this.pdfDocument = new iText.Kernel.Pdf.PdfDocument(reader))
 				{
@@ -581,6 +583,11 @@ namespace TalriTro
 				{
 					this.pdfDocument.Close();
 				}
+				// The reader is closed too when the document could not be opened on it.
+				if (reader != null)
+				{
+					reader.Close();
+				}
 			}
 		}
 
@@ -613,8 +620,8 @@ namespace TalriTro
 		}
 
 		/// <summary>
-		/// This does nothing while a run is in progress. validityState is never reset, so a second
-		/// run on the same instance ORs its flags into the earlier result.
+		/// This does nothing while a run is in progress. Each run starts validityState afresh, so a
+		/// second run on the same instance does not keep the earlier result's flags.
 		/// </summary>
 		public void AsyncVerify()
 		{

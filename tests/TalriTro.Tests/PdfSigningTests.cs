@@ -162,7 +162,8 @@ namespace TalriTro.Tests
 
             Signer(prepared, output, pki.Rsa).SignDefferredFinal(step1.FieldName, step1.GetDocBytesHash(), signature, "RSA", Tsa());
 
-            var (_, _, info) = Verify(output, 1).Single();
+            var (sig, _, info) = Verify(output, 1).Single();
+            Assert.Equal("adbe.pkcs7.detached", sig.GetAsName(PdfName.SubFilter).GetValue());
             Assert.NotNull(info.UnsignedAttributes[PkcsObjectIdentifiers.IdAASignatureTimeStampToken]);
             Assert.Equal(new FileInfo(prepared).Length, new FileInfo(output).Length);
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using iText.Kernel.Pdf;
 using iText.Signatures;
 using Org.BouncyCastle.Security;
 using TestPki;
@@ -131,6 +132,30 @@ namespace TalriTro.Tests
             Assert.Equal(new[] { "/ETSI.CAdES.detached", "/adbe.pkcs7.detached" }, infos.Select(i => i.FilterSubtype));
             Assert.Equal(TimestampConstants.UNDEFINED_TIMESTAMP_DATE, infos[0].TimestampDate);
             Assert.InRange(DateTime.Now - infos[0].SignDate, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+        }
+
+        [Fact]
+        public void ThreeSignaturesUseTheNewestDssOffline()
+        {
+            string[] files = Enumerable.Range(0, 5).Select(i => Path.Combine(dir, i + ".pdf")).ToArray();
+            File.Copy(NewPdf(), files[0]);
+            Signer(files[0], files[1], pki.Rsa).SignInvisible(null);
+            Signer(files[1], files[2], pki.Ec).SignInvisible(null);
+            // The CA's CRL is appended in a DSS after the second signature, before the third.
+            byte[] crl = new System.Net.Http.HttpClient().GetByteArrayAsync(pki.Server.CrlUrl).Result;
+            using (var doc = new PdfDocument(new PdfReader(files[2]), new PdfWriter(files[3]), new StampingProperties().UseAppendMode()))
+            {
+                PdfDictionary dss = new PdfDictionary();
+                dss.Put(PdfName.CRLs, new PdfArray(new PdfObject[] { new PdfStream(crl).MakeIndirect(doc) }));
+                doc.GetCatalog().GetPdfObject().Put(PdfName.DSS, dss);
+                doc.GetCatalog().GetPdfObject().SetModified();
+            }
+            Signer(files[3], files[4], pki.Rsa).SignInvisible(null);
+
+            List<PdfSignatureInfo> infos = Verify(files[4], online: false);
+
+            Assert.Equal(new[] { "Signature3", "Signature2", "Signature1" }, infos.Select(i => i.SignatureName));
+            Assert.All(infos, info => Assert.Empty(info.SignatureValidity));
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace iText.IO.Source
     /// <summary>A source over a byte array (whole files are read into memory).</summary>
     internal sealed class ArrayRandomAccessSource : IRandomAccessSource
     {
-        internal readonly byte[] array;
+        internal byte[] array;
 
         internal ArrayRandomAccessSource(byte[] array)
         {
@@ -28,8 +28,10 @@ namespace iText.IO.Source
 
         public long Length() => array.Length;
 
+        /// <summary>Drops the bytes, as iText does: a closed reader reads nothing more.</summary>
         public void Close()
         {
+            array = null;
         }
     }
 
