@@ -63,7 +63,7 @@ namespace TalriTro
         {
             var x5c = new[]{Convert.ToBase64String(Certificate.RawData)};
             var jwsHeaders = new Dictionary<string, object>();
-            jwsHeaders.Add("x5c", JsonConvert.SerializeObject(x5c));
+            jwsHeaders.Add("x5c", x5c);
             if (!string.IsNullOrEmpty(jwsType))
             {
                 jwsHeaders.Add("typ", jwsType);
@@ -169,7 +169,7 @@ namespace TalriTro
         public void Decode(string jwsEncoded, string payload = null)
         {
             IDictionary<string,object> headers = JWT.Headers(jwsEncoded);
-            var x5cB64 = (string) headers["x5c"];
+            headers.TryGetValue("x5c", out object x5cB64);
             if (x5cB64 == null) throw new Exception("Certificate is not found in JWS");
 
             var jwsAlg = (string)headers["alg"];
@@ -196,10 +196,10 @@ namespace TalriTro
                     throw new Exception("Unsupported JWS algorithm.");
             }
 
-            var jwsType = (string)headers["typ"];
-            JWSType = jwsType;
+            headers.TryGetValue("typ", out object jwsType);
+            JWSType = (string)jwsType;
 
-            var x5cArray = JsonConvert.DeserializeObject<string[]>(x5cB64);
+            var x5cArray = JsonConvert.DeserializeObject<string[]>(x5cB64 as string ?? JsonConvert.SerializeObject(x5cB64));
             var cert = new X509Certificate2(Convert.FromBase64String(x5cArray[0]));
             AsymmetricAlgorithm key = null;
             if (cert.PublicKey.Oid.Value == "1.2.840.113549.1.1.1")
@@ -234,7 +234,7 @@ namespace TalriTro
         {
             var x5c = new[] { Convert.ToBase64String(Certificate.RawData) };
             var jwsHeaders = new Dictionary<string, object>();
-            jwsHeaders.Add("x5c", JsonConvert.SerializeObject(x5c));
+            jwsHeaders.Add("x5c", x5c);
             if (!string.IsNullOrEmpty(jwsType))
             {
                 jwsHeaders.Add("typ", jwsType);
@@ -363,7 +363,7 @@ namespace TalriTro
             var payloadBytes = parts.Next();
 
             IDictionary<string, object> headers = JWT.Headers(token);
-            var x5cB64 = (string)headers["x5c"];
+            headers.TryGetValue("x5c", out object x5cB64);
             if (x5cB64 == null) throw new Exception("Certificate is not found in JWS");
 
             var jwsAlg = (string)headers["alg"];
@@ -390,10 +390,10 @@ namespace TalriTro
                     throw new Exception("Unsupported JWS algorithm.");
             }
 
-            var jwsType = (string)headers["typ"];
-            JWSType = jwsType;
+            headers.TryGetValue("typ", out object jwsType);
+            JWSType = (string)jwsType;
             Headers = headers;
-            var x5cArray = JsonConvert.DeserializeObject<string[]>(x5cB64);
+            var x5cArray = JsonConvert.DeserializeObject<string[]>(x5cB64 as string ?? JsonConvert.SerializeObject(x5cB64));
             Certificate = new X509Certificate2(Convert.FromBase64String(x5cArray[0]));
             Payload = Encoding.UTF8.GetString(payloadBytes);
 

@@ -85,7 +85,7 @@ namespace TalriTro
             IDictionary<string, object> extraHeaders = new Dictionary<string, object>
             {
                 //X509 Certificate Chain header parameter (RFC7515 - 4.1.6)
-                { "x5c", JsonConvert.SerializeObject(b64cert) }
+                { "x5c", b64cert }
             };
             if (!string.IsNullOrEmpty(jwsType))
             {
@@ -222,10 +222,10 @@ namespace TalriTro
                     throw new Exception("Algorithm not supported");
             }
 
-            string typ = (string)headers["typ"];
-            JWSType = typ;
+            headers.TryGetValue("typ", out object typ);
+            JWSType = (string)typ;
 
-            X509Certificate2 cert = new X509Certificate2(System.Convert.FromBase64String(JsonConvert.DeserializeObject<string[]>((string)x5c)[0]));
+            X509Certificate2 cert = new X509Certificate2(System.Convert.FromBase64String(JsonConvert.DeserializeObject<string[]>(x5c as string ?? JsonConvert.SerializeObject(x5c))[0]));
             AsymmetricAlgorithm publicKey = null;
 
             if (cert.PublicKey.Oid.Value == "1.2.840.113549.1.1.1")
@@ -274,7 +274,7 @@ namespace TalriTro
             IDictionary<string, object> extraHeaders = new Dictionary<string, object>
             {
                 //X509 Certificate Chain header parameter (RFC7515 - 4.1.6)
-                { "x5c", JsonConvert.SerializeObject(b64cert) }
+                { "x5c", b64cert }
             };
             if (!string.IsNullOrEmpty(jwsType))
             {
@@ -441,11 +441,11 @@ namespace TalriTro
                 default:
                     throw new Exception("Algorithm not supported");
             }
-            string typ = (string)headers["typ"];
-            JWSType = typ;
+            headers.TryGetValue("typ", out object typ);
+            JWSType = (string)typ;
             Headers = headers;
 
-            string[] certs = JsonConvert.DeserializeObject<string[]>((string)x5c);
+            string[] certs = JsonConvert.DeserializeObject<string[]>(x5c as string ?? JsonConvert.SerializeObject(x5c));
             Certificate = new X509Certificate2(System.Convert.FromBase64String(certs[0]));
             Payload = Encoding.UTF8.GetString(payload);
             string result = Compact.Serialize(header, payload, signature);

@@ -28,9 +28,9 @@ namespace TalriTro
             // here, before signing.
             if (certificate.PublicKey.Oid.Value == "1.2.840.113549.1.1.1")
             {
-                // This builds the name from the hashAlgorithm argument as passed in, not the
-                // normalised field. For the default, it gives "SHA256withRSAandMGF1".
-                this.encryptionAlgorithm = hashAlgorithm + "withRSAandMGF1";
+                // This builds the name from the normalised field, not the hashAlgorithm argument
+                // as passed in. For the default, it gives "SHA256withRSAandMGF1".
+                this.encryptionAlgorithm = this.hashAlgorithm + "withRSAandMGF1";
             }
             else
             {

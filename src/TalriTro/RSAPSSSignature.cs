@@ -56,9 +56,9 @@ namespace TalriTro
             // type throws.
             if (certificate.PublicKey.Oid.Value == Constant.RSA_OID)
             {
-                // Built from the hashAlgorithm argument as given, followed by the PSS suffix
+                // Built from the normalised digest name above, followed by the PSS suffix
                 // constant.
-                this.encAlgorithm = hashAlgorithm + Constant.RSA_SSA_PSS;
+                this.encAlgorithm = this.hashAlgorithm + Constant.RSA_SSA_PSS;
             }
             else
             {

@@ -314,7 +314,7 @@ namespace TalriTro
             string f1_output2 = @"..\..\..\TestCases\TestCases\eidas_test_file_lib\2022-05-06-09-54-19-585-aa00c417-1b61-4a21-b73d-62deac730854.xml.output2.xml";
 
 
-            XadesSigner xs2 = new XadesSigner(GetCertificatByEmail(smartcaEmail), f1) { SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256", SignaturePackaging = SignaturePackaging.ENVELOPING };
+            XadesSigner xs2 = new XadesSigner(GetCertificatByEmail(smartcaEmail), f1) { SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256", SignaturePackaging = SignaturePackaging.ENVELOPED };
             xs2.ComputeSignature();
             xs2.ExtendXades("http://203.0.113.10/tsa/service.tsp", "B-T", 0);
             xs2.Save(f1_output2);
@@ -392,7 +392,7 @@ namespace TalriTro
         {
             XmlDocument doc = new XmlDocument();
             doc.PreserveWhitespace = false;
-            doc.Load(new XmlTextReader(FileName) { XmlResolver = null });
+            using (XmlTextReader reader = new XmlTextReader(FileName) { XmlResolver = null }) doc.Load(reader);
 
             // Only RSA keys can sign here. GetRSAPrivateKey returns null for an EC certificate,
             // and then ComputeSignature fails.
@@ -685,6 +685,7 @@ namespace TalriTro
                 processor.ProcessContent(pdfDoc.GetPage(page).GetContentBytes(), pdfDoc.GetPage(page).GetResources());
                 page++;
             }
+            pdfDoc.Close();
         }
 
         /// <summary>
@@ -699,10 +700,11 @@ namespace TalriTro
             try
             {
                 tokenizer.Seek(0L);
-                ByteBuffer line = new ByteBuffer(5);
+                ByteBuffer line = new ByteBuffer(8);
                 while (true)
                 {
                     long position = tokenizer.GetPosition();
+                    line.Reset();
                     if (!tokenizer.ReadLineSegment(line))
                     {
                         break;
@@ -711,7 +713,7 @@ namespace TalriTro
                     // of the segment that ReadLineSegment just filled.
                     if (line.Get(0) == '%')
                     {
-                        if (PdfEncodings.ConvertToString(line.GetInternalBuffer(), null).StartsWith("%%MARKER", StringComparison.InvariantCultureIgnoreCase))
+                        if (PdfEncodings.ConvertToString(line.ToByteArray(), null).StartsWith("%%MARKER", StringComparison.InvariantCultureIgnoreCase))
                         {
                             count++;
                             // Goes back to the start of the marker line and reads one token, so

@@ -552,12 +552,14 @@ namespace TalriTro
             XmlNode sigElem = null;
             if (doc != null)
             {
+                XmlNamespaceManager nsManager = new XmlNamespaceManager(doc.NameTable);
+                nsManager.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
                 // Element names are tried in this fixed order and the first match wins. The method
                 // returns null when doc is null or no element of these names carries the given Id.
                 List<String> listSupportedNodeTypes = new List<string>() { "ds:Signature", "ds:SignedInfo", "ds:SignatureValue" };
                 foreach (String typeOfNode in listSupportedNodeTypes)
                 {
-                    sigElem = doc.SelectSingleNode(String.Format("//{0}[@Id = '{1}']", typeOfNode, attrValue)) as XmlElement;
+                    sigElem = doc.SelectSingleNode(String.Format("//{0}[@Id = '{1}']", typeOfNode, attrValue), nsManager) as XmlElement;
                     if (sigElem != null) break;
                 }
             }
@@ -571,17 +573,18 @@ namespace TalriTro
         /// <param name="signature">digital signature value</param>
         public void UpdateSignature(String signatureValueId, byte[] signature)
         {
-            // Looks the element up in _document, not in _signedDoc, so this instance must have
-            // been created from the signed XmlDocument. signatureValueId must name an existing
-            // element, or node is null here.
-            XmlNode node = GetXmlElementById(_document, signatureValueId);
+            // Looks the element up in the document signed by ComputeSignature on this instance,
+            // else in _document, the signed XmlDocument this instance was created from.
+            // signatureValueId must name an existing element, or node is null here.
+            XmlDocument document = _signedDoc?.Document ?? _document;
+            XmlNode node = GetXmlElementById(document, signatureValueId);
             node.InnerText = Convert.ToBase64String(signature);
             _signedDoc = new SignatureDocument();
             XadesService xadesService = new XadesService();
             // Reloads every signature from the updated document and keeps the one whose
             // SignatureValueId matches. If none matches, _signedDoc remains a new, empty
             // SignatureDocument rather than null.
-            SignatureDocument[] listSignatures = xadesService.Load(_document);
+            SignatureDocument[] listSignatures = xadesService.Load(document);
             foreach (SignatureDocument sig in listSignatures)
             {
                 if (sig.XadesSignature.SignatureValueId == signatureValueId)
@@ -751,8 +754,8 @@ namespace TalriTro
 
                             // Only the first SignerInfo is checked, because both paths break after
                             // one pass. If the token embeds no certificate matching its SignerID,
-                            // tsaCertificate is still null when it reaches Verify.
-                            if (signer.Verify(tsaCertificate)) break;
+                            // tsaCertificate is still null and this check fails.
+                            if (tsaCertificate != null && signer.Verify(tsaCertificate)) break;
                             info.ValidationStatus = false;
                             sbValues.Append("Validation the timestamped value fail.");
                             break;

@@ -424,21 +424,24 @@ namespace TalriTro
 
         public void UpdateSignature(string signatureValueId, byte[] signature)
         {
-            // mDoc must already hold a SignatureValue whose Id is the given id, or the id with a
-            // "_" or "#" prefix. Otherwise the lookup returns null and this line throws.
-            SelectSignatureValueNode(mDoc, signatureValueId).InnerText = Convert.ToBase64String(signature);
+            // The document signed by ComputeSignature on this instance, else mDoc, must already
+            // hold a SignatureValue whose Id is the given id, or the id with a "_" or "#" prefix.
+            // Otherwise the lookup returns null and this line throws.
+            XmlDocument doc = mSignedDocument?.Document ?? mDoc;
+            XmlNode signatureValueNode = SelectSignatureValueNode(doc, signatureValueId);
+            signatureValueNode.InnerText = Convert.ToBase64String(signature);
             // Starts from an empty SignatureDocument, so an id with no match leaves this empty
             // document in place of the previous one, and Save writes it.
             mSignedDocument = new SignatureDocument();
             // The document is reloaded so the signature objects reflect the new SignatureValue
             // text.
-            SignatureDocument[] signDocs = new XadesService().Load(mDoc);
+            SignatureDocument[] signDocs = new XadesService().Load(doc);
             for (int i = 0; i < signDocs.Length; i++)
             {
                 SignatureDocument signDoc = signDocs[i];
-                // This compares against the bare id only, not the prefixed forms the node lookup
-                // also accepts.
-                if (signDoc.XadesSignature.SignatureValueId == signatureValueId)
+                // This compares against the Id of the node found above, in whichever form it
+                // matched.
+                if (signDoc.XadesSignature.SignatureValueId == signatureValueNode.Attributes["Id"].Value)
                 {
                     mSignedDocument = signDoc;
                     break;
@@ -564,10 +567,10 @@ namespace TalriTro
                         }
 
                         // Only the first signer is ever checked, because both branches break. A
-                        // TSA certificate not found above leaves tsaCert null for this call.
+                        // TSA certificate not found above fails this check.
                         foreach (SignerInformation signer in certCol)
                         {
-                            if (signer.Verify(tsaCert))
+                            if (tsaCert != null && signer.Verify(tsaCert))
                             {
                                 break;
                             }

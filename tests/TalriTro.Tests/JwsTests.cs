@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
@@ -48,6 +49,26 @@ namespace TalriTro.Tests
             Assert.Equal(pss, reader.RSAPSSPadding);
             Assert.Equal(cert.Thumbprint, reader.Certificate.Thumbprint);
             Assert.True(reader.Headers.ContainsKey("x5c"));
+            Assert.Equal(new JArray(Convert.ToBase64String(cert.RawData)), JObject.Parse(System.Text.Encoding.UTF8.GetString(Jose.Base64Url.Decode(token.Split('.')[0])))["x5c"]);
+        }
+
+        [Fact]
+        public void TokensWithoutTypeDecode()
+        {
+            var cert = Cert("RSA");
+            var signer = Licensed.Create<JWSSigner>(cert, Content);
+            signer.Encode("SHA256", "");
+            var reader = Licensed.Create<JWSSigner>();
+            reader.Decode(signer.Signature);
+            Assert.Equal(Content, reader.Payload);
+            Assert.Null(reader.JWSType);
+
+            signer.PreEncode("SHA256", "");
+            byte[] signature = cert.GetRSAPrivateKey().SignHash(JWSSigner.GetSignature(signer.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var final = Licensed.Create<JWSSigner>();
+            final.EncodeDeffered(signer.Signature, signature);
+            reader.Decode(final.Signature);
+            Assert.Equal(Content, reader.Payload);
         }
 
         [Fact]
@@ -90,6 +111,7 @@ namespace TalriTro.Tests
                 : cert.GetRSAPrivateKey().SignHash(hash, HashAlgorithmName.SHA256, pss ? RSASignaturePadding.Pss : RSASignaturePadding.Pkcs1);
             var final = Licensed.Create<JWSSigner>();
             final.EncodeDeffered(signer.Signature, signature);
+            Assert.Equal(Convert.ToBase64String(cert.RawData), (string)JObject.Parse(System.Text.Encoding.UTF8.GetString(Jose.Base64Url.Decode(final.Signature.Split('.')[0])))["x5c"][0]);
 
             var reader = Licensed.Create<JWSSigner>();
             reader.Decode(final.Signature);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -6,7 +7,9 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Ocsp;
+using Org.BouncyCastle.X509.Store;
 using TestPki;
 using Xunit;
 
@@ -182,6 +185,12 @@ namespace TalriTro.Tests
             JObject info = (JObject)Assert.Single(JArray.Parse(Licensed.Create<XadesSigner>(Read(final)).Validate()));
             AssertValid(info);
             Assert.Equal(XadesSigner.SHA256WITHNONE, (string)info["SignatureMethod"]);
+
+            // both steps on the first instance
+            first.UpdateSignature(id, signature);
+            Assert.Equal(signature, first.GetSignatureValue());
+            Assert.True(first.GetSignedXml().CheckSignature());
+            AssertValid(ValidateOne(Save(first)));
         }
 
         [Fact]
@@ -212,6 +221,26 @@ namespace TalriTro.Tests
             Assert.False((bool)info["ValidationStatus"]);
             Assert.Contains("Verification failed (Reason: ", (string)info["ValidationDetails"]);
             Assert.Contains("Timestamp digest value validation fail", (string)info["ValidationDetails"]);
+        }
+
+        [Fact]
+        public void TimeStampWithoutTsaCertificateFailsItsCheck()
+        {
+            var signer = NewSigner(pki.Rsa);
+            signer.ComputeSignature();
+            signer.ExtendXades(pki.Server.TsaUrl, pki.Server.OcspUrl, XadesSigner.XADES_T);
+            XmlDocument doc = Read(Save(signer));
+            // the token as a TSA asked without certReq gives it: no certificates
+            XmlNode token = doc.SelectSingleNode("//xades:EncapsulatedTimeStamp", Ns(doc));
+            var none = X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new ArrayList()));
+            token.InnerText = Convert.ToBase64String(CmsSignedData.ReplaceCertificatesAndCrls(new CmsSignedData(Convert.FromBase64String(token.InnerText)), none, null, null).GetEncoded());
+            string path = Path.Combine(dir, "no-tsa-certificate.xml");
+            doc.Save(path);
+
+            JObject info = ValidateOne(path);
+            Assert.False((bool)info["ValidationStatus"]);
+            Assert.Equal("Timestamp validation fail\n", (string)info["ValidationDetails"]);
+            Assert.Null((string)info["TSACertificate"]);
         }
 
         [Fact]
