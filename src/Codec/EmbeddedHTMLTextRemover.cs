@@ -80,11 +80,11 @@ internal class XObjectReader : IDisposable
                 {
                     Point actualPdfCoordinates = CalculateCenterPoint(textChunk.GetLocation());
                     Point imageNormalizedCoordinates =
-                        transformationMatrix.Transform(actualPdfCoordinates, null);
+                        transformationMatrix?.Transform(actualPdfCoordinates, null);
 
-                    // Chunks whose centre falls outside the image are set aside here; the rest lie
-                    // under it.
-                    if (!IsPointInUnitSquare(imageNormalizedCoordinates))
+                    // Chunks whose centre falls outside the image are set aside here, and so is every
+                    // chunk when the image has no area (no inverse); the rest lie under it.
+                    if (imageNormalizedCoordinates == null || !IsPointInUnitSquare(imageNormalizedCoordinates))
                         textInImage.Add(textChunk);
                 }
 
@@ -129,7 +129,8 @@ internal class XObjectReader : IDisposable
         }
 
         /// <summary>
-        /// Inverts the image CTM so that page points map into image space.
+        /// Inverts the image CTM so that page points map into image space; null when the image has
+        /// zero width or height.
         /// </summary>
         private AffineTransform CreateAffineTransform(Matrix pdfTransformationMatrix)
         {

@@ -263,13 +263,8 @@ namespace Codec
                 // position, so the line grouping follows drawing order.
                 foreach (TextChunk chunk in chunks)
                 {
-                    if (previous == null)
-                    {
-                        builder.Append(chunk.Text);
-                        lineText = chunk.Text;
-                        lineCount++;
-                    }
-                    else if (chunk.IsOnSameLine(previous))
+                    // The first chunk opens the first line, so it is searched like any new line.
+                    if (previous != null && chunk.IsOnSameLine(previous))
                     {
                         float gap =
                             chunk.GetGapTo(previous);
@@ -327,6 +322,7 @@ namespace Codec
                                     GetTextWidth(lineHeight, matchedText);
                                 width =
                                     GetTextWidth(lineHeight, searchText);
+                                height = lineHeight;
 
                                 matches.Locations.Add(new TextRectangle(
                                     chunk.EndPoint.Get(0) - offset,
@@ -345,6 +341,7 @@ namespace Codec
                                     lineHeight, matchedText);
                                 width =
                                     GetTextWidth(lineHeight, searchText);
+                                height = lineHeight;
 
                                 matches.Locations.Add(new TextRectangle(
                                     chunk.EndPoint.Get(0) - offset,
@@ -366,7 +363,7 @@ namespace Codec
                     }
                     else
                     {
-                        builder.Append('\n');
+                        builder.Append(previous != null ? "\n" : string.Empty);
                         builder.Append(chunk.Text);
                         lineText = chunk.Text;
                         lineCount++;
@@ -376,26 +373,23 @@ namespace Codec
                         matchIndex = FindMatchStart(lineText, searchKey);
                         if (matchIndex != -1)
                         {
-                            string prefix = lineText.Substring(0, matchIndex);
-                            // On a new line a rectangle is only added when nothing but whitespace
-                            // precedes the match. The line is still marked as matched, so the
-                            // first-match branch above will not fire for this line again.
-                            if (string.IsNullOrWhiteSpace(prefix))
-                            {
-                                prefix = lineText.Substring(matchIndex);
-                                float lineHeight =
-                                    chunk.ascentLine.GetEndPoint().Get(1) -
-                                    chunk.descentLine.GetEndPoint().Get(1);
-                                float offset =
-                                    GetTextWidth(lineHeight, prefix);
-                                width =
-                                    GetTextWidth(lineHeight, searchText);
+                            // X walks back from this chunk's end, so a match after other words on the
+                            // line is placed too. The line is marked as matched, so the first-match
+                            // branch above will not fire for this line again.
+                            string prefix = lineText.Substring(matchIndex);
+                            float lineHeight =
+                                chunk.ascentLine.GetEndPoint().Get(1) -
+                                chunk.descentLine.GetEndPoint().Get(1);
+                            float offset =
+                                GetTextWidth(lineHeight, prefix);
+                            width =
+                                GetTextWidth(lineHeight, searchText);
+                            height = lineHeight;
 
-                                matches.Locations.Add(new TextRectangle(
-                                    chunk.EndPoint.Get(0) - offset,
-                                    chunk.EndPoint.Get(1),
-                                    width, height));
-                            }
+                            matches.Locations.Add(new TextRectangle(
+                                chunk.EndPoint.Get(0) - offset,
+                                chunk.EndPoint.Get(1),
+                                width, height));
 
                             matchedLine = lineCount;
                             lastMatchIndex = matchIndex;

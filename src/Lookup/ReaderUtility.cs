@@ -132,7 +132,7 @@ namespace Lookup{
     {
       int firstOffset = objectStream.GetAsNumber(PdfName.First).IntValue();
       int count = objectStream.GetAsNumber(PdfName.N).IntValue();
-      byte[] content = this.ReadStreamBytes(objectStream, false);
+      byte[] content = this.ReadStreamBytes(objectStream, true);
       // Helpers read from the tokens field, so it is swapped for the decoded content and restored
       // in finally, including on early return.
       PdfTokenizer tokens_backup = tokens;
@@ -140,7 +140,7 @@ namespace Lookup{
       {
         this.tokens = new PdfTokenizer(new RandomAccessFileOrArray(new RandomAccessSourceFactory().CreateSource(content)));
 
-        for (int index = 0; index < count; index += 2)
+        for (int index = 0; index < count; index++)
         {
           if (!this.tokens.NextToken())
           {
@@ -243,8 +243,8 @@ namespace Lookup{
           foreach (TextChunk chunk in this.textChunks)
           {
             iText.Kernel.Geom.Point center = this.GetCenter(chunk.GetLocation());
-            iText.Kernel.Geom.Point imagePoint = inverse.Transform(center, null);
-            if (!this.IsOutsideImage(imagePoint))
+            iText.Kernel.Geom.Point imagePoint = inverse?.Transform(center, null);
+            if (imagePoint == null || !this.IsOutsideImage(imagePoint))
             {
               remaining.Add(chunk);
             }

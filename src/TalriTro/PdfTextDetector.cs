@@ -196,117 +196,107 @@ namespace TalriTro
 
                 foreach (TextChunk chunk in _locationalResult)
                 {
-                    if (lastChunk == null)
-                    {
-                        sb.Append(chunk.text);
-                        lineStr = chunk.text;
-                        linea++;
-                    }
-                    else
-                    {
-                        if (chunk.sameLine(lastChunk))
-                        {                            
-                            float dist = chunk.DistanceFromEndOf(lastChunk);
+                    // The first chunk opens the first line, so it is searched like any new line.
+                    if (lastChunk != null && chunk.sameLine(lastChunk))
+                    {                            
+                        float dist = chunk.DistanceFromEndOf(lastChunk);
 
-                            // A zero space width falls back to 0.232, so a backward jump still
-                            // counts as a word break.
-                            float singleSpaceWidth = chunk.singleSpaceWidth == 0 ? 0.232f : chunk.singleSpaceWidth;
+                        // A zero space width falls back to 0.232, so a backward jump still
+                        // counts as a word break.
+                        float singleSpaceWidth = chunk.singleSpaceWidth == 0 ? 0.232f : chunk.singleSpaceWidth;
 
-                            // A chunk that starts before the previous one ends is treated as a
-                            // word break. It adds a space to the page text and a marker to the
-                            // search line.
-                            if (dist < -singleSpaceWidth)
+                        // A chunk that starts before the previous one ends is treated as a
+                        // word break. It adds a space to the page text and a marker to the
+                        // search line.
+                        if (dist < -singleSpaceWidth)
+                        {
+                            sb.Append(' ');
+                            lineStr += A.decode(6195);
+                        }
+                        else if (SameLine(chunk, lastChunk))
+                        {
+                            // Adds a separator for a wide gap only when neither side already
+                            // has a space, so words are not split twice.
+                            if (!StartsWithSpace(chunk.text) && EndsWithSpace(lastChunk.text) == false)
                             {
                                 sb.Append(' ');
                                 lineStr += A.decode(6195);
                             }
-                            else if (SameLine(chunk, lastChunk))
-                            {
-                                // Adds a separator for a wide gap only when neither side already
-                                // has a space, so words are not split twice.
-                                if (!StartsWithSpace(chunk.text) && EndsWithSpace(lastChunk.text) == false)
-                                {
-                                    sb.Append(' ');
-                                    lineStr += A.decode(6195);
-                                }
-                            }
+                        }
                            
 
-                            sb.Append(chunk.text);
-                            lineStr += chunk.text;
-                            // The search is repeated on the whole line so far, so a phrase that
-                            // spans several chunks is found once its last chunk arrives.
-                            locationFind = IndexFullString(lineStr, searchtext_normal);
+                        sb.Append(chunk.text);
+                        lineStr += chunk.text;
+                        // The search is repeated on the whole line so far, so a phrase that
+                        // spans several chunks is found once its last chunk arrives.
+                        locationFind = IndexFullString(lineStr, searchtext_normal);
 
-                            if (locationFind != -1)
-                            {                                
-                                if (linea != lineaanterior)
+                        if (locationFind != -1)
+                        {                                
+                            if (linea != lineaanterior)
+                            {
+                                string antes = lineStr.Substring(0, locationFind);
+                                antes = lineStr.Substring(locationFind);
+                                // The font size is the chunk's height, taken as ascent end y
+                                // minus descent end y, and all widths are measured in Times at
+                                // that size.
+                                float wwidth = chunk.ascentLine.GetEndPoint().Get(1) - chunk.descentLine.GetEndPoint().Get(1);
+                                var width = Pwidth(wwidth, antes);
+                                pageHeight = Pwidth(wwidth, searchText);
+                                pageWidth = wwidth;
+                                // X moves back from the chunk end by the width of the text
+                                // from the match start to the line end. For example, with a
+                                // chunk end at x=300 and a width of 40, X=260.
+                                Position.Locations.Add(new RectangleJ(chunk.endLocation.Get(0) - width, chunk.endLocation.Get(1), pageHeight, pageWidth));
+                                lineaanterior = linea;
+                            }
+                            else
+                            {
+                                // Records a match only when its start index differs from the
+                                // last one, so the same occurrence seen again as more chunks
+                                // arrive is not added twice.
+                                if (locationFind != locationFindPrev)
                                 {
-                                    string antes = lineStr.Substring(0, locationFind);
-                                    antes = lineStr.Substring(locationFind);
-                                    // The font size is the chunk's height, taken as ascent end y
-                                    // minus descent end y, and all widths are measured in Times at
-                                    // that size.
                                     float wwidth = chunk.ascentLine.GetEndPoint().Get(1) - chunk.descentLine.GetEndPoint().Get(1);
+                                    string antes = lineStr.Substring(locationFind);
                                     var width = Pwidth(wwidth, antes);
                                     pageHeight = Pwidth(wwidth, searchText);
-                                    // X moves back from the chunk end by the width of the text
-                                    // from the match start to the line end. For example, with a
-                                    // chunk end at x=300 and a width of 40, X=260.
+                                    pageWidth = wwidth;
                                     Position.Locations.Add(new RectangleJ(chunk.endLocation.Get(0) - width, chunk.endLocation.Get(1), pageHeight, pageWidth));
                                     lineaanterior = linea;
                                 }
-                                else
-                                {
-                                    // Records a match only when its start index differs from the
-                                    // last one, so the same occurrence seen again as more chunks
-                                    // arrive is not added twice.
-                                    if (locationFind != locationFindPrev)
-                                    {
-                                        float wwidth = chunk.ascentLine.GetEndPoint().Get(1) - chunk.descentLine.GetEndPoint().Get(1);
-                                        string antes = lineStr.Substring(locationFind);
-                                        var width = Pwidth(wwidth, antes);
-                                        pageHeight = Pwidth(wwidth, searchText);
-                                        Position.Locations.Add(new RectangleJ(chunk.endLocation.Get(0) - width, chunk.endLocation.Get(1), pageHeight, pageWidth));
-                                        lineaanterior = linea;
-                                    }
-                                }
-
-                                locationFindPrev = locationFind;
-                                if (findAll == false)
-                                    break;
-                            }                            
-                        }
-                        else
-                        {
-                            sb.Append('\n');
-                            sb.Append(chunk.text);
-                            lineStr = chunk.text;
-                            linea++;
-                            // A new line resets the previous index, so an equal index on this line
-                            // is still treated as a new match.
-                            locationFindPrev = -1;
-                            locationFind = IndexFullString(lineStr, searchtext_normal);
-                            if (locationFind != -1)
-                            {
-                                string lineasearch = lineStr.Substring(0, locationFind);
-                                // On a fresh line a rectangle is added only if nothing but
-                                // whitespace comes before the match, because X is measured from
-                                // this single chunk's end.
-                                if (string.IsNullOrWhiteSpace(lineasearch))
-                                {
-                                    lineasearch = lineStr.Substring(locationFind);
-                                    float wwidth = chunk.ascentLine.GetEndPoint().Get(1) - chunk.descentLine.GetEndPoint().Get(1);
-                                    var width = Pwidth(wwidth, lineasearch);
-                                    pageHeight = Pwidth(wwidth, searchText);
-                                    Position.Locations.Add(new RectangleJ(chunk.endLocation.Get(0) - width, chunk.endLocation.Get(1), pageHeight, pageWidth));
-                                }
-                                lineaanterior = linea;
-                                locationFindPrev = locationFind;
-
-                                if (findAll == false)
-                                    break;
                             }
+
+                            locationFindPrev = locationFind;
+                            if (findAll == false)
+                                break;
+                        }                            
+                    }
+                    else
+                    {
+                        sb.Append(lastChunk != null ? "\n" : string.Empty);
+                        sb.Append(chunk.text);
+                        lineStr = chunk.text;
+                        linea++;
+                        // A new line resets the previous index, so an equal index on this line
+                        // is still treated as a new match.
+                        locationFindPrev = -1;
+                        locationFind = IndexFullString(lineStr, searchtext_normal);
+                        if (locationFind != -1)
+                        {
+                            // X is measured back from this single chunk's end, so a match after
+                            // other words in the chunk is placed too.
+                            string lineasearch = lineStr.Substring(locationFind);
+                            float wwidth = chunk.ascentLine.GetEndPoint().Get(1) - chunk.descentLine.GetEndPoint().Get(1);
+                            var width = Pwidth(wwidth, lineasearch);
+                            pageHeight = Pwidth(wwidth, searchText);
+                            pageWidth = wwidth;
+                            Position.Locations.Add(new RectangleJ(chunk.endLocation.Get(0) - width, chunk.endLocation.Get(1), pageHeight, pageWidth));
+                            lineaanterior = linea;
+                            locationFindPrev = locationFind;
+
+                            if (findAll == false)
+                                break;
                         }
                     }
 
