@@ -16,7 +16,7 @@ using Xunit;
 
 namespace TalriTro.Tests
 {
-    /// <summary>PdfSuspectFinder.SuspectCheck (job 6) and the text extraction under it.</summary>
+    /// <summary>PdfSuspectFinder.SuspectCheck and the text extraction under it.</summary>
     public class TamperCheckTests : IDisposable
     {
         private readonly string dir = Directory.CreateTempSubdirectory("tamper-tests").FullName;

@@ -1,5 +1,4 @@
-// Part of our stand-in for iText 7.2 (iText.Kernel.Geom.LineSegment, kept with the parser that uses it), which is not
-// available here: our own code.
+// Part of our stand-in for iText 7.2 (iText.Kernel.Geom.LineSegment), which is not available here: our own code.
 using System;
 
 namespace iText.Kernel.Geom
