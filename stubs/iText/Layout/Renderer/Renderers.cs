@@ -146,7 +146,7 @@ namespace iText.Layout.Renderer
         private List<string> Wrap(float width)
         {
             Paragraph p = paragraph;
-            float available = (width - 2 * p.margin - (p.italic ? 0.21256f * p.font.Ascent * p.fontSize : 0)) * 1000 / p.fontSize;
+            float available = (width - 2 * p.margin - (p.italic ? PdfCanvas.ItalicSkew * p.font.Ascent * p.fontSize : 0)) * 1000 / p.fontSize;
             List<string> lines = new List<string>();
             foreach (string source in p.text.Split('\n'))
             {

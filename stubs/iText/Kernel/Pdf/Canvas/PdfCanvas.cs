@@ -15,7 +15,7 @@ namespace iText.Kernel.Pdf.Canvas
     public class PdfCanvas
     {
         // Tangent of the slant that simulates italic text.
-        private const float ItalicSkew = 0.21256f;
+        internal const float ItalicSkew = 0.21256f;
 
         private readonly PdfStream contentStream;
         private readonly PdfResources resources;
