@@ -129,8 +129,7 @@ namespace iText.Signatures
                 range[i] = byteRange.GetAsNumber(i).LongValue();
             }
             byte[] output = (byte[])document.GetReader().GetOriginalBytes().Clone();
-            byte[] contents = externalSignatureContainer.Sign(RangeStream(output, range));
-            WriteContents(output, range, contents);
+            WriteContents(output, range, externalSignatureContainer.Sign(RangeStream(output, range)));
             outs.Write(output, 0, output.Length);
             outs.Flush();
         }

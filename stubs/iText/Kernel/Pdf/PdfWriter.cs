@@ -100,8 +100,7 @@ namespace iText.Kernel.Pdf
                     stream.SetEncodedData(compressed.ToArray());
                 }
                 offsets[reference] = pdf.position;
-                int nr = pdf.NumberOf(reference);
-                pdf.WriteString(nr + " " + (pdf.renumber != null ? 0 : reference.GetGenNumber()) + " obj\n");
+                pdf.WriteString(pdf.NumberOf(reference) + " " + (pdf.renumber != null ? 0 : reference.GetGenNumber()) + " obj\n");
                 pdf.Write(obj, true);
                 pdf.WriteString("\nendobj\n");
             }

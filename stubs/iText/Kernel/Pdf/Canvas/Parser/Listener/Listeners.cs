@@ -143,8 +143,7 @@ namespace iText.Kernel.Pdf.Canvas.Parser.Listener
             {
                 // Measured across the previous chunk's direction: the new start's distance from that line, and the gap along it.
                 Vector previousStart = last.GetStartLocation(), previousEnd = last.GetEndLocation(), start = location.GetStartLocation();
-                LineSegment previous = new LineSegment(previousStart, previousEnd);
-                float length = previous.GetLength();
+                float length = new LineSegment(previousStart, previousEnd).GetLength();
                 float dx = length > 0 ? (previousEnd.Get(0) - previousStart.Get(0)) / length : 1, dy = length > 0 ? (previousEnd.Get(1) - previousStart.Get(1)) / length : 0;
                 float ex = start.Get(0) - previousEnd.Get(0), ey = start.Get(1) - previousEnd.Get(1);
                 if (Math.Abs(ex * dy - ey * dx) > 1)
