@@ -13,16 +13,16 @@ namespace TalriTro
     /// </summary>
     public class ECDSASignature : iText.Signatures.IExternalSignature, pdf.ISignatureHash
     {
-        System.Security.Cryptography.X509Certificates.X509Certificate2 _CerCertificate;
-        private string _hashAl;
+        System.Security.Cryptography.X509Certificates.X509Certificate2 certificate;
+        private string hashAlgorithm;
 
         public ECDSASignature(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, string hashAlgorithm = "SHA256")
         {
-            this._CerCertificate = certificate;
+            this.certificate = certificate;
             // GetAllowedDigest maps the given name to its OID and GetDigest maps it back, so
             // differently written aliases end up as one canonical digest name.
-            this._hashAl = iText.Signatures.DigestAlgorithms.GetDigest(iText.Signatures.DigestAlgorithms.GetAllowedDigest(hashAlgorithm));
-            _encriptionAl = Codec.StringPool.ReadString(3500);
+            this.hashAlgorithm = iText.Signatures.DigestAlgorithms.GetDigest(iText.Signatures.DigestAlgorithms.GetAllowedDigest(hashAlgorithm));
+            encryptionAlgorithm = Codec.StringPool.ReadString(3500);
         }
 
 
@@ -32,22 +32,22 @@ namespace TalriTro
         {
             get
             {
-                return this._CerCertificate;
+                return this.certificate;
             }
             set
             {
-                this._CerCertificate = value;
+                this.certificate = value;
             }
         }
-        private string _encriptionAl;
+        private string encryptionAlgorithm;
         public string GetEncryptionAlgorithm()
         {
-            return this._encriptionAl;
+            return this.encryptionAlgorithm;
         }
 
         public string GetHashAlgorithm()
         {
-            return this._hashAl;
+            return this.hashAlgorithm;
         }
 
         /// <summary>
@@ -56,14 +56,14 @@ namespace TalriTro
         /// </summary>
         public byte[] Sign(byte[] message)
         {
-            using (System.Security.Cryptography.ECDsa key = this._CerCertificate.GetECDsaPrivateKey())
+            using (System.Security.Cryptography.ECDsa key = this.certificate.GetECDsaPrivateKey())
             {
                 if (key == null)
                     throw new ArgumentException("Certificate does not contain an ECDsa private key");
 
                 // The canonical name from the constructor is passed on as is, so it must also be a
                 // name that ECDsa.SignData accepts.
-                System.Security.Cryptography.HashAlgorithmName hashAlgorithmName = new System.Security.Cryptography.HashAlgorithmName(this._hashAl);
+                System.Security.Cryptography.HashAlgorithmName hashAlgorithmName = new System.Security.Cryptography.HashAlgorithmName(this.hashAlgorithm);
 
                 byte[] signature = key.SignData(message, hashAlgorithmName);
 
@@ -108,7 +108,7 @@ namespace TalriTro
         public byte[] SignHash(byte[] hashvalue)
         {
 
-            using (System.Security.Cryptography.ECDsa ecdsaKey = this._CerCertificate.GetECDsaPrivateKey())
+            using (System.Security.Cryptography.ECDsa ecdsaKey = this.certificate.GetECDsaPrivateKey())
             {
                 if (ecdsaKey == null)
                     throw new ArgumentException("Certificate does not contain an ECDsa private key");

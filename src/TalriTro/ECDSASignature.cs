@@ -8,17 +8,17 @@ namespace TalriTro
 {
     public class ECDSASignature : IExternalSignature, pdf.ISignatureHash
     {
-        private X509Certificate2 privatekey;
+        private X509Certificate2 certificate;
         private String hashAlgorithm;
         private String encryptionAlgorithm;
 
         public ECDSASignature(X509Certificate2 certificate, String hashAlgorithm = "SHA256"){
-            this.privatekey = certificate;
+            this.certificate = certificate;
             this.hashAlgorithm = DigestAlgorithms.GetDigest(DigestAlgorithms.GetAllowedDigest(hashAlgorithm));
             this.encryptionAlgorithm = "ECDSA";
         }
 
-        public X509Certificate2 Certificate { get => this.privatekey; set => this.privatekey = value; }
+        public X509Certificate2 Certificate { get => this.certificate; set => this.certificate = value; }
 
         public string GetEncryptionAlgorithm()
         {
@@ -32,7 +32,7 @@ namespace TalriTro
 
         public byte[] Sign(byte[] message)
         {
-            using (var csp = privatekey.GetECDsaPrivateKey())
+            using (var csp = certificate.GetECDsaPrivateKey())
             {
                 // This is null when the certificate has no ECDSA private key.
                 if (csp == null) throw new ArgumentException("Key not Valid");
@@ -56,7 +56,7 @@ namespace TalriTro
 
         public byte[] SignHash(byte[] hashvalue)
         {
-            using (var csp = privatekey.GetECDsaPrivateKey())
+            using (var csp = certificate.GetECDsaPrivateKey())
             {
                 if (csp == null) throw new ArgumentException("Key not Valid");
                 // The input must already be a digest. No hash is applied here.
