@@ -47,11 +47,10 @@ namespace TalriTro
 			{
 				if (rsa != null)
 				{
-					var hash = new HashAlgorithmName(_hashAlgorithm);
+					var hashName = new HashAlgorithmName(_hashAlgorithm);
 					// SignData hashes the message itself, so the caller passes raw data, not a
 					// digest.
-					var signature = rsa.SignData(message, hash, RSASignaturePadding.Pkcs1);
-					return signature;
+					return rsa.SignData(message, hashName, RSASignaturePadding.Pkcs1);
 				}
 				throw new Exception("Nguồn cung cấp sai định dạng" + _certificate.GetKeyAlgorithm());
 			}
@@ -82,9 +81,8 @@ namespace TalriTro
 			{
 				if (rsa != null)
 				{
-					var hash = new HashAlgorithmName(_hashAlgorithm);
-					var signature = rsa.SignHash(hashValue, hash, RSASignaturePadding.Pkcs1);
-					return signature;
+					var hashName = new HashAlgorithmName(_hashAlgorithm);
+					return rsa.SignHash(hashValue, hashName, RSASignaturePadding.Pkcs1);
 				}
 				throw new Exception("Nguồn cung cấp sai định dạng" + _certificate.GetKeyAlgorithm());
 			}
