@@ -493,10 +493,10 @@ namespace TalriTro
 
 
         /// <summary>
-        /// Finds where a visible signature box sigPage units wide should go, placed relative to
+        /// Finds where a visible signature box signatureWidth units wide should go, placed relative to
         /// text matching fieldName. Throws SignatureException when no match is found.
         /// </summary>
-        static void GetSigShowPageAndLocation(String srcFile, String fieldName, int sigPage, out int showOnPage, out int sigLocationX, out int sigLocationY)
+        static void GetSigShowPageAndLocation(String srcFile, String fieldName, int signatureWidth, out int showOnPage, out int sigLocationX, out int sigLocationY)
         {
             showOnPage = 1;
             sigLocationX = 0;
@@ -507,70 +507,70 @@ namespace TalriTro
             // every out value to be assigned before any normal return.
             if (String.IsNullOrEmpty(fieldName) == true) throw new ArgumentException("fieldName is empty");
 
-            List<RegexTextIndexHelper.GetTextByRegexPageLocationModel> getApprovedList = null;
-            List<RegexTextIndexHelper.GetTextByRegexPageLocationModel> getFieldNameList = RegexTextIndexHelper.GetTextByRegexPageLocation(srcFile, "guide", 0, false);
-            bool isKeywordApprovedExists = false;
-            // The flag name reads backwards: it is true when "guide" was NOT found. In that case
+            List<RegexTextIndexHelper.GetTextByRegexPageLocationModel> fieldNameMatches = null;
+            List<RegexTextIndexHelper.GetTextByRegexPageLocationModel> guideMatches = RegexTextIndexHelper.GetTextByRegexPageLocation(srcFile, "guide", 0, false);
+            bool isGuideMissing = false;
+            // isGuideMissing is true when "guide" was not found. In that case
             // the whole document is searched (page 0) and the last match is taken with no position
             // filter.
-            if (getFieldNameList.Count == 0)
+            if (guideMatches.Count == 0)
             {
-                isKeywordApprovedExists = true;
-                getApprovedList = RegexTextIndexHelper.GetTextByRegexPageLocation(srcFile, fieldName, 0, true);
+                isGuideMissing = true;
+                fieldNameMatches = RegexTextIndexHelper.GetTextByRegexPageLocation(srcFile, fieldName, 0, true);
             }
             else
             {
-                getApprovedList = RegexTextIndexHelper.GetTextByRegexPageLocation(srcFile, fieldName, getFieldNameList[0].Page, true);
+                fieldNameMatches = RegexTextIndexHelper.GetTextByRegexPageLocation(srcFile, fieldName, guideMatches[0].Page, true);
             }
 
-            if (getApprovedList.Count == 0)
+            if (fieldNameMatches.Count == 0)
             {
                 throw new Org.BouncyCastle.Security.SignatureException("Could not find page to show signature");
             }
             bool isfindLocation = false;
-            for (int i = 0; i < getApprovedList.Count; i++)
+            for (int i = 0; i < fieldNameMatches.Count; i++)
             {
-                RegexTextIndexHelper.GetTextByRegexPageLocationModel pattern = getApprovedList[i];
-                if (isKeywordApprovedExists == false)
+                RegexTextIndexHelper.GetTextByRegexPageLocationModel pageMatch = fieldNameMatches[i];
+                if (isGuideMissing == false)
                 {
                     // With a "guide" hit, only matches on the guide's page count. The search at
                     // line 479 was already limited to that page, so this only filters when that
                     // argument does not restrict the results.
-                    if (pattern.Page != getFieldNameList[0].Page) continue;
+                    if (pageMatch.Page != guideMatches[0].Page) continue;
                 }
-                RegexTextIndexHelper.FoundLocationModel arrLocation = pattern.Locations[0];
+                RegexTextIndexHelper.FoundLocationModel location = pageMatch.Locations[0];
                 // Scans the matches from last to first, so the first one that passes the filters
-                // is the last match on the page. When no match passes, arrLocation keeps
+                // is the last match on the page. When no match passes, location keeps
                 // Locations[0] from the line above.
-                for (int j = pattern.Locations.Count - 1; j >= 0; j--)
+                for (int j = pageMatch.Locations.Count - 1; j >= 0; j--)
                 {
-                    RegexTextIndexHelper.FoundLocationModel v = pattern.Locations[j];
-                    if (isKeywordApprovedExists == false)
+                    RegexTextIndexHelper.FoundLocationModel v = pageMatch.Locations[j];
+                    if (isGuideMissing == false)
                     {
                         // When the "guide" keyword is present, only matches at least
                         // TEXT_LEFT_SPACE units from the left edge and strictly below the first
                         // "guide" hit (smaller Y) are used.
                         if (v.X < TEXT_LEFT_SPACE) continue;
-                        if (v.Y >= getFieldNameList[0].Locations[0].Y) continue;
-                        arrLocation = v;
+                        if (v.Y >= guideMatches[0].Locations[0].Y) continue;
+                        location = v;
                         break;
                     }
                     else
                     {
-                        arrLocation = v;
+                        location = v;
                         break;
                     }
                 }
 
-                showOnPage = pattern.Page;
-                // Centres a box sigPage wide on the matched text: X = left + (Width - sigPage) /
-                // 2. For a match at X=300 with Width=100 and sigPage=180 this gives 300 +
+                showOnPage = pageMatch.Page;
+                // Centres a box signatureWidth wide on the matched text: X = left + (Width - signatureWidth) /
+                // 2. For a match at X=300 with Width=100 and signatureWidth=180 this gives 300 +
                 // (100-180)/2 = 260, so the box starts 40 units left of the text and can go
                 // negative near the left margin.
-                sigLocationX = (int)(arrLocation.X + (arrLocation.Width - sigPage) / 2);                
+                sigLocationX = (int)(location.X + (location.Width - signatureWidth) / 2);                
                 // Places the box three text heights above the match plus 10 units (PDF Y grows
                 // upward). With Y=500 and Height=12 this gives 500 + 36 + 10 = 546.
-                sigLocationY = (int)(arrLocation.Y + 3 * arrLocation.Height) + 10;
+                sigLocationY = (int)(location.Y + 3 * location.Height) + 10;
                 isfindLocation = true;
                 break;
             }
@@ -589,7 +589,7 @@ namespace TalriTro
             X509Certificate2 cert = GetCertificatByEmail("signer2@mail.example");
 
             string hashAlg = DigestAlgorithms.SHA256;
-            int sigPage = 250;
+            int signatureWidth = 250;
             int signatureHeight = 100;
             int showOnPage = 1;
             int sigLocationX = 0;
@@ -605,7 +605,7 @@ namespace TalriTro
             signer.SetSignatureText("Signer", "Signing time", true, true);
             signer.SignatureImage = PdfSigner.GetImageData(imageFile);
             signer.RenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION;
-            signer.Sign(showOnPage, sigLocationX, sigLocationY, sigPage, signatureHeight, tsaClient);
+            signer.Sign(showOnPage, sigLocationX, sigLocationY, signatureWidth, signatureHeight, tsaClient);
         }
 
         static void TestSmartSignVeltara()
@@ -619,12 +619,12 @@ namespace TalriTro
             X509Certificate2 cert = GetCertificatByEmail("signer2@mail.example");
 
             string hashAlg = DigestAlgorithms.SHA256;
-            int sigPage = 180;
+            int signatureWidth = 180;
             int signatureHeight = 100;
             int showOnPage = 1;
             int sigLocationX = 0;
             int sigLocationY = 0;
-            GetSigShowPageAndLocation(srcPDF, keySignature, sigPage, out showOnPage, out sigLocationX, out sigLocationY);
+            GetSigShowPageAndLocation(srcPDF, keySignature, signatureWidth, out showOnPage, out sigLocationX, out sigLocationY);
 
             PdfSigner signer = new PdfSigner(srcPDF, dstPDF, cert);
             signer.HashAlgorithm = hashAlg;
@@ -638,7 +638,7 @@ namespace TalriTro
 
             // The first deferred step prepares the signature field and a hash, and writes dstPDF.
             // GetDataToBeSign then returns the bytes the external key has to sign.
-            signer.SignDefferredStep1(showOnPage, sigLocationX, sigLocationY, sigPage, signatureHeight, true); 
+            signer.SignDefferredStep1(showOnPage, sigLocationX, sigLocationY, signatureWidth, signatureHeight, true); 
             Console.WriteLine("===============Buoc 1 done");
             String fieldName = signer.FieldName;
             byte[] docBytesHash = signer.GetDocBytesHash();
