@@ -235,7 +235,7 @@ namespace TalriTro
             string xades_file = @"..\..\..\TestCases\TestCases\eidas_test_file_manual_detached\manual_generate_detached\2022-06-20-14-07-48-577-7f7fa0f5-d3b2-4eb6-970b-71f404a50302.tmp.xml";
             string xades_file2 = @"..\..\..\TestCases\TestCases\eidas_test_file_manual_detached\manual_generate_detached\signed_xades.xml";
             X509Certificate2 fileCert = new X509Certificate2(@"..\..\key_store\windows\signer3@mail.example");
-            var c = GetCertificatByEmail(smartcaEmail);
+            var smartcaCert = GetCertificatByEmail(smartcaEmail);
 
 
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
@@ -253,13 +253,13 @@ namespace TalriTro
 
 
             // Gets the bytes to sign for the signature made with fileCert. They are signed with
-            // the key of c, and the result is written back into the saved document by
+            // the key of smartcaCert, and the result is written back into the saved document by
             // UpdateSignature.
             byte[] signatureValue = xs.GetSignatureValue();
             byte[] signed = null;
-            if (c.PublicKey.Oid.Value == "1.2.840.113549.1.1.1") //rsa
+            if (smartcaCert.PublicKey.Oid.Value == "1.2.840.113549.1.1.1") //rsa
             {
-                using (RSA signKey = c.GetRSAPrivateKey())
+                using (RSA signKey = smartcaCert.GetRSAPrivateKey())
                 {
                     // PSS is chosen only when the SignatureMethod URI is the RSA-MGF1 one. With
                     // the rsa-sha256 set at line 233, PKCS#1 v1.5 is always used.
@@ -269,9 +269,9 @@ namespace TalriTro
                         signed = signKey.SignHash(signatureValue, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 }
             }
-            else if (c.PublicKey.Oid.Value == "1.2.840.10045.2.1") //EC
+            else if (smartcaCert.PublicKey.Oid.Value == "1.2.840.10045.2.1") //EC
             {
-                using (ECDsa signKey = c.GetECDsaPrivateKey())
+                using (ECDsa signKey = smartcaCert.GetECDsaPrivateKey())
                 {
                     signed = signKey.SignHash(signatureValue);
                 }
