@@ -198,7 +198,7 @@ namespace TalriTro
 
 
             // A new signer combines the stored first-stage JWS with the external signature, and
-            // the result replaces the file read at line 163.
+            // the result replaces the file read above.
             signer = new JWSSigner(cert, strPrivateKey); //new custom signer
             signer.EncodeDeffered(sigToVerify, manualSignature);
             System.IO.File.WriteAllText(fileToWriteSignature, signer.Signature);
@@ -244,7 +244,7 @@ namespace TalriTro
             xs.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
             xs.SignaturePackaging = SignaturePackaging.EXTERNALLY_DETACHED;
             xs.ComputeSignature();
-            // The last argument differs from the one used at line 268; its meaning is defined in
+            // The last argument differs from the one xs2 uses below; its meaning is defined in
             // XadesSigner.
             xs.ExtendXades("http://203.0.113.10/tsa/service.tsp", "B-T", 1);
 
@@ -262,7 +262,7 @@ namespace TalriTro
                 using (RSA signKey = smartcaCert.GetRSAPrivateKey())
                 {
                     // PSS is chosen only when the SignatureMethod URI is the RSA-MGF1 one. With
-                    // the rsa-sha256 set at line 233, PKCS#1 v1.5 is always used.
+                    // the rsa-sha256 set above, PKCS#1 v1.5 is always used.
                     if (xs.SignatureMethod == "http://www.w3.org/2007/05/xmldsig-more#sha256-rsa-MGF1")
                         signed = signKey.SignHash(signatureValue, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
                     else
@@ -533,8 +533,8 @@ namespace TalriTro
                 RegexTextIndexHelper.GetTextByRegexPageLocationModel pageMatch = fieldNameMatches[i];
                 if (isGuideMissing == false)
                 {
-                    // With a "guide" hit, only matches on the guide's page count. The search at
-                    // line 479 was already limited to that page, so this only filters when that
+                    // With a "guide" hit, only matches on the guide's page count. The search
+                    // above was already limited to that page, so this only filters when that
                     // argument does not restrict the results.
                     if (pageMatch.Page != guideMatches[0].Page) continue;
                 }
