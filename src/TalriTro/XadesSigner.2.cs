@@ -352,7 +352,7 @@ namespace TalriTro
                 XadesService xadesService = new XadesService();
                 SignatureParameters parameters = new SignatureParameters();
                 parameters.SigningDate = DateTime.Now;
-                AsymmetricAlgorithm privateKey = null;
+                AsymmetricAlgorithm preSignKey = null;
                 // When SignatureMethod is null or empty, this switch is skipped and the signature
                 // and digest methods keep whatever defaults SignatureParameters has.
                 if (!string.IsNullOrEmpty(SignatureMethod))
@@ -366,9 +366,9 @@ namespace TalriTro
                             // DigestAlgorithm is not read here.
                             parameters.DigestMethod = FirmaXadesNet.Crypto.DigestMethod.SHA256; 
                             // Only the none-sha256 method supplies a key object to Signer. For
-                            // every other method, privateKey stays null when it is passed at line
-                            // 452.
-                            privateKey = new PreSignKey(Certificate);
+                            // every other method, preSignKey stays null when it is passed to the
+                            // Signer.
+                            preSignKey = new PreSignKey(Certificate);
                             break;
                         case XadesSigner.SHA256WITHRSA:
                             parameters.SignatureMethod = FirmaXadesNet.Crypto.SignatureMethod.SHA256withRSA;
@@ -472,7 +472,7 @@ namespace TalriTro
                 // that went into the signature. It is DateTime.Now, which is local time.
                 SigningTime = parameters.SigningDate;
 
-                using (var signer = new FirmaXadesNet.Crypto.Signer(Certificate, privateKey))
+                using (var signer = new FirmaXadesNet.Crypto.Signer(Certificate, preSignKey))
                 {
                     parameters.Signer = signer;
                     if (parameters.SignaturePackaging != FirmaXadesNet.Signature.Parameters.SignaturePackaging.EXTERNALLY_DETACHED)
@@ -762,11 +762,11 @@ namespace TalriTro
                         }
                         //Verify timestamp in value attribute
                         byte[] saveTimestampHash = timestampToken.TimeStampInfo.GetMessageImprintDigest();
-                        FirmaXadesNet.Crypto.DigestMethod dm = FirmaXadesNet.Crypto.DigestMethod.GetByOid(timestampToken.TimeStampInfo.HashAlgorithm.Algorithm.Id);
-                        System.Security.Cryptography.Xml.Transform t = null;
+                        FirmaXadesNet.Crypto.DigestMethod tsaDigestMethod = FirmaXadesNet.Crypto.DigestMethod.GetByOid(timestampToken.TimeStampInfo.HashAlgorithm.Algorithm.Id);
+                        System.Security.Cryptography.Xml.Transform transform = null;
                         if (signatureTimeStamp.CanonicalizationMethod != null)
                         {
-                            t = System.Security.Cryptography.CryptoConfig.CreateFromName(signatureTimeStamp.CanonicalizationMethod.Algorithm) as System.Security.Cryptography.Xml.Transform;
+                            transform = System.Security.Cryptography.CryptoConfig.CreateFromName(signatureTimeStamp.CanonicalizationMethod.Algorithm) as System.Security.Cryptography.Xml.Transform;
                         }
                         else
                         {
@@ -774,7 +774,7 @@ namespace TalriTro
                             // With no CanonicalizationMethod on the timestamp, inclusive C14N is
                             // used, so the recomputed digest matches only a timestamp produced
                             // over C14N output.
-                            t = new XmlDsigC14NTransform();
+                            transform = new XmlDsigC14NTransform();
                         }
 
                         ArrayList includedElements = new ArrayList();
@@ -783,7 +783,7 @@ namespace TalriTro
                         // The timestamp must cover the canonicalized ds:SignatureValue. This line
                         // recomputes that digest with the hash named in the token, so a mismatch
                         // means the timestamp belongs to some other signature value.
-                        byte[] computedhashValue = DigestUtil.ComputeHashValue(XMLUtil.ComputeValueOfElementList(sig.XadesSignature, includedElements, t), dm);
+                        byte[] computedhashValue = DigestUtil.ComputeHashValue(XMLUtil.ComputeValueOfElementList(sig.XadesSignature, includedElements, transform), tsaDigestMethod);
 
                         if (!Arrays.AreEqual(saveTimestampHash, computedhashValue))
                         {

@@ -46,7 +46,7 @@ namespace TalriTro
         public const string SHA512WITHECDSA = "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha512";
 
         // xml document need to sign
-        private String mXmlString;
+        private String mFileName;
         XmlDocument mDoc;
 
         SignatureDocument mSignedDocument;
@@ -89,7 +89,7 @@ namespace TalriTro
             mPolicyIdentifier = null; mPolicyHash = null; mPolicyUri = null;
             mCertificate = cert;
             mDoc = doc;
-            mXmlString = null;
+            mFileName = null;
             mExternalUri = null;
             mSignaturePackaging = ENVELOPED; // default signature packaging
             Authorization.ValidateLicense();
@@ -112,7 +112,7 @@ namespace TalriTro
             mPolicyIdentifier = null; mPolicyHash = null; mPolicyUri = null;
             mCertificate = cert;
             mDoc = XMLUtil.LoadDocument(docStream);
-            mXmlString = null;
+            mFileName = null;
             mExternalUri = null;
             mSignaturePackaging = ENVELOPED; // default
             Authorization.ValidateLicense();
@@ -138,7 +138,7 @@ namespace TalriTro
             // There is no document here, so packaging must stay EXTERNALLY_DETACHED, since every
             // other mode calls mDoc.Save.
             mDoc = null;
-            mXmlString = null;
+            mFileName = null;
             mExternalUri = externalContentUri;
             mSignaturePackaging = EXTERNALLY_DETACHED; // default signature packaging
             Authorization.ValidateLicense();
@@ -151,8 +151,8 @@ namespace TalriTro
         public XadesSigner(string filename)
         {
             // These two constructors set no certificate or signature method. They supply the input
-            // that Validate loads from mXmlString or mDoc.
-            mXmlString = filename;
+            // that Validate loads from mFileName or mDoc.
+            mFileName = filename;
             mDoc = null;
             Authorization.ValidateLicense();
         }
@@ -163,7 +163,7 @@ namespace TalriTro
         public XadesSigner(XmlDocument document)
         {
             mDoc = document;
-            mXmlString = null;
+            mFileName = null;
             Authorization.ValidateLicense();
         }
 
@@ -498,9 +498,9 @@ namespace TalriTro
             XadesService xadesService = new XadesService();
             SignatureDocument[] signatureDocuments = null;
             // A file path takes precedence over mDoc when both are set.
-            if (!string.IsNullOrEmpty(mXmlString))
+            if (!string.IsNullOrEmpty(mFileName))
             {
-                signatureDocuments = xadesService.Load(mXmlString);
+                signatureDocuments = xadesService.Load(mFileName);
             }
             else if ((mDoc != null))
             {
@@ -552,23 +552,23 @@ namespace TalriTro
                         var tst = new TimeStampToken(cms);
                         xmlSignatureInfo.TimeStampValue = tst.TimeStampInfo.GenTime;
 
-                        ICollection certCol = cms.GetSignerInfos().GetSigners();
+                        ICollection signers = cms.GetSignerInfos().GetSigners();
                         Org.BouncyCastle.X509.Store.IX509Store certs = tst.GetCertificates("Collection");
 
                         Org.BouncyCastle.X509.X509Certificate tsaCert = null;
                         // The TSA certificate is found by the issuer and serial number in the
                         // token's SignerID. If none matches, TSACertificate stays unset.
                         Org.BouncyCastle.X509.Store.X509CertStoreSelector tsaFilter = new Org.BouncyCastle.X509.Store.X509CertStoreSelector { Issuer = tst.SignerID.Issuer, SerialNumber = tst.SignerID.SerialNumber };
-                        IList tsaSelector = new ArrayList(certs.GetMatches(tsaFilter));
-                        if (tsaSelector.Count > 0)
+                        IList tsaMatches = new ArrayList(certs.GetMatches(tsaFilter));
+                        if (tsaMatches.Count > 0)
                         {
-                            tsaCert = (Org.BouncyCastle.X509.X509Certificate)tsaSelector[0];
+                            tsaCert = (Org.BouncyCastle.X509.X509Certificate)tsaMatches[0];
                             xmlSignatureInfo.TSACertificate = Convert.ToBase64String(tsaCert.GetEncoded());
                         }
 
                         // Only the first signer is ever checked, because both branches break. A
                         // TSA certificate not found above fails this check.
-                        foreach (SignerInformation signer in certCol)
+                        foreach (SignerInformation signer in signers)
                         {
                             if (tsaCert != null && signer.Verify(tsaCert))
                             {
