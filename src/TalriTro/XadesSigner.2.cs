@@ -536,8 +536,7 @@ namespace TalriTro
             }
             parameters.TimeStampClient = new TimeStampClient(tsaUrl);
 
-            XadesUpgraderService xadesUpgraderService = new XadesUpgraderService();
-            xadesUpgraderService.Upgrade(_signedDoc, signatureFormat, parameters);
+            new XadesUpgraderService().Upgrade(_signedDoc, signatureFormat, parameters);
         }
 
         /// <summary>

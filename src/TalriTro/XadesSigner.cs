@@ -239,7 +239,6 @@ namespace TalriTro
             string docInPath = null;
             try
             {
-                SignatureDocument signatureDocument = new SignatureDocument();
                 XadesService xadesService = new XadesService();
                 SignatureParameters parameters = new SignatureParameters();
                 parameters.SigningDate = DateTime.Now;
@@ -502,7 +501,7 @@ namespace TalriTro
             {
                 signatureDocuments = xadesService.Load(mFileName);
             }
-            else if ((mDoc != null))
+            else if (mDoc != null)
             {
                 signatureDocuments = xadesService.Load(mDoc);
             }
@@ -512,7 +511,7 @@ namespace TalriTro
                 XMLSignatureInfo xmlSignatureInfo = new XMLSignatureInfo();
                 xmlSignatureInfo.SignatureID = signatureDocument.XadesSignature.Signature.Id;
                 xmlSignatureInfo.SignatureFormat = signatureDocument.XadesSignature.SignatureStandard.ToString();
-                xmlSignatureInfo.SignerCertificate = Convert.ToBase64String(signatureDocument.XadesSignature.GetSigningCertificate().RawData); ;
+                xmlSignatureInfo.SignerCertificate = Convert.ToBase64String(signatureDocument.XadesSignature.GetSigningCertificate().RawData);
                 // MinValue marks a time that is absent, such as a plain XMLDSig signature or one
                 // without a timestamp.
                 xmlSignatureInfo.SigningTime = DateTime.MinValue;
