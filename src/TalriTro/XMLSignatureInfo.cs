@@ -76,9 +76,7 @@ namespace TalriTro
         public System.Security.Cryptography.X509Certificates.X509Certificate2 GetSignerCert()
         {
             if (SignerCertificate == null) return null;
-            System.Security.Cryptography.X509Certificates.X509Certificate2 cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(SignerCertificate));
-            if (cert != null) return cert;
-            else return null;
+            return new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(SignerCertificate));
         }
 
         /// <summary>
@@ -87,9 +85,7 @@ namespace TalriTro
         public System.Security.Cryptography.X509Certificates.X509Certificate2 GetTSACert()
         {
             if (TSACertificate == null) return null;
-            System.Security.Cryptography.X509Certificates.X509Certificate2 cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(TSACertificate));
-            if (cert != null) return cert;
-            else return null;
+            return new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(TSACertificate));
         }
     }
 }
