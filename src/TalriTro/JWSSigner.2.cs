@@ -330,14 +330,14 @@ namespace TalriTro
             Dictionaries.Append(protectedHeader, jwsHeaders);
 
             var jwsHeader = Encoding.UTF8.GetBytes(settings.JsonMapper.Serialize(protectedHeader));
-            var bytesToSign = Encoding.UTF8.GetBytes(Payload);
+            var payloadBytes = Encoding.UTF8.GetBytes(Payload);
 
 
-            var signingInput = ConstructSigningInput(jwsHeader, bytesToSign, true);
+            var signingInput = ConstructSigningInput(jwsHeader, payloadBytes, true);
 
-            var hmac = DigestUtilities.CalculateDigest(hashAlg, signingInput);
+            var digest = DigestUtilities.CalculateDigest(hashAlg, signingInput);
 
-            var token = Compact.Serialize(jwsHeader, bytesToSign, hmac);
+            var token = Compact.Serialize(jwsHeader, payloadBytes, digest);
 
             Signature = token;
         }
@@ -401,9 +401,9 @@ namespace TalriTro
             Signature = restoredJws;
         }
         
-        private static byte[] ConstructSigningInput(byte[] header, byte[] payload, bool detached = false)
+        private static byte[] ConstructSigningInput(byte[] header, byte[] payload, bool encodePayload = false)
         {
-            if (!detached)
+            if (!encodePayload)
             {
                 return Arrays.Concat(Encoding.UTF8.GetBytes(Compact.Serialize(header)), Encoding.UTF8.GetBytes("."), payload);
             }

@@ -373,7 +373,7 @@ namespace TalriTro
 
             byte[] header_bytes = System.Text.Encoding.UTF8.GetBytes(jwtSettings.JsonMapper.Serialize(header));
             byte[] payload_bytes = Encoding.UTF8.GetBytes(Payload);
-            byte[] toBeSigned = Concat(header_bytes, payload_bytes, true);
+            byte[] toBeSigned = ConstructSigningInput(header_bytes, payload_bytes, true);
             var digest = Org.BouncyCastle.Security.DigestUtilities.CalculateDigest(hashAlg, toBeSigned);
             string result = Compact.Serialize(header_bytes, payload_bytes, digest);
             Signature = result;
@@ -455,25 +455,25 @@ namespace TalriTro
         /// Create the signing input from header and payload
         /// </summary>
         /// <param name="header">Header to concatenate</param>
-        /// <param name="segment">Payload to concatenate</param>
-        /// <param name="silent">True to serialize header and payload together, false to append the raw payload to the serialized header</param>
+        /// <param name="payload">Payload to concatenate</param>
+        /// <param name="encodePayload">True to serialize header and payload together, false to append the raw payload to the serialized header</param>
         /// <returns></returns>
-        static private byte[] Concat(byte[] header, byte[] segment, bool silent)
+        static private byte[] ConstructSigningInput(byte[] header, byte[] payload, bool encodePayload)
         {
-            if (!silent)
+            if (!encodePayload)
             {
                 byte[][] dataBytes =
                 {
                     Encoding.UTF8.GetBytes(Compact.Serialize(header)),
                     Encoding.UTF8.GetBytes("."),
-                    segment
+                    payload
                 };
 
                 return Arrays.Concat(dataBytes);
 
             }
 
-            return Encoding.UTF8.GetBytes(Compact.Serialize(header, segment));
+            return Encoding.UTF8.GetBytes(Compact.Serialize(header, payload));
         }
     }
 }
