@@ -73,7 +73,6 @@ namespace TalriTro
             HashAlgorithm = hashAlg;
             AsymmetricAlgorithm key;
             JwsAlgorithm algorithm;
-            string token;
             if (Certificate.PublicKey.Oid.Value == "1.2.840.113549.1.1.1")
             {
                 key = Certificate.GetRSAPrivateKey();
@@ -153,12 +152,10 @@ namespace TalriTro
                 throw new Exception("Unsupported certificate type, only RSA or ECDSA are supported.");
             }
 
-            token = JWT.Encode(Payload, key, algorithm, jwsHeaders, null, new JwtOptions
+            Signature = JWT.Encode(Payload, key, algorithm, jwsHeaders, null, new JwtOptions
             {
                 DetachPayload = DetachPayload, EncodePayload = true
             });
-
-            Signature = token;
         }
 
         /// <summary>
@@ -337,9 +334,7 @@ namespace TalriTro
 
             var digest = DigestUtilities.CalculateDigest(hashAlg, signingInput);
 
-            var token = Compact.Serialize(jwsHeader, payloadBytes, digest);
-
-            Signature = token;
+            Signature = Compact.Serialize(jwsHeader, payloadBytes, digest);
         }
 
         public static byte[] GetSignature(string token)
@@ -349,8 +344,7 @@ namespace TalriTro
                 throw new Exception("Specified token is not a valid (3 parter) JOSE JWS");
             var headerBytes = parts.Next();
             var payloadBytes = parts.Next();
-            var signature = parts.Next();
-            return signature;
+            return parts.Next();
         }
 
         public void EncodeDeffered(string token, byte[] signature)
@@ -397,8 +391,7 @@ namespace TalriTro
             Certificate = new X509Certificate2(Convert.FromBase64String(x5cArray[0]));
             Payload = Encoding.UTF8.GetString(payloadBytes);
 
-            var restoredJws = Compact.Serialize(headerBytes, payloadBytes, signature);
-            Signature = restoredJws;
+            Signature = Compact.Serialize(headerBytes, payloadBytes, signature);
         }
         
         private static byte[] ConstructSigningInput(byte[] header, byte[] payload, bool encodePayload = false)

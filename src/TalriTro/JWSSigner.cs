@@ -176,13 +176,12 @@ namespace TalriTro
                 throw new Exception("Public key algorithm not supported");
             }
 
-            string result = JWT.Encode(Payload, privateKey, SigAlg, extraHeaders, settings: null,
+            Signature = JWT.Encode(Payload, privateKey, SigAlg, extraHeaders, settings: null,
                 options: new JwtOptions()
                 {
                     DetachPayload = DetachPayload,
                     EncodePayload = true,
                 });
-            Signature = result;
         }
         /// <summary>
         /// Decode a JWS Compact Serialization format and validate
@@ -375,8 +374,7 @@ namespace TalriTro
             byte[] payload_bytes = Encoding.UTF8.GetBytes(Payload);
             byte[] toBeSigned = ConstructSigningInput(header_bytes, payload_bytes, true);
             var digest = Org.BouncyCastle.Security.DigestUtilities.CalculateDigest(hashAlg, toBeSigned);
-            string result = Compact.Serialize(header_bytes, payload_bytes, digest);
-            Signature = result;
+            Signature = Compact.Serialize(header_bytes, payload_bytes, digest);
         }
         /// <summary>
         /// Get Signature value
@@ -393,8 +391,7 @@ namespace TalriTro
             }
             byte[] header = iter.Next(true);
             byte[] payload = iter.Next(true);
-            byte[] crypto = iter.Next(true);
-            return crypto;
+            return iter.Next(true);
         }
         /// <summary>
         /// Replace the signature value in a Jose token
@@ -448,8 +445,7 @@ namespace TalriTro
             string[] certs = JsonConvert.DeserializeObject<string[]>(x5c as string ?? JsonConvert.SerializeObject(x5c));
             Certificate = new X509Certificate2(System.Convert.FromBase64String(certs[0]));
             Payload = Encoding.UTF8.GetString(payload);
-            string result = Compact.Serialize(header, payload, signature);
-            Signature = result;
+            Signature = Compact.Serialize(header, payload, signature);
         }
         /// <summary>
         /// Create the signing input from header and payload
