@@ -27,14 +27,14 @@ namespace TalriTro
         /// Returns the list for the key, creating and storing an empty one on first use, so callers
         /// can append straight away.
         /// </summary>
-        private static List<int> getTextOrder(Dictionary<int, List<int>> dict, int page)
+        private static List<int> GetOrCreateList(Dictionary<int, List<int>> dict, int key)
         {
-            if (dict.ContainsKey(page))
-                return dict[page];
+            if (dict.ContainsKey(key))
+                return dict[key];
             else
             {
                 List<int> l = new List<int>();
-                dict[page] = l;
+                dict[key] = l;
                 return l;
             }
         }
@@ -43,7 +43,7 @@ namespace TalriTro
         /// Runs one scan. If it throws, its error message is stored under that type instead of
         /// ending the whole check.
         /// </summary>
-        private static void Add(Dictionary<PDFSuspectType, string> Suspects, PDFSuspectType type, System.Action action)
+        private static void RunCheck(Dictionary<PDFSuspectType, string> Suspects, PDFSuspectType type, System.Action action)
         {
             try
             {
@@ -69,7 +69,7 @@ namespace TalriTro
         /// from an escaped newline. For example, "a\nb" with a real newline becomes a\\nb... as
         /// a\nb shown on one line.
         /// </summary>
-        private static string TransformTo_(string text)
+        private static string EscapeLineBreaks(string text)
         {
             if (text != null)
             {
@@ -100,14 +100,14 @@ namespace TalriTro
                     Dictionary<int, List<int>> DuplicateRevisions = new Dictionary<int, List<int>>();
 
 
-                    Add(Suspects, PDFSuspectType.HideAndReplace, () =>
+                    RunCheck(Suspects, PDFSuspectType.HideAndReplace, () =>
                     {
                         foreach (var item in Revisions.FindObjectEntries())
                         {
 
-                            int pagenro = item.Key;
+                            int objectNr = item.Key;
                             List<Revision> values = item.Value;
-                            // A page with a single widget entry can't hold a duplicate.
+                            // An object found only once can't be a duplicate.
                             if (values.Count > 1)
                             {
                                 // Sorting puts equal revision numbers next to each other. For
@@ -119,7 +119,7 @@ namespace TalriTro
                                 foreach (var nr in revnrs)
                                 {
                                     if (lastnr == nr)
-                                        getTextOrder(DuplicateRevisions, nr).Add(pagenro);
+                                        GetOrCreateList(DuplicateRevisions, nr).Add(objectNr);
                                     lastnr = nr;
                                 }
 
@@ -130,18 +130,18 @@ namespace TalriTro
 
                     Dictionary<string, FieldSnapshot<string>> ChangedFields = new Dictionary<string, FieldSnapshot<string>>();
 
-                    Add(Suspects, PDFSuspectType.Replace, () =>
+                    RunCheck(Suspects, PDFSuspectType.Replace, () =>
                     {
                         foreach (var item in Forms.ReadFormFields())
                         {
                             var field = item.Value;
-                            var value = field.WidgetValues;
-                            var v = value.GetEnumerator();
+                            var widgetValues = field.WidgetValues;
+                            var v = widgetValues.GetEnumerator();
                             var firstvalue = v.MoveNext() ? v.Current : null;
                             // A field counts as changed when it has more than one widget value, or
                             // when its single value differs from the stored value after trimming
                             // both.
-                            Boolean changed = value.Count > 1 || (value.Count == 1 && !field.ActualValue.Trim().Equals(firstvalue.Trim()));
+                            Boolean changed = widgetValues.Count > 1 || (widgetValues.Count == 1 && !field.ActualValue.Trim().Equals(firstvalue.Trim()));
                             if (changed)
                                 ChangedFields[item.Key] = field;
                         }
@@ -150,7 +150,7 @@ namespace TalriTro
                     Dictionary<int, List<ImageOccurrence>> TextImages = new Dictionary<int, List<ImageOccurrence>>();
 
 
-                    Add(Suspects, PDFSuspectType.Hide, () =>
+                    RunCheck(Suspects, PDFSuspectType.Hide, () =>
                     {
                         foreach (var item in XObjects.GetHiddenTexts())
                         {
@@ -196,15 +196,15 @@ namespace TalriTro
                         sb.Append("Total: ").Append(ChangedFields.Count).Append(" pages\n");
                         foreach (var item in ChangedFields)
                         {
-                            var widgets = item.Value;
+                            var field = item.Value;
                             sb.Append('\t')
-                            .Append("SigField: '").Append(TransformTo_(item.Key)).Append("' ")
-                            .Append("actualvalue: '").Append(TransformTo_(widgets.ActualValue)).Append("' values: [");
+                            .Append("SigField: '").Append(EscapeLineBreaks(item.Key)).Append("' ")
+                            .Append("actualvalue: '").Append(EscapeLineBreaks(field.ActualValue)).Append("' values: [");
                             int n = 0;
-                            foreach (var item2 in widgets.WidgetValues)
+                            foreach (var item2 in field.WidgetValues)
                             {
                                 sb.Append(n > 0 ? "," : "")
-                                  .Append('"').Append(TransformTo_(item2)).Append('"');
+                                  .Append('"').Append(EscapeLineBreaks(item2)).Append('"');
                                 n++;
                             }
                             sb.Append('\n');
@@ -224,7 +224,7 @@ namespace TalriTro
                             .Append("page: ").Append(t.Page).Append(" PDFObj: ")
                             .Append(t.Xobject.GetPdfObject().GetIndirectReference().GetObjNumber()).Append(' ')
                             .Append(t.Xobject.GetPdfObject().GetIndirectReference().GetGenNumber())
-                            .Append(" text: '").Append(TransformTo_(t.Text)).Append("'\n");
+                            .Append(" text: '").Append(EscapeLineBreaks(t.Text)).Append("'\n");
                         }
                         Suspects[PDFSuspectType.Hide] = sb.ToString();
                     }

@@ -17,7 +17,7 @@ namespace TalriTro
         /// Returns the list stored under key, creating and storing an empty one first, so items
         /// added to the result stay in dict.
         /// </summary>
-        private static List<int> GetValue(Dictionary<int, List<int>> dict, int key)
+        private static List<int> GetOrCreateList(Dictionary<int, List<int>> dict, int key)
         {
             if (dict.ContainsKey(key))
                 return dict[key];
@@ -39,24 +39,24 @@ namespace TalriTro
             }
             catch(Exception e)
             {
-                var templShouldBe = "Problém PDF souboru ({0})";
+                var template = "Problém PDF souboru ({0})";
 
                 switch(type)
                 {
                     case PDFSuspectType.ReferenceToPage0:
-                        templShouldBe = "Problém PDF souboru - nepovolený odkaz placeholderu na stranu č. 0 ({0})";
+                        template = "Problém PDF souboru - nepovolený odkaz placeholderu na stranu č. 0 ({0})";
                         break;
                     case PDFSuspectType.ReferencesMananyDifferentDocs:
-                        templShouldBe = "Problém PDF souboru - nepovolená vazba na odlišné dokumenty pro více než stránek, než je povoleno ({0})";
+                        template = "Problém PDF souboru - nepovolená vazba na odlišné dokumenty pro více než stránek, než je povoleno ({0})";
                         break;
                     case PDFSuspectType.TooManySignatures:
-                        templShouldBe = "Problém PDF souboru - soubor je signován více než povolenými podpisy ({0})";
+                        template = "Problém PDF souboru - soubor je signován více než povolenými podpisy ({0})";
                         break;
                 }
 
                 // The exception message fills the {0} placeholder of whichever template matched
                 // the type.
-                string msg = string.Format(templShouldBe, e.Message);
+                string msg = string.Format(template, e.Message);
                 memo.Add(type, msg);
             }
         }
@@ -95,13 +95,13 @@ namespace TalriTro
                         try
                         {
                             images = new HiddenTextExtractor(new RandomAccessSourceFactory().CreateBestSource(pdf), new ReaderProperties());
-                            var pageRefsToPageZero = new Dictionary<int, List<int>>();
+                            var duplicateRevisions = new Dictionary<int, List<int>>();
 
                             RunCheck(memo, PDFSuspectType.TooManySignatures, delegate
                             {
                                 foreach (var kv in xref.ReadCompressedObjects())
                                 {
-                                    var pageNr = kv.Key;
+                                    var objectNr = kv.Key;
                                     var trailers = kv.Value;
                                     // Only keys with at least five entries are examined.
                                     if (trailers.Count > 4)
@@ -121,8 +121,8 @@ namespace TalriTro
                                         {
                                             if (lastNr == revNr)
                                             {
-                                                var list = GetValue(pageRefsToPageZero, revNr);
-                                                list.Add(pageNr);
+                                                var list = GetOrCreateList(duplicateRevisions, revNr);
+                                                list.Add(objectNr);
                                             }
                                             lastNr = revNr;
                                         }
@@ -131,13 +131,13 @@ namespace TalriTro
                             });
 
 
-                            var resourcesMappedByPageNumber = new Dictionary<string, FormField<String>>();
+                            var changedFields = new Dictionary<string, FormField<String>>();
 
                             RunCheck(memo, PDFSuspectType.ReferencesMananyDifferentDocs, delegate
                             {
                                 foreach (var kv in forms.c4a699cb87c64151046e662dc96828487()) {
-                                    FormField<string> resource = kv.Value;
-                                    ISet<string> widgets = resource.WidgetValues;
+                                    FormField<string> field = kv.Value;
+                                    ISet<string> widgets = field.WidgetValues;
                                     IEnumerator<string> widgetEnumerator = widgets.GetEnumerator();
                                     String valueOfFirstWidget = widgetEnumerator.MoveNext() ? widgetEnumerator.Current : null;
                                     // The && binds tighter than ||. A field is flagged when its
@@ -145,12 +145,12 @@ namespace TalriTro
                                     // value that differs from ActualValue after trimming. With
                                     // Count == 1 the first widget value is never null. Zero
                                     // widgets are never flagged.
-                                    if (widgets.Count > 1 || widgets.Count == 1 && !resource.ActualValue.Trim().Equals(valueOfFirstWidget.Trim()))
-                                        resourcesMappedByPageNumber[kv.Key] = resource;
+                                    if (widgets.Count > 1 || widgets.Count == 1 && !field.ActualValue.Trim().Equals(valueOfFirstWidget.Trim()))
+                                        changedFields[kv.Key] = field;
                                 }
                             });
 
-                            var suspects2 = new Dictionary<int, List<ImageOccurrence>>();
+                            var textImages = new Dictionary<int, List<ImageOccurrence>>();
 
                             RunCheck(memo, PDFSuspectType.ReferenceToPage0, delegate
                             {
@@ -162,18 +162,18 @@ namespace TalriTro
                                     // being present.
                                     var filtered = xobjMapped.Where(x => x.Xobject.GetPdfObject().GetIndirectReference() != null && x.Text.Trim().Length > 0).ToList();
                                     if (filtered.Count > 0)
-                                        suspects2[kv.Key] = filtered;
+                                        textImages[kv.Key] = filtered;
                                 }
                             });
 
-                            if (pageRefsToPageZero.Count > 0)
+                            if (duplicateRevisions.Count > 0)
                             {
                                 var sb = new StringBuilder();
                                 // The count is the number of revisions with repeats, not the
                                 // number of repeated keys. This result goes under
                                 // TooManySignatures, the same type its check used in RunCheck.
-                                sb.Append("Nalezeno ").Append(pageRefsToPageZero.Count).Append(" nepovolených odkazů na text, musí jich být 0: <br>");
-                                foreach (var kv in pageRefsToPageZero)
+                                sb.Append("Nalezeno ").Append(duplicateRevisions.Count).Append(" nepovolených odkazů na text, musí jich být 0: <br>");
+                                foreach (var kv in duplicateRevisions)
                                 {
                                     var key = kv.Key;
                                     sb.Append("<br>");
@@ -191,11 +191,11 @@ namespace TalriTro
                                 }
                                 memo[PDFSuspectType.TooManySignatures] = sb.ToString();
                             }
-                            if (resourcesMappedByPageNumber.Count > 0)
+                            if (changedFields.Count > 0)
                             {
                                 var sb = new StringBuilder();
-                                sb.Append("Nalezeno ").Append(resourcesMappedByPageNumber.Count).Append(" odkazů na více než dokumenty, musí jich být 0<br>");
-                                foreach (var kv in resourcesMappedByPageNumber)
+                                sb.Append("Nalezeno ").Append(changedFields.Count).Append(" odkazů na více než dokumenty, musí jich být 0<br>");
+                                foreach (var kv in changedFields)
                                 {
                                     var valObj = kv.Value;
                                     sb.Append("<br>");
@@ -216,14 +216,14 @@ namespace TalriTro
                                 memo[PDFSuspectType.ReferencesMananyDifferentDocs] = sb.ToString();
                             }
 
-                            if(suspects2.Count > 0)
+                            if(textImages.Count > 0)
                             {
                                 var sb = new StringBuilder();
 
                                 // The count is the number of pages with findings, while the loop
                                 // prints one line per occurrence across all those pages.
-                                sb.Append("Nalezeno ").Append(suspects2.Count).Append(" nepovolených odkazů na placeholder podpis, musí jich být 0<br>");
-                                foreach (var a in suspects2.Values.SelectMany(x => x))
+                                sb.Append("Nalezeno ").Append(textImages.Count).Append(" nepovolených odkazů na placeholder podpis, musí jich být 0<br>");
+                                foreach (var a in textImages.Values.SelectMany(x => x))
                                 {
                                     sb.Append("<br>");
                                     var p = a.Xobject.GetPdfObject().GetIndirectReference();
