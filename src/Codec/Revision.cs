@@ -7,8 +7,8 @@ namespace Codec;
 /// Indirect reference that also records the document revision it came from.
 /// </summary>
 internal class Revision(
-    PdfDocument document, int clNr, int objectNr, int revNr, long offset)
-    : iText.Kernel.Pdf.PdfIndirectReference(document, clNr, objectNr, offset)
+    PdfDocument document, int objNr, int genNr, int revNr, long offset)
+    : iText.Kernel.Pdf.PdfIndirectReference(document, objNr, genNr, offset)
 {
     public void SetObjectStreamNumber(int nr)
     {

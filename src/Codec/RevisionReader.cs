@@ -106,8 +106,8 @@ namespace Codec
             Dictionary<int, List<Revision>> dictionary,
             int revision)
         {
-            int first = ((PdfDictionary)stream).GetAsNumber(PdfName.First).IntValue();
-            int count = ((PdfDictionary)stream).GetAsNumber(PdfName.N).IntValue();
+            int first = stream.GetAsNumber(PdfName.First).IntValue();
+            int count = stream.GetAsNumber(PdfName.N).IntValue();
             byte[] bytes = ReadStreamBytes(stream, true);
             // ReadObject-style parsing uses tokens. The field is swapped to the decoded bytes and
             // restored in finally so the outer scan continues even after an exception.
@@ -140,7 +140,7 @@ namespace Codec
                     // Packed objects get generation 0 and their index in the stream instead of a
                     // file position.
                     Revision item = new Revision(this.pdfDocument, objectNumber, 0, revision, i);
-                    item.SetObjectStreamNumber(((PdfObject)stream).GetIndirectReference().GetObjNumber());
+                    item.SetObjectStreamNumber(stream.GetIndirectReference().GetObjNumber());
                     this.GetOrCreateList(dictionary, objectNumber).Add(item);
                 }
             }
@@ -156,9 +156,9 @@ namespace Codec
             {
                 return dictionary[objectNumber];
             }
-            List<Revision> source = new List<Revision>();
-            dictionary[objectNumber] = source;
-            return source;
+            List<Revision> list = new List<Revision>();
+            dictionary[objectNumber] = list;
+            return list;
         }
     }
 }

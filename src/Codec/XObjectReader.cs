@@ -74,7 +74,7 @@ internal class XObjectReader : IDisposable
                 Matrix matrix = renderInfo.GetImageCtm();
                 AffineTransform transformationMatrix = CreateAffineTransform(matrix);
 
-                List<TextChunk> textInImage = new List<TextChunk>(m_locationalResult.Count);
+                List<TextChunk> textOutsideImage = new List<TextChunk>(m_locationalResult.Count);
 
                 foreach (TextChunk textChunk in m_locationalResult)
                 {
@@ -85,14 +85,14 @@ internal class XObjectReader : IDisposable
                     // Chunks whose centre falls outside the image are set aside here, and so is every
                     // chunk when the image has no area (no inverse); the rest lie under it.
                     if (imageNormalizedCoordinates == null || !IsPointInUnitSquare(imageNormalizedCoordinates))
-                        textInImage.Add(textChunk);
+                        textOutsideImage.Add(textChunk);
                 }
 
                 // Only when some chunk lies under the image; an empty list records nothing.
-                if (textInImage.Count < m_locationalResult.Count)
+                if (textOutsideImage.Count < m_locationalResult.Count)
                 {
                     //Keep only the text within the image
-                    int removeCount = m_locationalResult.RemoveAll(textInImage.Contains);
+                    m_locationalResult.RemoveAll(textOutsideImage.Contains);
 
                     //Add the hidden text to list 
                     string hiddenText = GetResultantText();
@@ -103,7 +103,7 @@ internal class XObjectReader : IDisposable
                     m_locationalResult.Clear();
                     // Chunks under the image are not put back, so each is reported for one image
                     // at most.
-                    m_locationalResult.AddRange(textInImage);
+                    m_locationalResult.AddRange(textOutsideImage);
                 }
             }
 
