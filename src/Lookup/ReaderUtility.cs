@@ -150,7 +150,7 @@ namespace Lookup{
           {
             return;
           }
-          int objectNumber = (int)this.tokens.GetIntValue();
+          int objectNumber = this.tokens.GetIntValue();
           if (!this.tokens.NextToken())
           {
             return;
@@ -159,7 +159,7 @@ namespace Lookup{
           {
             return;
           }
-          int offset = (int)this.tokens.GetIntValue();
+          int offset = this.tokens.GetIntValue();
           // Objects stored in an object stream always have generation 0.
           CompressedObjectReference reference = new CompressedObjectReference(pdfDocument, objectNumber, 0, revision, index);
           reference.SetObjectStreamNumber(objectStream.GetIndirectReference().GetObjNumber());
@@ -210,7 +210,7 @@ namespace Lookup{
       {
         PdfPage page = this.document.GetPage(pageNumber);
         HiddenTextStrategy strategy = new HiddenTextStrategy(pageNumber);
-        string text = PdfTextExtractor.GetTextFromPage(page, strategy);
+        PdfTextExtractor.GetTextFromPage(page, strategy);
         result[pageNumber] = strategy.HiddenTexts;
         pageNumber++;
       }
@@ -253,7 +253,7 @@ namespace Lookup{
           {
             // The text reported is that of the chunks outside the range. After that, only the
             // chunks inside the range are kept, so no chunk is reported twice.
-            this.textChunks.RemoveAll(new Predicate<TextChunk>(remaining.Contains));
+            this.textChunks.RemoveAll(remaining.Contains);
             string hiddenText = this.GetResultantText();
             ImageOccurrence occurrence = new ImageOccurrence(this.PageNr, imageMatrix, hiddenText, imageInfo.GetImage());
             this.HiddenTexts.Add(occurrence);
@@ -292,7 +292,7 @@ namespace Lookup{
         {
           // The six values at indices 0, 1, 3, 4, 6 and 7 are the affine terms of iText's 3x3
           // matrix.
-          return new iText.Kernel.Geom.AffineTransform(matrix.Get(0), matrix.Get(1), matrix.Get(3), matrix.Get(4), matrix.Get(6), matrix.Get(7)).CreateInverse();
+          return new iText.Kernel.Geom.AffineTransform(matrix.Get(iText.Kernel.Geom.Matrix.I11), matrix.Get(iText.Kernel.Geom.Matrix.I12), matrix.Get(iText.Kernel.Geom.Matrix.I21), matrix.Get(iText.Kernel.Geom.Matrix.I22), matrix.Get(iText.Kernel.Geom.Matrix.I31), matrix.Get(iText.Kernel.Geom.Matrix.I32)).CreateInverse();
         }
         catch (iText.Kernel.Geom.NoninvertibleTransformException)
         {
