@@ -201,9 +201,9 @@ namespace Codec
                 string compactText = text.Replace(StringPool.ReadString(6081), string.Empty);
                 // Both sides are FormKD-normalized, so compatibility characters such as the "ﬁ"
                 // ligature compare equal to their plain letter sequences.
-                string normalizedSearch = searchText.ToString().Normalize(System.Text.NormalizationForm.FormKD);
+                string normalizedSearch = searchText.Normalize(System.Text.NormalizationForm.FormKD);
 
-                if (!compactText.ToString().Normalize(System.Text.NormalizationForm.FormKD)
+                if (!compactText.Normalize(System.Text.NormalizationForm.FormKD)
                     .Contains(normalizedSearch))
                 {
                     return false;
@@ -376,12 +376,12 @@ namespace Codec
                             // X walks back from this chunk's end, so a match after other words on the
                             // line is placed too. The line is marked as matched, so the first-match
                             // branch above will not fire for this line again.
-                            string prefix = lineText.Substring(matchIndex);
+                            string matchedText = lineText.Substring(matchIndex);
                             float lineHeight =
                                 chunk.ascentLine.GetEndPoint().Get(1) -
                                 chunk.descentLine.GetEndPoint().Get(1);
                             float offset =
-                                GetTextWidth(lineHeight, prefix);
+                                GetTextWidth(lineHeight, matchedText);
                             width =
                                 GetTextWidth(lineHeight, searchText);
                             height = lineHeight;
