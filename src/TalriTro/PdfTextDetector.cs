@@ -72,8 +72,8 @@ namespace TalriTro
             private int pagina;
             private string searchText;
             private TextPosition Position;
-            private float pageWidth;
-            private float pageHeight;
+            private float matchHeight;
+            private float matchWidth;
             /// <summary>
             /// When false, scanning stops after the first recorded match on the page.
             /// </summary>
@@ -131,9 +131,9 @@ namespace TalriTro
             /// </summary>
             private bool FindSubstring(string text, string str)
             {
-                string s1 = text.Replace(A.decode(6195), string.Empty);
-                string s2 = str.ToString().Normalize(NormalizationForm.FormKD);
-                if (!s1.ToString().Normalize(NormalizationForm.FormKD).Contains(s2))
+                string compactText = text.Replace(A.decode(6195), string.Empty);
+                string normalizedSearch = str.Normalize(NormalizationForm.FormKD);
+                if (!compactText.Normalize(NormalizationForm.FormKD).Contains(normalizedSearch))
                     return false;
                 return true;
             }
@@ -159,7 +159,7 @@ namespace TalriTro
             /// chunk starts more than one space width before the previous chunk ends. A space width
             /// below 0.1 disables the check.
             /// </summary>
-            private bool SameLine(TextChunk chunk, TextChunk lastChunk)
+            private bool IsChunkSpaced(TextChunk chunk, TextChunk lastChunk)
             {
                 if (chunk.singleSpaceWidth < 0.1f)
                     return false;
@@ -213,7 +213,7 @@ namespace TalriTro
                             sb.Append(' ');
                             lineStr += A.decode(6195);
                         }
-                        else if (SameLine(chunk, lastChunk))
+                        else if (IsChunkSpaced(chunk, lastChunk))
                         {
                             // Adds a separator for a wide gap only when neither side already
                             // has a space, so words are not split twice.
@@ -235,19 +235,18 @@ namespace TalriTro
                         {                                
                             if (linea != lineaanterior)
                             {
-                                string antes = lineStr.Substring(0, locationFind);
-                                antes = lineStr.Substring(locationFind);
+                                string matchedText = lineStr.Substring(locationFind);
                                 // The font size is the chunk's height, taken as ascent end y
                                 // minus descent end y, and all widths are measured in Times at
                                 // that size.
-                                float wwidth = chunk.ascentLine.GetEndPoint().Get(1) - chunk.descentLine.GetEndPoint().Get(1);
-                                var width = Pwidth(wwidth, antes);
-                                pageHeight = Pwidth(wwidth, searchText);
-                                pageWidth = wwidth;
+                                float lineHeight = chunk.ascentLine.GetEndPoint().Get(1) - chunk.descentLine.GetEndPoint().Get(1);
+                                var offset = Pwidth(lineHeight, matchedText);
+                                matchWidth = Pwidth(lineHeight, searchText);
+                                matchHeight = lineHeight;
                                 // X moves back from the chunk end by the width of the text
                                 // from the match start to the line end. For example, with a
                                 // chunk end at x=300 and a width of 40, X=260.
-                                Position.Locations.Add(new RectangleJ(chunk.endLocation.Get(0) - width, chunk.endLocation.Get(1), pageHeight, pageWidth));
+                                Position.Locations.Add(new RectangleJ(chunk.endLocation.Get(0) - offset, chunk.endLocation.Get(1), matchWidth, matchHeight));
                                 lineaanterior = linea;
                             }
                             else
@@ -257,12 +256,12 @@ namespace TalriTro
                                 // arrive is not added twice.
                                 if (locationFind != locationFindPrev)
                                 {
-                                    float wwidth = chunk.ascentLine.GetEndPoint().Get(1) - chunk.descentLine.GetEndPoint().Get(1);
-                                    string antes = lineStr.Substring(locationFind);
-                                    var width = Pwidth(wwidth, antes);
-                                    pageHeight = Pwidth(wwidth, searchText);
-                                    pageWidth = wwidth;
-                                    Position.Locations.Add(new RectangleJ(chunk.endLocation.Get(0) - width, chunk.endLocation.Get(1), pageHeight, pageWidth));
+                                    float lineHeight = chunk.ascentLine.GetEndPoint().Get(1) - chunk.descentLine.GetEndPoint().Get(1);
+                                    string matchedText = lineStr.Substring(locationFind);
+                                    var offset = Pwidth(lineHeight, matchedText);
+                                    matchWidth = Pwidth(lineHeight, searchText);
+                                    matchHeight = lineHeight;
+                                    Position.Locations.Add(new RectangleJ(chunk.endLocation.Get(0) - offset, chunk.endLocation.Get(1), matchWidth, matchHeight));
                                     lineaanterior = linea;
                                 }
                             }
@@ -286,12 +285,12 @@ namespace TalriTro
                         {
                             // X is measured back from this single chunk's end, so a match after
                             // other words in the chunk is placed too.
-                            string lineasearch = lineStr.Substring(locationFind);
-                            float wwidth = chunk.ascentLine.GetEndPoint().Get(1) - chunk.descentLine.GetEndPoint().Get(1);
-                            var width = Pwidth(wwidth, lineasearch);
-                            pageHeight = Pwidth(wwidth, searchText);
-                            pageWidth = wwidth;
-                            Position.Locations.Add(new RectangleJ(chunk.endLocation.Get(0) - width, chunk.endLocation.Get(1), pageHeight, pageWidth));
+                            string matchedText = lineStr.Substring(locationFind);
+                            float lineHeight = chunk.ascentLine.GetEndPoint().Get(1) - chunk.descentLine.GetEndPoint().Get(1);
+                            var offset = Pwidth(lineHeight, matchedText);
+                            matchWidth = Pwidth(lineHeight, searchText);
+                            matchHeight = lineHeight;
+                            Position.Locations.Add(new RectangleJ(chunk.endLocation.Get(0) - offset, chunk.endLocation.Get(1), matchWidth, matchHeight));
                             lineaanterior = linea;
                             locationFindPrev = locationFind;
 
@@ -464,8 +463,7 @@ namespace TalriTro
                      */
                 public float DistanceFromEndOf(TextChunk other)
                 {
-                    float distance = _distParallelStart - other._distParallelEnd;
-                    return distance;
+                    return _distParallelStart - other._distParallelEnd;
                 }
 
 
@@ -567,7 +565,7 @@ namespace TalriTro
 
                     // GetTextFromPage calls GetResultantText, which fills the strategy's
                     // rectangles. The returned text itself is not used further.
-                    string currentText = PdfTextExtractor.GetTextFromPage(pdfDoc.GetPage(page), strategy);
+                    PdfTextExtractor.GetTextFromPage(pdfDoc.GetPage(page), strategy);
 
                     if (strategy.GetTextPosition.Locations.Count > 0)
                     {
@@ -586,7 +584,7 @@ namespace TalriTro
                         LocationTextExtractionStrategyEx strategy = new LocationTextExtractionStrategyEx(i, text, findAll);
 
 
-                        string currentText = PdfTextExtractor.GetTextFromPage(pdfDoc.GetPage(i), strategy);
+                        PdfTextExtractor.GetTextFromPage(pdfDoc.GetPage(i), strategy);
 
                         if (strategy.GetTextPosition.Locations.Count > 0)
                         {
