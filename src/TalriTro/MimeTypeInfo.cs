@@ -240,14 +240,14 @@ namespace TalriTro
             // extension, not just one at the start. The result is lowercased so it can be compared
             // against the table keys under the case-sensitive comparer. Keys must therefore be
             // stored in the same normalised form: without the removed token and in lower case.
-            string path = Path.GetExtension(filename).Replace(StringTable.Get(5476), string.Empty).ToLower();
+            string extension = Path.GetExtension(filename).Replace(StringTable.Get(5476), string.Empty).ToLower();
 
             // Keys is the dictionary's key collection, so this Contains call is a hashed lookup
             // using the same comparer as the indexer below, not a linear scan. The indexer on the
             // next line cannot throw KeyNotFoundException, because it only runs after this check
             // has found the key.
-            if (_mappings.Keys.Contains(path))
-                return _mappings[path];
+            if (_mappings.Keys.Contains(extension))
+                return _mappings[extension];
 
             // Reached for an empty extension and for any extension that is not a key in the table.
             return StringTable.Get(9438);
