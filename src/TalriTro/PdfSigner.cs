@@ -205,8 +205,8 @@ namespace TalriTro
                     }
                     textCanvas = new Canvas(canvas, new Rectangle(rect.GetWidth(), rect.GetHeight()));
                     text = new Paragraph(SignatureDescription).SetFont(textFont).SetMargin(0).SetMultipliedLeading(1);
-                    Paragraph t = text.SetTextAlignment(TextAlignment.LEFT);
-                    Paragraph f = text.SetFontColor(TextColor);
+                    _ = text.SetTextAlignment(TextAlignment.LEFT);
+                    _ = text.SetFontColor(TextColor);
                     if (descriptionStyleItalic)
                     {
                         _ = text.SetItalic();
@@ -277,8 +277,6 @@ namespace TalriTro
                     {
                         SignatureDescription = GetDefaultDescription(Certificate, true, false, true, true);
                     }
-                    float textWidth2 = textWidth;
-                    float textHeight2 = textHeight;
                     float w = SignatureImage.GetWidth();
                     float h = SignatureImage.GetHeight();
                     float iar = w / h; // imageWidth / imageHeight
@@ -287,9 +285,9 @@ namespace TalriTro
                     // of 100 gives 35 for the image and 65 for the text.
                     if (SignatureStyle == 1)
                     {
-                        float graphicRectHeight = textHeight2 * 7 / 20;
-                        Rectangle graphicRect2 = new Rectangle(0, textHeight2 - graphicRectHeight, textWidth2, graphicRectHeight);
-                        Rectangle descriptionRect = new Rectangle(0, 0, textWidth2, textHeight2 - graphicRectHeight);
+                        float graphicRectHeight = textHeight * 7 / 20;
+                        Rectangle graphicRect2 = new Rectangle(0, textHeight - graphicRectHeight, textWidth, graphicRectHeight);
+                        Rectangle descriptionRect = new Rectangle(0, 0, textWidth, textHeight - graphicRectHeight);
                         CreateGraphic(canvas, graphicRect2);
                         CreateText(canvas, textFont, descriptionRect, VerticalAlignment.MIDDLE);
                     }
@@ -298,16 +296,16 @@ namespace TalriTro
                         // ar compares the box width with 40% of its height. Example: a 200x50 box
                         // gives ar 10; a 300x100 image gives iar 3. Because ar > iar, the image
                         // column becomes 50*300/100 = 150 instead of the default 200/2.5 = 80.
-                        float ar = textWidth2 / (0.4f * textHeight2); // aspect ratio
-                        float graphicRectWidth = textWidth2 / 2.5f;
+                        float ar = textWidth / (0.4f * textHeight); // aspect ratio
+                        float graphicRectWidth = textWidth / 2.5f;
 
                         // Looks prettier this way
                         if (ar > iar)
                         {
-                            graphicRectWidth = (textHeight2 * w) / h;
+                            graphicRectWidth = (textHeight * w) / h;
                         }
-                        Rectangle graphicRect = new Rectangle(0, 0, graphicRectWidth, textHeight2);
-                        Rectangle descriptionRect = new Rectangle(graphicRectWidth, 0, textWidth2 - graphicRectWidth, textHeight2);
+                        Rectangle graphicRect = new Rectangle(0, 0, graphicRectWidth, textHeight);
+                        Rectangle descriptionRect = new Rectangle(graphicRectWidth, 0, textWidth - graphicRectWidth, textHeight);
 
                         VerticalAlignment descriptionAlignment = VerticalAlignment.MIDDLE;
                         // Style 2 top-aligns the description next to the image; any other style
@@ -328,8 +326,8 @@ namespace TalriTro
                     Rectangle descriptionRect2 = new Rectangle(textWidth, textHeight);
                     textCanvas = new Canvas(canvas, descriptionRect2);
                     text = new Paragraph(SignatureDescription).SetFont(textFont).SetMargin(0).SetMultipliedLeading(1);
-                    Paragraph t = text.SetTextAlignment(TextAlignment.LEFT);
-                    Paragraph f = text.SetFontColor(TextColor);
+                    _ = text.SetTextAlignment(TextAlignment.LEFT);
+                    _ = text.SetFontColor(TextColor);
                     if (DescriptionStyleItalic)
                     {
                         _ = text.SetItalic();
@@ -449,7 +447,7 @@ namespace TalriTro
                     PdfSignatureAppearance appearance = pdfSigner.GetSignatureAppearance();
 
                     // Tạo hiển thị chữ ký
-                    Rectangle rect = new Rectangle((float)llx, (float)lly, (float)width, (float)height);
+                    Rectangle rect = new Rectangle(llx, lly, width, height);
                     float left = rect.GetLeft();
                     float bottom = rect.GetBottom();
                     float right = rect.GetRight();
@@ -674,7 +672,7 @@ namespace TalriTro
                         signer.SetCertificationLevel(iText.Signatures.PdfSigner.CERTIFIED_FORM_FILLING);
                     }
                     PdfSignatureAppearance appearance = signer.GetSignatureAppearance();
-                    Rectangle rect = new Rectangle((float)llx, (float)lly, (float)width, (float)height);
+                    Rectangle rect = new Rectangle(llx, lly, width, height);
 
                     appearance.SetPageRect(rect);
                     appearance.SetPageNumber(pageNumber);
@@ -1099,14 +1097,14 @@ namespace TalriTro
         {
             Canvas graphicCanvas = new Canvas(canvas, rect);
             Image img = new Image(signatureImage);
-            Image img2 = img.SetAutoScale(true).SetHorizontalAlignment(HorizontalAlignment.CENTER);
+            _ = img.SetAutoScale(true).SetHorizontalAlignment(HorizontalAlignment.CENTER);
             _ = img.SetMaxWidth(rect.GetWidth());
             _ = img.SetMaxHeight(rect.GetHeight());
             Div graphicDiv = new Div();
             _ = graphicDiv.SetWidth(rect.GetWidth());
-            Div div = graphicDiv.SetHeight(rect.GetHeight());
-            Div div2 = graphicDiv.SetVerticalAlignment(VerticalAlignment.MIDDLE);
-            Div div3 = graphicDiv.SetHorizontalAlignment(HorizontalAlignment.CENTER);
+            _ = graphicDiv.SetHeight(rect.GetHeight());
+            _ = graphicDiv.SetVerticalAlignment(VerticalAlignment.MIDDLE);
+            _ = graphicDiv.SetHorizontalAlignment(HorizontalAlignment.CENTER);
             _ = graphicDiv.Add(img);
             _ = graphicCanvas.Add(graphicDiv);
         }
@@ -1120,14 +1118,14 @@ namespace TalriTro
         {
             Canvas textCanvas = new Canvas(canvas, rect);
             Paragraph text = new Paragraph(SignatureDescription).SetFont(font).SetMargin(0).SetMultipliedLeading(1);
-            Paragraph t = text.SetFontColor(TextColor);
-            Paragraph t2 = text.SetTextAlignment(TextAlignment.LEFT);
+            _ = text.SetFontColor(TextColor);
+            _ = text.SetTextAlignment(TextAlignment.LEFT);
             float fontSize = descriptionFontSize;
             if (descriptionFontSize == 0)
             {
                 fontSize = FindFontSize(text, textCanvas, rect);
             }
-            Paragraph t3 = text.SetFontSize(fontSize);
+            _ = text.SetFontSize(fontSize);
             if (alignment == VerticalAlignment.TOP)
             {
                 _ = textCanvas.Add(text);
@@ -1136,10 +1134,10 @@ namespace TalriTro
 
             Div textDiv = new Div();
             _ = textDiv.SetWidth(rect.GetWidth());
-            Div div = textDiv.SetHeight(rect.GetHeight());
-            Div div2 = textDiv.SetVerticalAlignment(alignment);
-            Div div3 = textDiv.Add(text);
-            Canvas canvas2 = textCanvas.Add(textDiv);
+            _ = textDiv.SetHeight(rect.GetHeight());
+            _ = textDiv.SetVerticalAlignment(alignment);
+            _ = textDiv.Add(text);
+            _ = textCanvas.Add(textDiv);
         }
         #endregion
 
@@ -1174,8 +1172,8 @@ namespace TalriTro
 
             public void ModifySigningDictionary(PdfDictionary signDic)
             {
-                PdfObject o = signDic.Put(PdfName.Filter, filter);
-                PdfObject o2 = signDic.Put(PdfName.SubFilter, subFilter);
+                signDic.Put(PdfName.Filter, filter);
+                signDic.Put(PdfName.SubFilter, subFilter);
             }
         }
 
