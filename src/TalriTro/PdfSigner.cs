@@ -123,14 +123,14 @@ namespace TalriTro
         /// <summary>
         /// Create signature appearance
         /// </summary>
-        private void CreateApperance(PdfDocument document, PdfSignatureAppearance signaApperance, Rectangle rect)
+        private void CreateApperance(PdfDocument document, PdfSignatureAppearance appearance, Rectangle rect)
         {
-            PdfCanvas canvas = new PdfCanvas(signaApperance.GetLayer2(), document);
+            PdfCanvas canvas = new PdfCanvas(appearance.GetLayer2(), document);
 
 
             PdfFont textFont = PdfFontFactory.CreateFont(Resources.times, "Identity-H", PdfFontFactory.EmbeddingStrategy.PREFER_EMBEDDED);
             textFont.SetSubset(false);
-            signaApperance.SetLayer2Font(textFont);
+            appearance.SetLayer2Font(textFont);
 
             Paragraph text = null;
             Canvas textCanvas = null;
@@ -228,9 +228,9 @@ namespace TalriTro
         /// (x, y) lands at (rect width - y, x), so the layout origin sits at the lower-right corner
         /// of rect.
         /// </summary>
-        private void CreateApperance(PdfDocument document, PdfSignatureAppearance signaApperance, Rectangle rect, int pageRotation)
+        private void CreateApperance(PdfDocument document, PdfSignatureAppearance appearance, Rectangle rect, int pageRotation)
         {
-            PdfCanvas canvas = new PdfCanvas(signaApperance.GetLayer2(), document);
+            PdfCanvas canvas = new PdfCanvas(appearance.GetLayer2(), document);
             float textWidth = rect.GetWidth();
             float textHeight = rect.GetHeight();
 
@@ -252,7 +252,7 @@ namespace TalriTro
             }
             PdfFont textFont = PdfFontFactory.CreateFont(Resources.times, "Identity-H", PdfFontFactory.EmbeddingStrategy.PREFER_EMBEDDED);
             textFont.SetSubset(false);
-            signaApperance.SetLayer2Font(textFont);
+            appearance.SetLayer2Font(textFont);
 
             Paragraph text = null;
             Canvas textCanvas = null;
@@ -277,9 +277,9 @@ namespace TalriTro
                     {
                         SignatureDescription = GetDefaultDescription(Certificate, true, false, true, true);
                     }
-                    float w = SignatureImage.GetWidth();
-                    float h = SignatureImage.GetHeight();
-                    float iar = w / h; // imageWidth / imageHeight
+                    float iw = SignatureImage.GetWidth();
+                    float ih = SignatureImage.GetHeight();
+                    float iar = iw / ih; // imageWidth / imageHeight
 
                     // Style 1 stacks the image in the top 7/20 of the box above the text. A height
                     // of 100 gives 35 for the image and 65 for the text.
@@ -302,7 +302,7 @@ namespace TalriTro
                         // Looks prettier this way
                         if (ar > iar)
                         {
-                            graphicRectWidth = (textHeight * w) / h;
+                            graphicRectWidth = (textHeight * iw) / ih;
                         }
                         Rectangle graphicRect = new Rectangle(0, 0, graphicRectWidth, textHeight);
                         Rectangle descriptionRect = new Rectangle(graphicRectWidth, 0, textWidth - graphicRectWidth, textHeight);
@@ -352,11 +352,11 @@ namespace TalriTro
         /// </summary>
         private float FindFontSize(Paragraph text, Canvas canvas, Rectangle rect)
         {
-            float MIN_FONT_SIZE = 1f;
-            float MAX_FONT_SIZE = 100f;
-            while (Math.Abs(MIN_FONT_SIZE - MAX_FONT_SIZE) > 0.02f)
+            float left = 1f;
+            float right = 100f;
+            while (Math.Abs(left - right) > 0.02f)
             {
-                float fontSize = (MIN_FONT_SIZE + MAX_FONT_SIZE) / 2;
+                float fontSize = (left + right) / 2;
                 text.SetFontSize(fontSize);
                 iText.Layout.Renderer.IRenderer textRenderer = text.CreateRendererSubTree()
                             .SetParent(canvas.GetRenderer());
@@ -365,14 +365,14 @@ namespace TalriTro
 
                 if (textRenderer.Layout(context).GetStatus() != iText.Layout.Layout.LayoutResult.FULL)
                 {
-                    MAX_FONT_SIZE = fontSize;
+                    right = fontSize;
                 }
                 else
                 {
-                    MIN_FONT_SIZE = fontSize;
+                    left = fontSize;
                 }
             }
-            return MIN_FONT_SIZE;
+            return left;
         }
 
         public void Sign(int page, int llx, int lly, int width, int height, ITSAClient tsc, IOcspClient ocsp = null)
@@ -512,14 +512,14 @@ namespace TalriTro
                     {
                         // Without a Location, this falls back to the certificate's O, or "O -
                         // locality" when the certificate has one.
-                        string setLocation = certInfo.Location;
-                        if (string.IsNullOrEmpty(setLocation))
+                        string certLocation = certInfo.Location;
+                        if (string.IsNullOrEmpty(certLocation))
                         {
                             _ = appearance.SetLocation(certInfo.O);
                         }
                         else
                         {
-                            _ = appearance.SetLocation(string.Format("{0} - {1}", certInfo.O, setLocation));
+                            _ = appearance.SetLocation(string.Format("{0} - {1}", certInfo.O, certLocation));
                         }
                     }
                     appearance.SetContact(string.IsNullOrEmpty(Contact) ? DEFAULT_CONTACT : Contact);
@@ -691,14 +691,14 @@ namespace TalriTro
                     }
                     else
                     {
-                        string setLocation = certInfo.Location;
-                        if (string.IsNullOrEmpty(setLocation))
+                        string certLocation = certInfo.Location;
+                        if (string.IsNullOrEmpty(certLocation))
                         {
                             _ = appearance.SetLocation(certInfo.O);
                         }
                         else
                         {
-                            _ = appearance.SetLocation(string.Format("{0} - {1}", certInfo.O, setLocation));
+                            _ = appearance.SetLocation(string.Format("{0} - {1}", certInfo.O, certLocation));
                         }
                     }
                     appearance.SetContact(string.IsNullOrEmpty(Contact) ? DEFAULT_CONTACT : Contact);
@@ -767,8 +767,8 @@ namespace TalriTro
         {
             X509CertificateParser cp = new X509CertificateParser();
             X509Certificate[] chain = new X509Certificate[] { cp.ReadCertificate(Certificate.RawData) };
-            PdfPKCS7 signature = new PdfPKCS7(null, chain, HashAlgorithm, true);
-            return signature.GetAuthenticatedAttributeBytes(docBytesHash, Standard, null, null);
+            PdfPKCS7 pkcs7 = new PdfPKCS7(null, chain, HashAlgorithm, true);
+            return pkcs7.GetAuthenticatedAttributeBytes(docBytesHash, Standard, null, null);
         }
 
         /// <summary>
@@ -997,14 +997,14 @@ namespace TalriTro
                     CertInfo certInfo = new CertInfo(Certificate);
                     if (string.IsNullOrEmpty(Location))
                     {
-                        string setLocation = certInfo.Location;
-                        if (string.IsNullOrEmpty(setLocation))
+                        string certLocation = certInfo.Location;
+                        if (string.IsNullOrEmpty(certLocation))
                         {
                             this.Location = certInfo.O;
                         }
                         else
                         {
-                            this.Location = string.Format("{0} - {1}", certInfo.O, setLocation);
+                            this.Location = string.Format("{0} - {1}", certInfo.O, certLocation);
                         }
                     }
                     pdfSigner.GetSignatureAppearance().SetPageRect(new Rectangle(0, 0, 0, 0))    //0,0,0,0 ==> no visual signature
@@ -1205,10 +1205,10 @@ namespace TalriTro
 
             public byte[] Sign(Stream docBytes)
             {
-                PdfPKCS7 signature = new PdfPKCS7(null, certChain, digestAlgorithmName, true);
-                signature.SetExternalDigest(this.signature, null, signatureAlgoritm);
+                PdfPKCS7 pkcs7 = new PdfPKCS7(null, certChain, digestAlgorithmName, true);
+                pkcs7.SetExternalDigest(this.signature, null, signatureAlgoritm);
 
-                return signature.GetEncodedPKCS7(docBytesHash, cryptoStandard, tsaClient, null, null);
+                return pkcs7.GetEncodedPKCS7(docBytesHash, cryptoStandard, tsaClient, null, null);
             }
 
             /// <summary>
