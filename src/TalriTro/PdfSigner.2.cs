@@ -334,7 +334,7 @@ namespace TalriTro
 
                     descriptionPara = new Paragraph(SignatureDescription).SetFont(font).SetMargin(0).SetMultipliedLeading(0.9f);
                     descriptionPara.SetFontColor(TextColor).SetTextAlignment(TextAlignment.LEFT);
-                    float minFontSize = (float)DescriptionFontSize;
+                    float minFontSize = DescriptionFontSize;
                     // A font size of 0 means auto-fit. Any other value is used as given, even if
                     // the text overflows.
                     if (DescriptionFontSize == 0)
@@ -401,7 +401,7 @@ namespace TalriTro
 
                 // SetFontSize changes p itself, so after the loop the paragraph keeps the last
                 // tried size. Callers set the returned size again afterwards.
-                Paragraph p1 = p.SetFontSize(mid);
+                p.SetFontSize(mid);
                 // The renderer is attached to the canvas renderer so the layout trial uses the
                 // same context as the real add.
                 IRenderer renderer = p.CreateRendererSubTree().SetParent(canvas.GetRenderer());
@@ -488,7 +488,7 @@ namespace TalriTro
                     // The certification level is set only when the input has no signatures, so
                     // only the first signature certifies the document.
                     if (names.Count <= 0)
-                        signer.SetCertificationLevel(2);
+                        signer.SetCertificationLevel(iText.Signatures.PdfSigner.CERTIFIED_FORM_FILLING);
 
                     PdfSignatureAppearance ap = signer.GetSignatureAppearance();
                     Rectangle rect = new Rectangle(llx, lly, width, height);
@@ -661,7 +661,7 @@ namespace TalriTro
                     iText.Signatures.PdfSigner signer = new iText.Signatures.PdfSigner(signerReader = new PdfReader(InputPdf), outputStream, new StampingProperties().UseAppendMode());
 
                     if (names.Count <= 0)
-                        signer.SetCertificationLevel(2);
+                        signer.SetCertificationLevel(iText.Signatures.PdfSigner.CERTIFIED_FORM_FILLING);
 
                     PdfSignatureAppearance ap = signer.GetSignatureAppearance();
                     Rectangle rect = new Rectangle(llx, lly, width, height);
@@ -698,9 +698,9 @@ namespace TalriTro
                         // true leaves room for a time-stamp token. If the final container is
                         // larger than this space, SignDeferred cannot fit it into the prepared
                         // field.
-                        int estimatedSize = (8192);
+                        int estimatedSize = 8192;
                         if (embeddedTsp)
-                            estimatedSize = estimatedSize + (4096);
+                            estimatedSize = estimatedSize + 4096;
 
                         // Step 1 does not sign. The container only records the digest of the byte
                         // ranges and returns an empty array. That empty array fills the reserved
@@ -825,36 +825,35 @@ namespace TalriTro
             string email = cert.Email;
             string organization = string.IsNullOrEmpty(cert.OU) ? cert.O : cert.OU + " - " + cert.O;
             string dNow;
-            DateTime today = DateTime.Now;
-            dNow = today.ToString("dd.MM.yyyy HH:mm:ss");
+            dNow = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
             // tochuc must occur, ignoring case, within the certificate's OU - O string. A
             // substring match is enough, for example "Bộ A" matches "Phòng X - Bộ A".
             if (organization.IndexOf(tochuc, StringComparison.OrdinalIgnoreCase) == -1)
                 throw new Exception("Thông tin tổ chức trong tham số và thông tin trên chứng thư số không giống nhau.");
 
-            var tmp1 = sbSignInfo.Append("Người ký: " + commonName);
+            sbSignInfo.Append("Người ký: " + commonName);
             if (addEmail)
             {
                 if (!String.IsNullOrEmpty(email))
                 {
-                    var tmp0 = sbSignInfo.Append(Environment.NewLine);
-                    var tmp1x = sbSignInfo.Append("Email: ");
+                    sbSignInfo.Append(Environment.NewLine);
+                    sbSignInfo.Append("Email: ");
                     sbSignInfo.Append(email);
                 }
             }
-            var tmp1y = sbSignInfo.Append(Environment.NewLine);
+            sbSignInfo.Append(Environment.NewLine);
             sbSignInfo.Append("Ký bởi: ");
             sbSignInfo.Append(tochuc);
             // The date line shows the local time when this text is built, not the signing time set
             // later in Sign.
             if (addDate)
             {
-                var tmp2 = sbSignInfo.Append(Environment.NewLine);
-                var tmp2x = sbSignInfo.Append("Thời gian ký: ");
-                var tmp2y = sbSignInfo.Append(dNow);
+                sbSignInfo.Append(Environment.NewLine);
+                sbSignInfo.Append("Thời gian ký: ");
+                sbSignInfo.Append(dNow);
             }
-            var tmp3 = sbSignInfo.Append(Environment.NewLine);
-            var tmp4 = sbSignInfo.Append("Mục đích: ");
+            sbSignInfo.Append(Environment.NewLine);
+            sbSignInfo.Append("Mục đích: ");
             sbSignInfo.Append(ghichu);
             signatureDescription = sbSignInfo.ToString();
 
@@ -910,50 +909,50 @@ namespace TalriTro
             string commonName = certinfo.CommonName;
             string email = certinfo.Email;
             string organization = string.IsNullOrEmpty(certinfo.OU) ? certinfo.O : certinfo.OU + " - " + certinfo.O;
-            string dNow; DateTime today = DateTime.Now;
-            dNow = today.ToString("dd.MM.yyyy HH:mm:ss");
+            string dNow;
+            dNow = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
             if (addLabel)
             {
-                var tmp1 = sbSignInfo.Append("Người ký: " + commonName);
+                sbSignInfo.Append("Người ký: " + commonName);
                 if (addEmail && !String.IsNullOrEmpty(email))
                 {
-                    var tmp2 = sbSignInfo.Append(Environment.NewLine);
-                    var tmp3 = sbSignInfo.Append("Email: ");
-                    var tmp4 = sbSignInfo.Append(email);
+                    sbSignInfo.Append(Environment.NewLine);
+                    sbSignInfo.Append("Email: ");
+                    sbSignInfo.Append(email);
                 }
                 if (addOrganization)
                 {
-                    var tmp5 = sbSignInfo.Append(Environment.NewLine);
-                    var tmp6 = sbSignInfo.Append("Ký bởi: ");
+                    sbSignInfo.Append(Environment.NewLine);
+                    sbSignInfo.Append("Ký bởi: ");
                     sbSignInfo.Append(organization);
                 }
                 if (addDate)
                 {
-                    var tmp7 = sbSignInfo.Append(Environment.NewLine);
-                    var tmp8 = sbSignInfo.Append("Thời gian ký: ");
-                    var tmp9 = sbSignInfo.Append(dNow);
+                    sbSignInfo.Append(Environment.NewLine);
+                    sbSignInfo.Append("Thời gian ký: ");
+                    sbSignInfo.Append(dNow);
                 }
             }
             else
             {
-                var tmpA = sbSignInfo.Append(commonName);
+                sbSignInfo.Append(commonName);
                 if (addEmail)
                 {
                     if (!String.IsNullOrEmpty(email))
                     {
                         sbSignInfo.Append(Environment.NewLine);
-                        var tmpB = sbSignInfo.Append(email);
+                        sbSignInfo.Append(email);
                     }
                 }
                 if (addOrganization)
                 {
-                    var tmpC = sbSignInfo.Append(Environment.NewLine);
+                    sbSignInfo.Append(Environment.NewLine);
                     sbSignInfo.Append(organization);
                 }
                 if (addDate)
                 {
-                    var tmpD = sbSignInfo.Append(Environment.NewLine);
-                    var tmpE = sbSignInfo.Append(dNow);
+                    sbSignInfo.Append(Environment.NewLine);
+                    sbSignInfo.Append(dNow);
                 }
             }
             return sbSignInfo.ToString();
@@ -975,8 +974,7 @@ namespace TalriTro
                     if (page > totalPage) page = totalPage;
                     // The size includes page rotation, so width and height are swapped for pages
                     // rotated 90 or 270 degrees.
-                    var siz = inputDoc.GetPage(page).GetPageSizeWithRotation();
-                    return siz;
+                    return inputDoc.GetPage(page).GetPageSizeWithRotation();
                 }
             }
         }
@@ -1014,7 +1012,7 @@ namespace TalriTro
                 signDic.Put(PdfName.Filter, filter);
                 // Filter and SubFilter must agree with the standard used in the final step. CAdES
                 // needs ETSI.CAdES.detached, and CMS needs adbe.pkcs7.detached.
-                PdfObject pdfObject = signDic.Put(PdfName.SubFilter, subFilter);
+                signDic.Put(PdfName.SubFilter, subFilter);
             }
         }
 
@@ -1060,8 +1058,7 @@ namespace TalriTro
 
                 // Encodes the final container over the same hash as step 1. A non-null tsaClient
                 // adds a time-stamp, which needs the extra 4096 bytes reserved in step 1.
-                byte[] pkcs7 = signEnginer.GetEncodedPKCS7(docBytesHash, cryptoStandard, tsaClient, null, null);
-                return pkcs7;
+                return signEnginer.GetEncodedPKCS7(docBytesHash, cryptoStandard, tsaClient, null, null);
             }
 
             /// <summary>
