@@ -272,11 +272,11 @@ namespace TalriTro
         /// </summary>
         private void ProcessSignatureAppareance(PdfDocument document, PdfSignatureAppearance appearance, Rectangle rect)
         {
-            float testWidth, testHeight, imgWidth, imgHeight, imgW;
+            float halfWidth, boxHeight, imgWidth, imgHeight;
             Paragraph descriptionPara;
             Canvas descriptionCanvas;
-            Rectangle imgRect;
-            PdfCanvas p1cb = new PdfCanvas(appearance.GetLayer2(), document);
+            Rectangle descriptionRect;
+            PdfCanvas canvas = new PdfCanvas(appearance.GetLayer2(), document);
 
             // Identity-H with a forced embedded, subset font lets Vietnamese text render without
             // relying on viewer fonts, while keeping file size small.
@@ -292,36 +292,36 @@ namespace TalriTro
                         throw new Exception("Image data is not found.");
 
                     //process image 
-                    imgW = SignatureImage.GetWidth();
+                    imgWidth = SignatureImage.GetWidth();
                     imgHeight = SignatureImage.GetHeight();
                     // The image takes at most the left half of the box.
-                    testWidth = rect.GetWidth() / 2;
-                    testHeight = rect.GetHeight();
-                    float rateImage = imgW / imgHeight;
-                    float rateRect = testWidth / testHeight;
-                    float img = testWidth;
+                    halfWidth = rect.GetWidth() / 2;
+                    boxHeight = rect.GetHeight();
+                    float rateImage = imgWidth / imgHeight;
+                    float rateRect = halfWidth / boxHeight;
+                    float columnWidth = halfWidth;
                     // When the half box is wider than the image's aspect ratio, the width is
                     // reduced to the image's proportional width at full height. Example: a box of
                     // 200x50 gives a 100x50 half with ratio 2. An image of 100x100 has ratio 1, so
                     // its width becomes 50*100/100 = 50.
                     if (rateRect > rateImage)
                     {
-                        img = testHeight * imgW / imgHeight;
+                        columnWidth = boxHeight * imgWidth / imgHeight;
                     }
-                    Rectangle rectImg = new Rectangle(img, testHeight);
-                    // The text fills the rest of the box to the right of the image, from x = img
+                    Rectangle graphicRect = new Rectangle(columnWidth, boxHeight);
+                    // The text fills the rest of the box to the right of the image, from x = columnWidth
                     // to the full width.
-                    imgRect = new Rectangle(img, 0, rect.GetWidth() - img, testHeight);
-                    Canvas canvasImage = new Canvas(p1cb, rectImg);
+                    descriptionRect = new Rectangle(columnWidth, 0, rect.GetWidth() - columnWidth, boxHeight);
+                    Canvas canvasImage = new Canvas(canvas, graphicRect);
                     Image image = new Image(SignatureImage);
                     image.SetAutoScale(true);
                     image.SetHorizontalAlignment(HorizontalAlignment.CENTER);
 
                     Div block = new Div();
-                    // Max sizes come from the image canvas rectImg. Auto-scaling keeps the image
+                    // Max sizes come from the image canvas graphicRect. Auto-scaling keeps the image
                     // proportional within its container.
-                    image.SetMaxHeight(rectImg.GetHeight()).SetMaxWidth(rectImg.GetWidth());
-                    block.SetHeight(rectImg.GetHeight()).SetWidth(rectImg.GetWidth()).SetVerticalAlignment(VerticalAlignment.MIDDLE).SetHorizontalAlignment(HorizontalAlignment.CENTER);
+                    image.SetMaxHeight(graphicRect.GetHeight()).SetMaxWidth(graphicRect.GetWidth());
+                    block.SetHeight(graphicRect.GetHeight()).SetWidth(graphicRect.GetWidth()).SetVerticalAlignment(VerticalAlignment.MIDDLE).SetHorizontalAlignment(HorizontalAlignment.CENTER);
 
                     block.Add(image);
                     canvasImage.Add(block);
@@ -330,25 +330,25 @@ namespace TalriTro
                     // result is stored back into the property.
                     if (string.IsNullOrEmpty(SignatureDescription))
                         SignatureDescription = PdfSigner.GetDefaultDescription(Certificate);
-                    descriptionCanvas = new Canvas(p1cb, imgRect);
+                    descriptionCanvas = new Canvas(canvas, descriptionRect);
 
                     descriptionPara = new Paragraph(SignatureDescription).SetFont(font).SetMargin(0).SetMultipliedLeading(0.9f);
                     descriptionPara.SetFontColor(TextColor).SetTextAlignment(TextAlignment.LEFT);
-                    float minFontSize = DescriptionFontSize;
+                    float fontSize = DescriptionFontSize;
                     // A font size of 0 means auto-fit. Any other value is used as given, even if
                     // the text overflows.
                     if (DescriptionFontSize == 0)
                     {
-                        minFontSize = FindMinFontSize(descriptionPara, descriptionCanvas, imgRect);
+                        fontSize = FindFontSize(descriptionPara, descriptionCanvas, descriptionRect);
                     }
-                    descriptionPara.SetFontSize(minFontSize);
+                    descriptionPara.SetFontSize(fontSize);
                     descriptionCanvas.Add(descriptionPara);
                     break;
                 case PdfSignatureAppearance.RenderingMode.GRAPHIC:
                     if (this.SignatureImage == null)
                         throw new Exception("Image data is not found.");
 
-                    Canvas canvasImage2 = new Canvas(p1cb, new Rectangle(rect.GetWidth(), rect.GetHeight()));
+                    Canvas canvasImage2 = new Canvas(canvas, new Rectangle(rect.GetWidth(), rect.GetHeight()));
                     Image image2 = new Image(SignatureImage);
 
                     image2.SetAutoScale(true);
@@ -365,21 +365,21 @@ namespace TalriTro
                     if (string.IsNullOrEmpty(SignatureDescription))
                         SignatureDescription = PdfSigner.GetDefaultDescription(Certificate);
                     Rectangle rect3 = new Rectangle(rect.GetWidth(), rect.GetHeight());
-                    Canvas descriptionCanvas2 = new Canvas(p1cb, rect3);
+                    Canvas descriptionCanvas2 = new Canvas(canvas, rect3);
 
                     descriptionPara = new Paragraph(SignatureDescription).SetFont(font).SetMargin(0).SetMultipliedLeading(0.9f);
                     descriptionPara.SetTextAlignment(TextAlignment.LEFT).SetFontColor(TextColor);
                     // Italic is applied only in DESCRIPTION mode, not in GRAPHIC_AND_DESCRIPTION.
                     if (DescriptionStyleItalic)
                         descriptionPara.SetItalic();
-                    minFontSize = DescriptionFontSize;
+                    fontSize = DescriptionFontSize;
                     if (DescriptionFontSize == 0)
                     {
                         // Only the width and height of rect matter for fitting. The measured area
                         // still starts at rect's offset, not at the canvas origin.
-                        minFontSize = FindMinFontSize(descriptionPara, descriptionCanvas2, rect);
+                        fontSize = FindFontSize(descriptionPara, descriptionCanvas2, rect);
                     }
-                    descriptionPara.SetFontSize(minFontSize);
+                    descriptionPara.SetFontSize(fontSize);
                     descriptionCanvas2.Add(descriptionPara);
                     break;
             }
@@ -391,7 +391,7 @@ namespace TalriTro
         /// takes about 10 iterations. The result is the last size known to fit, and never below 1
         /// even if nothing fits.
         /// </summary>
-        private float FindMinFontSize(Paragraph p, Canvas canvas, Rectangle pdfRect)
+        private float FindFontSize(Paragraph p, Canvas canvas, Rectangle pdfRect)
         {
             float left = 1.0f, right = 60.0f;
 
