@@ -716,7 +716,7 @@ namespace TalriTro
                         // This is the digest of the document byte ranges, not the bytes the
                         // external signer signs. GetDataToBeSign wraps it into authenticated
                         // attributes first.
-                        docBytesHash = pKLiteSigContainer.GetSignedBytes();
+                        docBytesHash = pKLiteSigContainer.GetDocBytesHash();
                     }
                     catch (Exception cex)
                     {
@@ -992,7 +992,7 @@ namespace TalriTro
                 this.hashAlgorithm = hashAlgorithm;
             }
 
-            public virtual byte[] GetSignedBytes()
+            public virtual byte[] GetDocBytesHash()
             {
                 return docBytesHash;
             }

@@ -717,7 +717,7 @@ namespace TalriTro
                         // file for the final step.
                         PlaceholderSignatureContainer ec = new PlaceholderSignatureContainer(PdfName.Adobe_PPKLite, Standard == iText.Signatures.PdfSigner.CryptoStandard.CMS ? PdfName.Adbe_pkcs7_detached : PdfName.ETSI_CAdES_DETACHED, HashAlgorithm);
                         signer.SignExternalContainer(ec, digestLength);
-                        docBytesHash = ec.GetSignature();
+                        docBytesHash = ec.GetDocBytesHash();
                     }
                     catch (Exception exception)
                     {
@@ -1159,7 +1159,7 @@ namespace TalriTro
                 this.digestAlgorithmName = digestAlgorithmName;
             }
 
-            public byte[] GetSignature()
+            public byte[] GetDocBytesHash()
             {
                 return docBytesHash;
             }
