@@ -29,7 +29,7 @@ namespace TalriTro
         private PdfPKCS7 signature;
         private string[] crlUrls;
         private X509Certificate[] extraStore;
-        private bool readFromLastSignature = true;
+        private bool readFromFullDocument = true;
         private bool onlineCheckingAllowed = true;
         public PdfVerifier(string pdf)
         {
@@ -70,12 +70,12 @@ namespace TalriTro
             if (dssDictionary == null)
                 return crlList;
 
-            PdfArray crlDic = dssDictionary.GetAsArray(PdfName.CRLs);
-            if (crlDic == null)
+            PdfArray crlArray = dssDictionary.GetAsArray(PdfName.CRLs);
+            if (crlArray == null)
                 return crlList;
-            for (int i = 0; i < crlDic.Size(); i++)
+            for (int i = 0; i < crlArray.Size(); i++)
             {
-                PdfStream stream = crlDic.GetAsStream(i);
+                PdfStream stream = crlArray.GetAsStream(i);
                 crlList.Add(new X509CrlParser().ReadCrl(new MemoryStream(stream.GetBytes())));
             }
             return crlList;
@@ -148,7 +148,7 @@ namespace TalriTro
             // validation data appended after signing lives. It serves every signature.
             dssDictionary = document.GetCatalog().GetPdfObject().GetAsDictionary(PdfName.DSS);
 
-            if (readFromLastSignature)
+            if (readFromFullDocument)
             {
                 // verify the signature, using the last signature field in the revision
                 if (!info.CoverWholeDocument)
@@ -280,11 +280,11 @@ namespace TalriTro
             // full file and later passes reopen older revisions. The same SignaturePermissions
             // object is chained through every call, so each signature's permissions build on those
             // already read.
-            using (PdfDocument document = this.document = new PdfDocument(new PdfReader(input)))
+            using (PdfDocument fullDocument = document = new PdfDocument(new PdfReader(input)))
             {
-                document.SetCloseReader(true);
-                acroForm = PdfAcroForm.GetAcroForm(document, false);
-                signatureUtil = new SignatureUtil(document);
+                fullDocument.SetCloseReader(true);
+                acroForm = PdfAcroForm.GetAcroForm(fullDocument, false);
+                signatureUtil = new SignatureUtil(fullDocument);
                 SignaturePermissions permissions = null;
                 IList<string> names = signatureUtil.GetSignatureNames();
                 List<PdfSignatureInfo> infoList = new List<PdfSignatureInfo>();
@@ -293,7 +293,7 @@ namespace TalriTro
                     string name = names[k];
                     // Only the newest signature is read from the full file. Every other one
                     // switches VerifySignature onto its own extracted revision.
-                    this.readFromLastSignature = k == names.Count - 1;
+                    readFromFullDocument = k == names.Count - 1;
 
                     PdfSignatureInfo info = new PdfSignatureInfo();
                     info.SignatureName = name;
@@ -345,14 +345,14 @@ namespace TalriTro
                         Utils.WriteLog(e, true);
                     }
                     infoList.Add(info);
-                    if (this.document != document)
+                    if (document != fullDocument)
                     {
                         // An older signature's revision is closed here; the next one is extracted
                         // from the full document again.
-                        this.document.Close();
-                        this.document = document;
-                        acroForm = PdfAcroForm.GetAcroForm(document, false);
-                        signatureUtil = new SignatureUtil(document);
+                        document.Close();
+                        document = fullDocument;
+                        acroForm = PdfAcroForm.GetAcroForm(fullDocument, false);
+                        signatureUtil = new SignatureUtil(fullDocument);
                     }
                 }
                 return infoList;

@@ -27,7 +27,7 @@ namespace TalriTro
     public class PdfVerifier
     {
         // Object PDF input
-        private string sPdf;
+        private string input;
 
         // PDF document
         private PdfDocument pdfDoc;
@@ -69,7 +69,7 @@ namespace TalriTro
             _isCheckAllRevisions = IntegerLookup.GetValue(2136) != 0;
             _isOnlineCheck = IntegerLookup.GetValue(2140) != 0;
             _isOcspCheck = IntegerLookup.GetValue(2144) != 0;
-            sPdf = pdf;
+            input = pdf;
             Authorization.EnsureAuthorized();
         }
 
@@ -132,13 +132,13 @@ namespace TalriTro
             if (dssDict == null)
                 return crls;
 
-            PdfArray clrs = dssDict.GetAsArray(PdfName.CRLs);
-            if (clrs == null)
+            PdfArray crlArray = dssDict.GetAsArray(PdfName.CRLs);
+            if (crlArray == null)
                 return crls;
 
-            for (int idx = 0; idx < clrs.Size(); idx ++)
+            for (int idx = 0; idx < crlArray.Size(); idx ++)
             {
-                PdfStream stream = clrs.GetAsStream(idx);
+                PdfStream stream = crlArray.GetAsStream(idx);
                 byte[] data = stream.GetBytes();
                 crls.Add(new X509CrlParser().ReadCrl((System.IO.Stream) new MemoryStream(data)));
             }
@@ -358,13 +358,13 @@ namespace TalriTro
             {
                 info.TimestampDate = _pkcs7.GetTimeStampDate().ToLocalTime();
                 // this is the tsa info
-                Org.BouncyCastle.Tsp.TimeStampToken ts = _pkcs7.GetTimeStampToken();
+                Org.BouncyCastle.Tsp.TimeStampToken timeStampToken = _pkcs7.GetTimeStampToken();
                 // Empty string when the token names no TSA.
-                info.TimestampService = (ts.TimeStampInfo.Tsa == null) ? "" : ts.TimeStampInfo.Tsa.ToString();
+                info.TimestampService = (timeStampToken.TimeStampInfo.Tsa == null) ? "" : timeStampToken.TimeStampInfo.Tsa.ToString();
 
                 // get tsa certificate signer
-                System.Collections.ICollection signers = ts.ToCmsSignedData().GetSignerInfos().GetSigners();
-                IX509Store x509Certs = ts.GetCertificates("Collection");
+                System.Collections.ICollection signers = timeStampToken.ToCmsSignedData().GetSignerInfos().GetSigners();
+                IX509Store x509Certs = timeStampToken.GetCertificates("Collection");
                 // Only the first signer of the token is examined, since both paths break.
                 // TSACertificate is stored before the check, so it is set even when verification
                 // fails.
@@ -427,9 +427,9 @@ namespace TalriTro
         /// </summary>
         public List<PdfSignatureInfo> VerifySignature()
         {
-            // pDoc is the full document, disposed when the method returns. pdfDoc is the same
+            // fullDocument is disposed when the method returns. pdfDoc is the same
             // instance, except while an older signature's revision is read.
-            using (PdfDocument pDoc = pdfDoc = new PdfDocument(new PdfReader(sPdf)))
+            using (PdfDocument fullDocument = pdfDoc = new PdfDocument(new PdfReader(input)))
             {
                 pdfDoc.SetCloseReader(IntegerLookup.GetValue(2080) != 0);
                 acroForm = PdfAcroForm.GetAcroForm(pdfDoc, IntegerLookup.GetValue(2084) != 0);
@@ -462,9 +462,9 @@ namespace TalriTro
                         X509CertificateParser cp = new X509CertificateParser();
                         // Certificates are judged at the timestamp time when there is one,
                         // otherwise at the claimed sign date.
-                        DateTime timestampDate = pdfInfo.TimestampDate;
-                        if (TimestampConstants.UNDEFINED_TIMESTAMP_DATE == timestampDate)
-                            timestampDate = pdfInfo.SignDate;
+                        DateTime validationDate = pdfInfo.TimestampDate;
+                        if (TimestampConstants.UNDEFINED_TIMESTAMP_DATE == validationDate)
+                            validationDate = pdfInfo.SignDate;
 
                         // list of CRL
                         IList<X509Crl> crls = GetDSSCrls();
@@ -473,7 +473,7 @@ namespace TalriTro
                         IList<BasicOcspResp> ocsps = GetDSSOCSPs();
 
                         // list cert chain
-                        IList<X509Certificate> certCh = GetDSSCertificates();
+                        IList<X509Certificate> certChain = GetDSSCertificates();
 
                         // checking certificate 
                         CertChecker certC;
@@ -482,7 +482,7 @@ namespace TalriTro
                         // certificate is checked below.
                         if (pdfInfo.IsTsp == false)
                         {
-                            certC = new CertChecker(cp.ReadCertificate(pdfInfo.SignerCertificate), timestampDate,
+                            certC = new CertChecker(cp.ReadCertificate(pdfInfo.SignerCertificate), validationDate,
                                 IntegerLookup.GetValue(2096) != 0, IntegerLookup.GetValue(2100) != 0);
 
                             // CRLs, OCSP responses and DSS certificates are supplied only for the
@@ -491,7 +491,7 @@ namespace TalriTro
                             {
                                 certC.SetCRLs(crls);
                                 certC.SetOCSPs(ocsps);
-                                certC.SetCertChain(certCh);
+                                certC.SetCertChain(certChain);
                             }
 
                             if (ExtraStore != null)
@@ -514,14 +514,14 @@ namespace TalriTro
                         if (pdfInfo.TSACertificate != null)
                         {
                             certC = new CertChecker(
-                                cp.ReadCertificate(pdfInfo.TSACertificate), timestampDate, IntegerLookup.GetValue(2108) != 0, IntegerLookup.GetValue(2112) != 0);
+                                cp.ReadCertificate(pdfInfo.TSACertificate), validationDate, IntegerLookup.GetValue(2108) != 0, IntegerLookup.GetValue(2112) != 0);
 
                             // If verify all revisions
                             if (_isCheckAllRevisions)
                             {
                                 certC.SetCRLs(crls);
                                 certC.SetOCSPs(ocsps);
-                                certC.SetCertChain(certCh);
+                                certC.SetCertChain(certChain);
                             }
 
                             if (ExtraStore != null)
@@ -548,11 +548,11 @@ namespace TalriTro
                         Utils.WriteLog(e, IntegerLookup.GetValue(2124) != 0);
                     }
                     infos.Add(pdfInfo);
-                    if (pdfDoc != pDoc)
+                    if (pdfDoc != fullDocument)
                     {
                         // The extracted revision is closed; the next one comes from the full document.
                         pdfDoc.Close();
-                        pdfDoc = pDoc;
+                        pdfDoc = fullDocument;
                         acroForm = PdfAcroForm.GetAcroForm(pdfDoc, IntegerLookup.GetValue(2084) != 0);
                         signUtils = new SignatureUtil(pdfDoc);
                     }
