@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using iText.Forms;
-using iText.Forms.Fields;
 using iText.Kernel.Geom;
 using iText.Kernel.Pdf;
 using iText.Kernel.Pdf.Annot;
@@ -193,29 +192,25 @@ namespace TalriTro
 
             }
             info.IsTsp = signature.IsTsp();
-            PdfFormField field = acroForm.GetField(name);
-            IList<PdfWidgetAnnotation> widgets = field.GetWidgets();
+            IList<PdfWidgetAnnotation> widgets = acroForm.GetField(name).GetWidgets();
             if (widgets != null)
             {
                 if (widgets.Count > 0)
                 {
                     Rectangle annotRect = widgets[0].GetRectangle().ToRectangle();
-                    int page = document.GetPageNumber(widgets[0].GetPage());
-                    info.Page = page;
+                    info.Page = document.GetPageNumber(widgets[0].GetPage());
                     info.Position = new float[] { annotRect.GetLeft(), annotRect.GetTop(), annotRect.GetWidth(), annotRect.GetHeight() };
 
                 }
-            };
+            }
             info.DigestAlgorithm = signature.GetDigestAlgorithm();
             info.EncryptionAlgorithm = signature.GetEncryptionAlgorithm();
             info.FilterSubtype = signature.GetFilterSubtype().ToString();
-            X509Certificate x509 = signature.GetSigningCertificate();
-            info.SignerCertificate = x509.GetEncoded();
-            CertInfo certInfo = new CertInfo(info.SignerCertificate);
-            info.SignerName = certInfo.ToString();
+            info.SignerCertificate = signature.GetSigningCertificate().GetEncoded();
+            info.SignerName = new CertInfo(info.SignerCertificate).ToString();
             // Dates are converted to local time. The CRL and OCSP checks later compare against
             // these converted values.
-            info.SignDate = (signature.GetSignDate()).ToLocalTime();
+            info.SignDate = signature.GetSignDate().ToLocalTime();
             // UNDEFINED_TIMESTAMP_DATE acts as the marker for "no timestamp". VerifySignature()
             // below relies on it to fall back to the signing date.
             if (TimestampConstants.UNDEFINED_TIMESTAMP_DATE != signature.GetTimeStampDate())

@@ -139,8 +139,7 @@ namespace TalriTro
             for (int idx = 0; idx < crlArray.Size(); idx ++)
             {
                 PdfStream stream = crlArray.GetAsStream(idx);
-                byte[] data = stream.GetBytes();
-                crls.Add(new X509CrlParser().ReadCrl((System.IO.Stream) new MemoryStream(data)));
+                crls.Add(new X509CrlParser().ReadCrl(new MemoryStream(stream.GetBytes())));
             }
 
             return crls;
@@ -184,7 +183,7 @@ namespace TalriTro
                     }
                     catch (OcspException ex)
                     {
-                        throw new Org.BouncyCastle.Security.GeneralSecurityException((ex).ToString());
+                        throw new Org.BouncyCastle.Security.GeneralSecurityException(ex.ToString());
                     }
                 }
             }
@@ -216,8 +215,7 @@ namespace TalriTro
                 X509CertificateParser cf = new X509CertificateParser();
                 try
                 {
-                    X509Certificate crt = cf.ReadCertificate(data);
-                    certs.Add(crt);
+                    certs.Add(cf.ReadCertificate(data));
                 }
                 catch (System.IO.IOException e)
                 {
@@ -322,9 +320,8 @@ namespace TalriTro
                 {
                     Rectangle rec = widgets[0].GetRectangle().ToRectangle();
 
-                    int page = pdfDoc.GetPageNumber(widgets[0].GetPage());
                     // save page and position of sign
-                    info.Page = page;
+                    info.Page = pdfDoc.GetPageNumber(widgets[0].GetPage());
                     // Stored as left, top, width, height. For example, a rectangle at x=100, y=200
                     // with size 150x50 gives [100, 250, 150, 50], because top = y + height.
                     info.Position = new float[]{ rec.GetLeft(),
@@ -344,12 +341,10 @@ namespace TalriTro
             info.FilterSubtype = _pkcs7.GetFilterSubtype().ToString();
 
             // Get signer certificate
-            X509Certificate cert = _pkcs7.GetSigningCertificate();
-            info.SignerCertificate = cert.GetEncoded();
+            info.SignerCertificate = _pkcs7.GetSigningCertificate().GetEncoded();
 
             // Now let's log the signer certificate
-            CertInfo ci = new CertInfo(info.SignerCertificate);
-            info.SignerName = ci.ToString();
+            info.SignerName = new CertInfo(info.SignerCertificate).ToString();
 
             // Sign date, timestamp date
             info.SignDate = _pkcs7.GetSignDate().ToLocalTime();
