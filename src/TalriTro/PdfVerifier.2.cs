@@ -272,9 +272,7 @@ namespace TalriTro
         public List<PdfSignatureInfo> VerifySignature()
         {
             // Signatures are walked from the newest name backwards, so the first pass reads the
-            // full file and later passes reopen older revisions. The same SignaturePermissions
-            // object is chained through every call, so each signature's permissions build on those
-            // already read.
+            // full file and later passes reopen older revisions.
             using (PdfDocument fullDocument = document = new PdfDocument(new PdfReader(input)))
             {
                 fullDocument.SetCloseReader(true);
