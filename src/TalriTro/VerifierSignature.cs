@@ -111,10 +111,10 @@ namespace TalriTro
 			}
 		}
 
-		public VerifierSignature(string fileName, string Name)
+		public VerifierSignature(string fileName, string signatureName)
 		{
 			this.fileName = fileName;
-			this.signatureName = Name;
+			this.signatureName = signatureName;
 			this.worker = new BackgroundWorker();
 			this.worker.WorkerReportsProgress = true;
 			this.worker.WorkerSupportsCancellation = true;
@@ -126,65 +126,65 @@ namespace TalriTro
 		/// </summary>
 		private IList<X509Crl> GetDssCrls()
 		{
-			IList<X509Crl> iList = new List<X509Crl>();
+			IList<X509Crl> crls = new List<X509Crl>();
 			if (this.dssDictionary == null)
 			{
-				return iList;
+				return crls;
 			}
-			iText.Kernel.Pdf.PdfArray asArray = this.dssDictionary.GetAsArray(iText.Kernel.Pdf.PdfName.CRLs);
-			if (asArray == null)
+			iText.Kernel.Pdf.PdfArray crlArray = this.dssDictionary.GetAsArray(iText.Kernel.Pdf.PdfName.CRLs);
+			if (crlArray == null)
 			{
-				return iList;
+				return crls;
 			}
-			for (int i = 0; i < asArray.Size(); i++)
+			for (int i = 0; i < crlArray.Size(); i++)
 			{
-				iText.Kernel.Pdf.PdfStream asStream = asArray.GetAsStream(i);
-				iList.Add(new X509CrlParser().ReadCrl(new MemoryStream(asStream.GetBytes())));
+				iText.Kernel.Pdf.PdfStream stream = crlArray.GetAsStream(i);
+				crls.Add(new X509CrlParser().ReadCrl(new MemoryStream(stream.GetBytes())));
 			}
-			return iList;
+			return crls;
 		}
 
 		/// <summary>
 		/// Returns the basic OCSP responses from the DSS dictionary. Responses whose status is not
-		/// 0 are skipped, and responses that cannot be parsed throw GeneralSecurityException.
+		/// Successful are skipped, and responses that cannot be parsed throw GeneralSecurityException.
 		/// </summary>
 		private IList<BasicOcspResp> GetDssOcsps()
 		{
-			IList<BasicOcspResp> iList = new List<BasicOcspResp>();
+			IList<BasicOcspResp> ocsps = new List<BasicOcspResp>();
 			if (this.dssDictionary == null)
 			{
-				return iList;
+				return ocsps;
 			}
-			iText.Kernel.Pdf.PdfArray asArray = this.dssDictionary.GetAsArray(iText.Kernel.Pdf.PdfName.OCSPs);
-			if (asArray == null)
+			iText.Kernel.Pdf.PdfArray ocspArray = this.dssDictionary.GetAsArray(iText.Kernel.Pdf.PdfName.OCSPs);
+			if (ocspArray == null)
 			{
-				return iList;
+				return ocsps;
 			}
-			for (int i = 0; i < asArray.Size(); i++)
+			for (int i = 0; i < ocspArray.Size(); i++)
 			{
-				iText.Kernel.Pdf.PdfStream asStream = asArray.GetAsStream(i);
+				iText.Kernel.Pdf.PdfStream stream = ocspArray.GetAsStream(i);
 				OcspResp ocspResp;
 				try
 				{
-					ocspResp = new OcspResp(asStream.GetBytes());
+					ocspResp = new OcspResp(stream.GetBytes());
 				}
 				catch (IOException ex)
 				{
 					throw new GeneralSecurityException(ex.Message);
 				}
-				if (ocspResp.Status == 0)
+				if (ocspResp.Status == OcspRespStatus.Successful)
 				{
 					try
 					{
-						iList.Add((BasicOcspResp)ocspResp.GetResponseObject());
+						ocsps.Add((BasicOcspResp)ocspResp.GetResponseObject());
 					}
-					catch (OcspException ex2)
+					catch (OcspException ex)
 					{
-						throw new GeneralSecurityException(ex2.ToString());
+						throw new GeneralSecurityException(ex.ToString());
 					}
 				}
 			}
-			return iList;
+			return ocsps;
 		}
 
 		/// <summary>
@@ -273,8 +273,7 @@ namespace TalriTro
 						if (widgets.Count > 0)
 						{
 							iText.Kernel.Geom.Rectangle rectangle = widgets[0].GetRectangle().ToRectangle();
-							int pageNumber = this.pdfDocument.GetPageNumber(widgets[0].GetPage());
-							this.signatureInfo.Page = pageNumber;
+							this.signatureInfo.Page = this.pdfDocument.GetPageNumber(widgets[0].GetPage());
 							this.signatureInfo.Position = new float[]
 							{
 								rectangle.GetX(),
@@ -290,8 +289,7 @@ namespace TalriTro
 					this.signatureInfo.FilterSubtype = this.pkcs7.GetFilterSubtype().ToString();
 					
 					this.signatureInfo.SignerCertificate = this.pkcs7.GetSigningCertificate().GetEncoded();
-					CertInfo certInfo = new CertInfo(this.signatureInfo.SignerCertificate);
-					this.signatureInfo.SignerName = certInfo.ToString();
+					this.signatureInfo.SignerName = new CertInfo(this.signatureInfo.SignerCertificate).ToString();
 					this.signatureInfo.SignDate = this.pkcs7.GetSignDate().ToLocalTime();
 					// UNDEFINED_TIMESTAMP_DATE is the sentinel for "no timestamp". timeStampToken
 					// stays null in that case, and the TSA check then reports NotTimestamped.
@@ -308,10 +306,10 @@ namespace TalriTro
 					this.signatureInfo.Location = this.pkcs7.GetLocation();
 					this.signatureInfo.Reason = this.pkcs7.GetReason();
 					iText.Kernel.Pdf.PdfDictionary signatureDictionary = this.signatureUtil.GetSignatureDictionary(this.signatureName);
-					iText.Kernel.Pdf.PdfString asString = signatureDictionary.GetAsString(iText.Kernel.Pdf.PdfName.ContactInfo);
-					if (asString != null)
+					iText.Kernel.Pdf.PdfString contact = signatureDictionary.GetAsString(iText.Kernel.Pdf.PdfName.ContactInfo);
+					if (contact != null)
 					{
-						this.signatureInfo.ContactInfo = asString.ToUnicodeString();
+						this.signatureInfo.ContactInfo = contact.ToUnicodeString();
 					}
 					signaturePermissions = new iText.Signatures.SignaturePermissions(signatureDictionary, signaturePermissions);
 					this.signatureInfo.IsCertification = signaturePermissions.IsCertification();
@@ -333,10 +331,10 @@ namespace TalriTro
 					// Certificates are checked at the timestamp time when there is one, otherwise
 					// at the claimed sign date. For example, with a timestamp date but no other
 					// dates, validation uses the timestamp date, not the current time.
-					DateTime dateTime = this.signatureInfo.TimestampDate;
-					if (dateTime == iText.Signatures.TimestampConstants.UNDEFINED_TIMESTAMP_DATE)
+					DateTime validationDate = this.signatureInfo.TimestampDate;
+					if (validationDate == iText.Signatures.TimestampConstants.UNDEFINED_TIMESTAMP_DATE)
 					{
-						dateTime = this.signatureInfo.SignDate;
+						validationDate = this.signatureInfo.SignDate;
 					}
 					// These lists stay empty unless the DSS dictionary was read, so on the
 					// current-revision path they are never handed to the checker.
@@ -347,7 +345,7 @@ namespace TalriTro
 					// result.
 					text = null;
 					signatureValidity = SignatureValidity.None;
-					CertChecker certChecker = new CertChecker(x509CertificateParser.ReadCertificate(this.signatureInfo.SignerCertificate), dateTime, true, true);
+					CertChecker certChecker = new CertChecker(x509CertificateParser.ReadCertificate(this.signatureInfo.SignerCertificate), validationDate, true, true);
 					if (!this.useCurrentRevision)
 					{
 						certChecker.SetCRLs(crls);
@@ -413,11 +411,11 @@ namespace TalriTro
 						}
 						this.signatureInfo.AddSignatureValidity(PdfSignatureValidity.SignerValidity, certChecker.GetLastError());
 					}
-					catch (Exception ex2)
+					catch (Exception ex)
 					{
 						signatureValidity = SignatureValidity.NonCheckingRevokedSigningCert;
-						text = A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9722) + ex2.Message;
-						this.signatureInfo.AddSignatureValidity(PdfSignatureValidity.SignerValidity, A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9722) + ex2.Message);
+						text = A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9722) + ex.Message;
+						this.signatureInfo.AddSignatureValidity(PdfSignatureValidity.SignerValidity, A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9722) + ex.Message);
 					}
 					this.worker.ReportProgress(0, new PdfProccessCompletedEventArgs(PdfSignatureValidity.SignerValidity, signatureValidity, text));
 					this.validityState |= signatureValidity;
@@ -441,11 +439,11 @@ namespace TalriTro
 									// GetSignerCertificate returns null when the token's store has
 									// no matching certificate. GetEncoded then throws, and the
 									// catch below turns that into ErrorCheckingTSACertificate.
-									X509Certificate x509Certificate = VerifierSignature.GetSignerCertificate(signerInformation, certificates);
-									this.signatureInfo.TSACertificate = x509Certificate.GetEncoded();
+									X509Certificate tsaCertificate = VerifierSignature.GetSignerCertificate(signerInformation, certificates);
+									this.signatureInfo.TSACertificate = tsaCertificate.GetEncoded();
 									// The first signer that verifies stops the loop. A signer that
 									// fails throws straight away, so later signers are not tried.
-									if (signerInformation.Verify(x509Certificate))
+									if (signerInformation.Verify(tsaCertificate))
 									{
 										break;
 									}
@@ -479,7 +477,7 @@ namespace TalriTro
 								// The TSA certificate goes through the same checker as the signer,
 								// at the same date and with the same sources. Its results use the
 								// signer-certificate flags, not TSA-specific ones.
-								certChecker = new CertChecker(x509CertificateParser.ReadCertificate(this.signatureInfo.TSACertificate), dateTime, true, true);
+								certChecker = new CertChecker(x509CertificateParser.ReadCertificate(this.signatureInfo.TSACertificate), validationDate, true, true);
 								if (!this.useCurrentRevision)
 								{
 									certChecker.SetCRLs(crls);
@@ -542,11 +540,11 @@ namespace TalriTro
 									}
 									this.signatureInfo.AddSignatureValidity(PdfSignatureValidity.TSAValidity, certChecker.GetLastError());
 								}
-								catch (Exception ex3)
+								catch (Exception ex)
 								{
 									signatureValidity = SignatureValidity.NonCheckingRevokedSigningCert;
-									text = A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9722) + ex3.Message;
-									this.signatureInfo.AddSignatureValidity(PdfSignatureValidity.TSAValidity, A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9722) + ex3.Message);
+									text = A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9722) + ex.Message;
+									this.signatureInfo.AddSignatureValidity(PdfSignatureValidity.TSAValidity, A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9722) + ex.Message);
 								}
 							}
 						}
@@ -558,22 +556,22 @@ namespace TalriTro
 							this.signatureInfo.AddSignatureValidity(PdfSignatureValidity.TSAValidity, text);
 						}
 					}
-					catch (Exception ex4)
+					catch (Exception ex)
 					{
 						if (signatureValidity == SignatureValidity.None)
 						{
 							signatureValidity = SignatureValidity.ErrorCheckingTSACertificate;
-							text = A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9722) + ex4.Message;
+							text = A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9722) + ex.Message;
 						}
 					}
 					this.worker.ReportProgress(0, new PdfProccessCompletedEventArgs(PdfSignatureValidity.TSAValidity, signatureValidity, text));
 					this.validityState |= signatureValidity;
 				}
 			}
-			catch (Exception ex5)
+			catch (Exception ex)
 			{
 				this.validityState = SignatureValidity.FatalError;
-				this.worker.ReportProgress(0, new PdfProccessCompletedEventArgs(PdfSignatureValidity.Integrity, SignatureValidity.FatalError, string.Format(A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9796), ex5.Message)));
+				this.worker.ReportProgress(0, new PdfProccessCompletedEventArgs(PdfSignatureValidity.Integrity, SignatureValidity.FatalError, string.Format(A.cdf588adfeae8378c5a369046588057f4.cc5d4bd5ffd40dd8cb2eb01d06ea5fe19(9796), ex.Message)));
 			}
 			finally
 			{
