@@ -3,65 +3,65 @@ using System;
 namespace TalriTro
 {
     /// <summary>
-    /// Raised while a signature is being validated; carries only the signature under check.
+    /// Raised while a signature is being validated; carries only the check under way.
     /// </summary>
     public class PdfProccessEventArgs : System.EventArgs
     {
-        PdfSignatureValidity _p;
-        public PdfProccessEventArgs(PdfSignatureValidity p)
+        PdfSignatureValidity _process;
+        public PdfProccessEventArgs(PdfSignatureValidity process)
         {
-            _p = p;
+            _process = process;
         }
         public PdfSignatureValidity ValidateProccess
         {
             get
             {
-                return _p;
+                return _process;
             }
         }
     }
     /// <summary>
-    /// Raised once a signature check finishes, carrying the checked signature, its validity state
+    /// Raised once a signature check finishes, carrying the check, its validity state
     /// and an optional message.
     /// </summary>
     public class PdfProccessCompletedEventArgs : EventArgs
     {
-        PdfSignatureValidity _p;
-        SignatureValidity _s;
-        string _m;
-        public PdfProccessCompletedEventArgs(PdfSignatureValidity p, SignatureValidity s, string m)
+        PdfSignatureValidity _process;
+        SignatureValidity _state;
+        string _message;
+        public PdfProccessCompletedEventArgs(PdfSignatureValidity process, SignatureValidity state, string message)
         {
-            _p = p;
-            _s = s;
-            _m = m;
+            _process = process;
+            _state = state;
+            _message = message;
         }
-        public PdfProccessCompletedEventArgs(PdfSignatureValidity p, SignatureValidity s)
+        public PdfProccessCompletedEventArgs(PdfSignatureValidity process, SignatureValidity state)
         {
-            _p = p;
-            _s = s;
+            _process = process;
+            _state = state;
             // This overload leaves Message as an empty string, never null, so handlers can read it
             // without a null check.
-            _m = "";
+            _message = "";
         }
         public PdfSignatureValidity Proccess
         {
             get
             {
-                return _p;
+                return _process;
             }
         }
         public SignatureValidity State
         {
             get
             {
-                return _s;
+                return _state;
             }
         }
         public string Message
         {
             get
             {
-                return _m;
+                return _message;
             }
         }
     }
