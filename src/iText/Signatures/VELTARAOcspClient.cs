@@ -21,7 +21,7 @@ namespace iText.Signatures
         public VELTARAOcspClient() : base(null)
         {
         }
-        private static OcspReq generateOCSPRequest(X509Certificate rootCert, BigInteger serialNumber)
+        private static OcspReq GenerateOCSPRequest(X509Certificate rootCert, BigInteger serialNumber)
         {
             // The ID pairs the issuer's SHA-1 hashed name and key with the checked certificate's
             // serial, so rootCert must be the issuer of checkCert.
@@ -35,15 +35,14 @@ namespace iText.Signatures
 
             // The nonce extension value must be the DER encoding of an OCTET STRING. So the fresh
             // random document ID is wrapped once as the nonce and again as the extension value.
-            DerOctetString noce_dos = new DerOctetString(new DerOctetString(PdfEncryption.GenerateNewDocumentId()).GetEncoded());
+            DerOctetString nonce = new DerOctetString(new DerOctetString(PdfEncryption.GenerateNewDocumentId()).GetEncoded());
             // Marked non-critical so a responder that ignores nonces still answers.
-            extensions[OcspObjectIdentifiers.PkixOcspNonce] = new X509Extension(false, noce_dos);
+            extensions[OcspObjectIdentifiers.PkixOcspNonce] = new X509Extension(false, nonce);
             ocspReqGen.SetRequestExtensions(new X509Extensions(extensions));
 
-            OcspReq ocspReq = ocspReqGen.Generate();
-            return ocspReq;
+            return ocspReqGen.Generate();
         }
-        private static Stream sentHttpReQuest(byte[] data, Uri url)
+        private static Stream SendHttpRequest(byte[] data, Uri url)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.ContentLength = data.Length;
@@ -54,13 +53,13 @@ namespace iText.Signatures
             reqStream.Write(data, 0, data.Length);
             reqStream.Dispose();
 
-            HttpWebResponse wResp = (HttpWebResponse)request.GetResponse();
-            if (wResp.StatusCode != HttpStatusCode.OK)
+            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            if (response.StatusCode != HttpStatusCode.OK)
             {
-                throw new PdfException(SignExceptionMessageConstant.INVALID_RESPOND_FROM_OCSP_SERVER).SetMessageParams(wResp.StatusCode);
+                throw new PdfException(SignExceptionMessageConstant.INVALID_RESPOND_FROM_OCSP_SERVER).SetMessageParams(response.StatusCode);
             }
 
-            return wResp.GetResponseStream();
+            return response.GetResponseStream();
         }
         public override BasicOcspResp GetBasicOCSPResp(X509Certificate checkCert, X509Certificate rootCert, string url = null)
         {
@@ -81,11 +80,9 @@ namespace iText.Signatures
                 url = "http://ocsp.ncccwb.gov.vn/ResponderVELTARA";
             }
 
-            OcspReq request = generateOCSPRequest(rootCert, checkCert.SerialNumber);
-            byte[] array = request.GetEncoded();
-            Uri uri = new Uri(url);
+            OcspReq request = GenerateOCSPRequest(rootCert, checkCert.SerialNumber);
 
-            OcspResp VELTARAOcspResponse = new OcspResp(StreamUtil.InputStreamToArray(sentHttpReQuest(array, uri)));
+            OcspResp VELTARAOcspResponse = new OcspResp(StreamUtil.InputStreamToArray(SendHttpRequest(request.GetEncoded(), new Uri(url))));
             if (VELTARAOcspResponse == null)
             {
                 throw new Exception("VGCAOCSPClient > GetBasicOCSPResp > OCSPRespons is null");
